@@ -32,6 +32,13 @@ namespace ItachiMod {
     }
   }
 
+  /// How Amaterasu's hits read: numbers in the death-mark colour, and the burn ticks flagged as
+  /// damage over time.
+  public static class AmaDamage {
+    public const DamageColorIndex AmaMark = DamageColorIndex.DeathMark;
+    public const DamageType AmaBurn = DamageType.DoT;
+  }
+
   public class AmaterasuSkillDef : SkillDef {
     class Data : BaseSkillInstanceData { public CharacterBody body; public InputBankTest input; public float next; public bool ok; }
     public override BaseSkillInstanceData OnAssigned(GenericSkill s) =>

@@ -13,11 +13,11 @@ namespace ItachiMod {
       ItachiFx.Feathers(fromFoot + Vector3.up * 1f, 10, 0.5f);
       // A negative seed yields a value in -359..0, since C# % keeps the dividend's sign. On 287,
       // seed * 7 wraps for seeds above int.MaxValue / 7.
-      ItachiFx.Quad(ItachiFx.SmokeMat, fromFoot + Vector3.up * 0.9f, 1.8f, 0.45f, seed % 360, 1.9f, 40f, opacity: 1.2f);
+      ItachiFx.Quad(ItachiFx.SmokeMat, fromFoot + Vector3.up * 0.9f, 1.8f, 0.45f, seed % 360, 1.9f, 40f, alphaPow: 1.2f);
       // The arrival: crows burst out at the destination.
       Crows.Burst(toFoot, Crow.SwapCrows - 2, Vector3.up * 0.8f, seed + 3);
       ItachiFx.Feathers(toFoot + Vector3.up * 1f, 8, 0.45f, Vector3.up * 0.4f);
-      ItachiFx.Quad(ItachiFx.SmokeMat, toFoot + Vector3.up * 0.9f, 1.6f, 0.4f, (seed * 7) % 360, 1.8f, -40f, opacity: 1.2f);
+      ItachiFx.Quad(ItachiFx.SmokeMat, toFoot + Vector3.up * 0.9f, 1.6f, 0.4f, (seed * 7) % 360, 1.8f, -40f, alphaPow: 1.2f);
     }
   }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using RoR2;
 using R2API;
 using UnityEngine;
@@ -375,7 +376,7 @@ namespace ItachiMod
 
         /// Dark feathers scattered from a point, tumbling and slowing as they fall.
         static ParticleSystem feathers;
-        public static void Feathers(Vector3 at, int count, float spread, Vector3 push)
+        public static void Feathers(Vector3 at, int count = 6, float spread = 0.4f, Vector3 push = default)
         {
             if (!feathers)
             {
@@ -477,6 +478,305 @@ namespace ItachiMod
             // object is destroyed.
             li.intensity = i0 * Mathf.Clamp01(1f - t);
             if (t >= 1f) Destroy(gameObject);
+        }
+    }
+
+    // Shared effect plumbing: the procedural sprites, particle materials on the game's cloud
+    // shader, camera cards, hand-emitted particle pools and the effect prefabs the content pack
+    // registers.
+    public static class Fx
+    {
+        /// Every effect prefab made by MakeEffect; Plugin hands them to the content pack.
+        public static readonly List<EffectDef> Effects = new List<EffectDef>();
+        static GameObject holder;
+        static Texture2D soft, ring, cloud;
+        static Mesh quad;
+        static Material emberRock;
+        static Shader fxShader;
+
+        /// The prefabs live under one inactive holder, so the templates never run while their
+        /// clones, spawned at the root, start active.
+        public static void Prepare()
+        {
+            if (holder) return;
+            holder = new GameObject("ItachiFxPrefabs");
+            holder.SetActive(false);
+            Object.DontDestroyOnLoad(holder);
+        }
+
+        public static GameObject MakeEffect(string name, System.Action<GameObject> setup)
+        {
+            Prepare();
+            var go = new GameObject(name);
+            go.transform.SetParent(holder.transform, false);
+            go.AddComponent<EffectComponent>();
+            setup?.Invoke(go);
+            Effects.Add(new EffectDef(go));
+            return go;
+        }
+
+        /// Server side: spawns the effect here and on every client. follow, when given, travels
+        /// as the networked object reference.
+        public static void Emit(GameObject prefab, Vector3 origin, float scale, Vector3 start, float genericFloat,
+                                GameObject follow = null)
+        {
+            if (!prefab) return;
+            var data = new EffectData { origin = origin, scale = scale, start = start, genericFloat = genericFloat };
+            if (follow) data.SetNetworkedObjectReference(follow);
+            EffectManager.SpawnEffect(prefab, data, true);
+        }
+
+        /// The camera the scene is drawn through; null in menus or before a stage is up.
+        public static Camera Cam() => Camera.main;
+
+        // ------------------------------------------------------------------ sprites
+
+        /// White sprites whose alpha carries the shape; r is 0 at the centre and 1 at the middle
+        /// of each edge.
+        static Texture2D Radial(int n, System.Func<float, float> alpha)
+        {
+            var t = new Texture2D(n, n, TextureFormat.RGBA32, true);
+            var px = new Color[n * n];
+            for (int y = 0; y < n; y++)
+                for (int x = 0; x < n; x++)
+                {
+                    float u = (x + 0.5f) / n * 2f - 1f, v = (y + 0.5f) / n * 2f - 1f;
+                    px[y * n + x] = new Color(1f, 1f, 1f, Mathf.Clamp01(alpha(Mathf.Sqrt(u * u + v * v))));
+                }
+            t.SetPixels(px);
+            t.Apply(true);
+            t.wrapMode = TextureWrapMode.Clamp;
+            return t;
+        }
+
+        /// A soft round glow: (1 - r)², so it has no hard centre and meets zero flat at r = 1.
+        public static Texture2D Soft => soft ? soft : soft = Radial(64, r => { float a = Mathf.Max(0f, 1f - r); return a * a; });
+
+        /// A thin bright band around r = 0.78, clear inside and cut to zero at the rim.
+        public static Texture2D Ring => ring ? ring : ring = Radial(128, r =>
+        {
+            float d = (r - 0.78f) / 0.09f;
+            return Mathf.Exp(-d * d) * Mathf.Clamp01((1f - r) * 20f);
+        });
+
+        /// A billowy puff: three octaves of value noise thinned toward the rim, the rgb shaded
+        /// by the same noise.
+        public static Texture2D Cloud
+        {
+            get
+            {
+                if (cloud) return cloud;
+                const int n = 128;
+                // The fixed seed gives the same puff every run.
+                var rnd = new System.Random(23);
+                int[] cells = { 4, 8, 16 };
+                var lat = new float[cells.Length][,];
+                for (int o = 0; o < cells.Length; o++)
+                {
+                    lat[o] = new float[cells[o] + 1, cells[o] + 1];
+                    for (int i = 0; i <= cells[o]; i++)
+                        for (int j = 0; j <= cells[o]; j++) lat[o][i, j] = (float)rnd.NextDouble();
+                }
+                cloud = new Texture2D(n, n, TextureFormat.RGBA32, true);
+                var px = new Color[n * n];
+                for (int y = 0; y < n; y++)
+                    for (int x = 0; x < n; x++)
+                    {
+                        float u = (x + 0.5f) / n, v = (y + 0.5f) / n;
+                        // Octave weights 0.5, 0.3, 0.2 keep the sum in 0..1.
+                        float d = 0.5f * Noise(lat[0], cells[0], u, v) + 0.3f * Noise(lat[1], cells[1], u, v)
+                                + 0.2f * Noise(lat[2], cells[2], u, v);
+                        float du = u * 2f - 1f, dv = v * 2f - 1f;
+                        float fall = Mathf.SmoothStep(0f, 1f, 1f - Mathf.Sqrt(du * du + dv * dv));
+                        // Full at the centre for any noise above 0.37; the edge ripples with it.
+                        float a = Mathf.Clamp01((d - 0.35f + 0.65f * fall) * fall * 1.5f);
+                        float b = Mathf.Lerp(0.75f, 1f, d);
+                        px[y * n + x] = new Color(b, b, b, a);
+                    }
+                cloud.SetPixels(px);
+                cloud.Apply(true);
+                cloud.wrapMode = TextureWrapMode.Clamp;
+                return cloud;
+            }
+        }
+
+        /// Bilinear value noise over a (cells + 1)² lattice, smoothstepped between points.
+        static float Noise(float[,] lat, int cells, float u, float v)
+        {
+            float fx = u * cells, fy = v * cells;
+            int ix = Mathf.Min((int)fx, cells - 1), iy = Mathf.Min((int)fy, cells - 1);
+            float tx = Mathf.SmoothStep(0f, 1f, fx - ix), ty = Mathf.SmoothStep(0f, 1f, fy - iy);
+            return Mathf.Lerp(Mathf.Lerp(lat[ix, iy], lat[ix + 1, iy], tx),
+                              Mathf.Lerp(lat[ix, iy + 1], lat[ix + 1, iy + 1], tx), ty);
+        }
+
+        /// A unit quad in the XY plane facing -Z, so a card turned to the camera's rotation shows
+        /// its front.
+        public static Mesh QuadMesh
+        {
+            get
+            {
+                if (quad) return quad;
+                quad = new Mesh { name = "ItachiQuad" };
+                quad.vertices = new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f),
+                                        new Vector3(0.5f, 0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f) };
+                quad.normals = new[] { Vector3.back, Vector3.back, Vector3.back, Vector3.back };
+                quad.uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) };
+                // Clockwise as seen from -Z.
+                quad.triangles = new[] { 0, 3, 2, 0, 2, 1 };
+                quad.RecalculateBounds();
+                return quad;
+            }
+        }
+
+        /// A card with its own renderer, under parent or at the scene root when parent is null.
+        public static GameObject Quad(Transform parent, Material m, string name)
+        {
+            var go = new GameObject(name);
+            if (parent) go.transform.SetParent(parent, false);
+            go.AddComponent<MeshFilter>().sharedMesh = QuadMesh;
+            var r = go.AddComponent<MeshRenderer>();
+            r.sharedMaterial = m;
+            r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            r.receiveShadows = false;
+            return go;
+        }
+
+        // ------------------------------------------------------------------ materials
+
+        /// A new material on the game's cloud shader each call: white tint, alpha-blended (or
+        /// additive), depth-tested but two-sided, in the transparent queue.
+        public static Material Transparent(bool additive = false)
+        {
+            if (!fxShader) fxShader = Shader.Find("Hopoo Games/FX/Cloud Remap") ?? Shader.Find("Legacy Shaders/Particles/Alpha Blended");
+            var m = new Material(fxShader);
+            m.SetColor("_TintColor", Color.white);
+            m.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+            m.SetInt("_DstBlend", (int)(additive ? UnityEngine.Rendering.BlendMode.One : UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha));
+            m.SetInt("_ZTest", (int)UnityEngine.Rendering.CompareFunction.LessEqual);
+            m.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
+            // The remap ramp would recolour a sprite by its alpha; these sprites carry their own
+            // shading.
+            if (m.HasProperty("_DisableRemapOn")) { m.SetFloat("_DisableRemapOn", 1f); m.EnableKeyword("DISABLEREMAP"); }
+            m.renderQueue = 3000;
+            return m;
+        }
+
+        public static Material Additive(Texture2D tex)
+        {
+            var m = Transparent(true);
+            m.mainTexture = tex;
+            return m;
+        }
+
+        /// Alpha-blended, with the alpha boost at its neutral 1.
+        public static Material AlphaTex(Texture2D tex)
+        {
+            var m = Transparent();
+            m.mainTexture = tex;
+            m.SetFloat("_AlphaBoost", 1f);
+            return m;
+        }
+
+        /// Soft-particle fade against scene depth (invFade), the queue, and per-vertex colour on
+        /// or off; returns m itself.
+        public static Material Soft3D(Material m, float invFade, int queue, bool vertexColour)
+        {
+            m.renderQueue = queue;
+            if (m.HasProperty("_InvFade")) { m.SetFloat("_InvFade", invFade); m.EnableKeyword("SOFTPARTICLES_ON"); }
+            foreach (var k in new[] { "VERTEXCOLOR", "VERTEXALPHA" })
+                if (vertexColour) m.EnableKeyword(k); else m.DisableKeyword(k);
+            if (m.HasProperty("_VertexColorOn")) m.SetFloat("_VertexColorOn", vertexColour ? 1f : 0f);
+            if (m.HasProperty("_VertexAlphaOn")) m.SetFloat("_VertexAlphaOn", vertexColour ? 1f : 0f);
+            return m;
+        }
+
+        /// Dark lit rock glowing orange through the game's emission fields.
+        public static Material EmberRockMat
+        {
+            get
+            {
+                if (emberRock) return emberRock;
+                emberRock = new Material(Shader.Find("Hopoo Games/Deferred/Standard") ?? Shader.Find("Standard"));
+                emberRock.color = new Color(0.22f, 0.17f, 0.14f);
+                if (emberRock.HasProperty("_EmColor"))
+                {
+                    emberRock.SetColor("_EmColor", new Color(1f, 0.42f, 0.12f));
+                    emberRock.SetFloat("_EmPower", 1.5f);
+                }
+                return emberRock;
+            }
+        }
+
+        // ------------------------------------------------------------------ particles
+
+        /// Colours are authored in linear space; particle and gradient colours are read as
+        /// gamma, so they are encoded on the way in.
+        static Color Gamma(Color c) => new Color(Mathf.LinearToGammaSpace(c.r), Mathf.LinearToGammaSpace(c.g),
+                                                 Mathf.LinearToGammaSpace(c.b), c.a);
+
+        /// A colour for EmitParams.startColor.
+        public static Color32 Enc(Color c) => Gamma(c);
+
+        /// Keys in (float time, Color) pairs; an odd trailing key is ignored.
+        public static Gradient Grad(params object[] keys)
+        {
+            int n = keys.Length / 2;
+            var ck = new GradientColorKey[n];
+            var ak = new GradientAlphaKey[n];
+            for (int i = 0; i < n; i++)
+            {
+                float time = (float)keys[i * 2];
+                Color col = (Color)keys[i * 2 + 1];
+                ck[i] = new GradientColorKey(Gamma(col), time);
+                ak[i] = new GradientAlphaKey(col.a, time);
+            }
+            var g = new Gradient();
+            g.SetKeys(ck, ak);
+            return g;
+        }
+
+        /// A shared world-space system that lives across scenes and emits only through One or
+        /// Emit: gravity, drag, and size and colour over each particle's life.
+        public static ParticleSystem Pool(string name, Material mat, int max, float gravity, float drag,
+                                          AnimationCurve size, Gradient colour)
+        {
+            var go = new GameObject(name);
+            Object.DontDestroyOnLoad(go);
+            var p = go.AddComponent<ParticleSystem>();
+            p.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            var main = p.main;
+            main.loop = false; main.playOnAwake = false; main.maxParticles = max;
+            main.simulationSpace = ParticleSystemSimulationSpace.World;
+            main.gravityModifier = gravity;
+            main.startSpeed = 0f;
+            var em = p.emission; em.enabled = false;
+            var sh = p.shape; sh.enabled = false;
+            if (drag > 0f)
+            {
+                // The limit sits out of reach, so only drag acts.
+                var lim = p.limitVelocityOverLifetime;
+                lim.enabled = true; lim.limit = 9999f; lim.dampen = 0f; lim.drag = drag;
+                lim.multiplyDragByParticleSize = false; lim.multiplyDragByParticleVelocity = false;
+            }
+            var sz = p.sizeOverLifetime; sz.enabled = true; sz.size = new ParticleSystem.MinMaxCurve(1f, size);
+            var cl = p.colorOverLifetime; cl.enabled = true; cl.color = colour;
+            var r = p.GetComponent<ParticleSystemRenderer>();
+            r.sharedMaterial = mat;
+            r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            r.receiveShadows = false;
+            return p;
+        }
+
+        /// One particle at a random roll, spinning at up to rotDeg degrees a second either way.
+        public static void One(ParticleSystem ps, Vector3 pos, Vector3 vel, float size, float life, float rotDeg)
+        {
+            var ep = new ParticleSystem.EmitParams
+            {
+                position = pos, velocity = vel, startSize = size, startLifetime = life,
+                rotation = Random.Range(0f, 360f), angularVelocity = Random.Range(-rotDeg, rotDeg)
+            };
+            ps.Emit(ep, 1);
         }
     }
 }

@@ -233,7 +233,7 @@ namespace ItachiMod
             ModelHide.For(characterBody, 0.12f);
             dec.SwapLook(from, 0.16f);
             Snd.Sfx("CloneSwap", gameObject);
-            Lines.Chatter(characterBody, "swap", Lines.Swap, Lines.SwapChance, Lines.Roll(seed, 5));
+            Lines.Chatter(characterBody, "swap", Lines.Swap, Lines.SwapChance, Lines.Roll(seed, 5), Lines.ChatterGap);
 
             if (isAuthority)
             {

@@ -5,27 +5,6 @@ using UnityEngine;
 
 namespace ItachiMod
 {
-    public sealed class BoneData
-    {
-        public string name;
-        public int parent;
-        public PoseData rest;
-    }
-    public sealed class MeshData
-    {
-        public string name, texture;
-        public float[] color;
-        public float[] v, n, uv, bw;
-        public int[] bi, tri;
-    }
-    public sealed class ClipData
-    {
-        public string name;
-        public float duration;
-        public bool loop;
-        public FrameData[] frames;
-    }
-
     // ItachiModels.bin — rigs, meshes and motion:
     //   magic "HZP1", int32 version (1), then the float pool heads and the index pool heads
     //   (each: count, then per pool int32 length and int32 delta stride), then the float words and

@@ -250,7 +250,7 @@ namespace ItachiMod {
             if (!LegacyChoreo) {
                 // A slot on a secondary target needs a fresh aim found around the synced
                 // cloneTarget.
-                StrikeAim a = cloneHas ? StrikeAim.Find(cloneTarget, true) : aim;
+                StrikeAim a = cloneHas ? StrikeAim.Find(cloneTarget, true, null) : aim;
                 s.aim = a;
                 Spot spt = CloneSpot(a, side * 2f, cloneOut * 0.1f);
                 bool fReach = spt.reach; bool fTall = spt.tall; float lastDeg = side * 2f;

@@ -345,7 +345,7 @@ namespace ItachiMod
                     }
                 }
                 // body Black Flames erupt across a circle
-                var ps = BlackFlames.MakeSystem(transform, Black, 220);
+                var ps = BlackFlames.MakeSystem(transform, Black, 220, false);
                 var sn = ps.shape;
                 sn.shapeType = ParticleSystemShapeType.Circle;
                 sn.radius = r * 0.9f;
@@ -364,7 +364,7 @@ namespace ItachiMod
                 mn.startSizeZ = 1f;
                 ps.Play();
                 // tendril layer
-                var tens = BlackFlames.MakeSystem(transform, Rim, 120);
+                var tens = BlackFlames.MakeSystem(transform, Rim, 120, false);
                 sn = tens.shape;
                 sn.shapeType = ParticleSystemShapeType.Circle;
                 sn.radius = r;

@@ -1,0 +1,42 @@
+// Stand-in for BepInEx.Logging (mod loader not available here): lines go to Console.Out in the
+// loader's "[Level  :Source] text" shape and are raised on LogWritten so a host can capture them.
+using System;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug
+    }
+
+    public class ManualLogSource
+    {
+        public static event Action<string> LogWritten;
+
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public void Log(LogLevel level, object data)
+        {
+            string line = "[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data;
+            Console.Out.WriteLine(line);
+            LogWritten?.Invoke(line);
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}

@@ -1,0 +1,111 @@
+// Stand-in for RoR2's teams (game not available here): team indices, masks, team membership and the friendly-fire rule.
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4, Count = 5 }
+
+    public struct TeamMask
+    {
+        public byte a;
+        public static readonly TeamMask none = default;
+        public static readonly TeamMask all = new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
+
+        public bool HasTeam(TeamIndex t) => t >= 0 && t < TeamIndex.Count && (a & (1 << (int)t)) != 0;
+        public void AddTeam(TeamIndex t) { if (t >= 0 && t < TeamIndex.Count) a |= (byte)(1 << (int)t); }
+        public void RemoveTeam(TeamIndex t) { if (t >= 0 && t < TeamIndex.Count) a &= (byte)~(1 << (int)t); }
+        public static TeamMask AllExcept(TeamIndex t) { TeamMask m = all; m.RemoveTeam(t); return m; }
+        public static TeamMask GetEnemyTeams(TeamIndex t) { TeamMask m = AllExcept(t); m.RemoveTeam(TeamIndex.Neutral); return m; }
+    }
+
+    public class TeamComponent : MonoBehaviour
+    {
+        static readonly List<TeamComponent>[] members = NewLists();
+        static readonly ReadOnlyCollection<TeamComponent>[] readOnly = ReadOnlyLists();
+        static readonly ReadOnlyCollection<TeamComponent> empty = new List<TeamComponent>().AsReadOnly();
+
+        [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
+        public bool hideAllyCardDisplay;
+        CharacterBody _body;
+        public CharacterBody body => _body ? _body : (_body = GetComponent<CharacterBody>());
+
+        public TeamIndex teamIndex
+        {
+            get => _teamIndex;
+            set
+            {
+                if (_teamIndex == value) return;
+                Unlist();
+                _teamIndex = value;
+                if (enabled && gameObject.activeInHierarchy) List();
+                SetHurtBoxTeams();
+            }
+        }
+
+        void Start() { SetHurtBoxTeams(); }
+
+        // Every hurt box under the body carries the body's team (the search and target rules read it).
+        void SetHurtBoxTeams()
+        {
+            foreach (HurtBox h in GetComponentsInChildren<HurtBox>(true)) h.teamIndex = _teamIndex;
+        }
+        void OnEnable() { List(); }
+        void OnDisable() { Unlist(); }
+
+        void List()
+        {
+            if (_teamIndex < 0 || _teamIndex >= TeamIndex.Count || members[(int)_teamIndex].Contains(this)) return;
+            members[(int)_teamIndex].Add(this);
+        }
+
+        void Unlist()
+        {
+            foreach (List<TeamComponent> l in members) l.Remove(this);
+        }
+
+        public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex t) =>
+            t >= 0 && t < TeamIndex.Count ? readOnly[(int)t] : empty;
+
+        public static TeamIndex GetObjectTeam(GameObject o)
+        {
+            TeamComponent tc = o ? o.GetComponent<TeamComponent>() : null;
+            return tc ? tc.teamIndex : TeamIndex.None;
+        }
+
+        static List<TeamComponent>[] NewLists()
+        {
+            var l = new List<TeamComponent>[(int)TeamIndex.Count];
+            for (int i = 0; i < l.Length; i++) l[i] = new List<TeamComponent>();
+            return l;
+        }
+
+        static ReadOnlyCollection<TeamComponent>[] ReadOnlyLists()
+        {
+            var r = new ReadOnlyCollection<TeamComponent>[members.Length];
+            for (int i = 0; i < r.Length; i++) r[i] = members[i].AsReadOnly();
+            return r;
+        }
+    }
+
+    public static class FriendlyFireManager
+    {
+        public enum FriendlyFireMode { Off, FriendlyFire, FreeForAll }
+        public static FriendlyFireMode friendlyFireMode = FriendlyFireMode.Off;
+
+        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeam) =>
+            Proceed(victim, attackerTeam);
+
+        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeam) =>
+            Proceed(victim, attackerTeam);
+
+        static bool Proceed(HealthComponent victim, TeamIndex attackerTeam)
+        {
+            TeamIndex v = victim && victim.body && victim.body.teamComponent ? victim.body.teamComponent.teamIndex
+                : TeamComponent.GetObjectTeam(victim ? victim.gameObject : null);
+            if (attackerTeam == TeamIndex.None || v == TeamIndex.None || v != attackerTeam) return true;
+            return friendlyFireMode != FriendlyFireMode.Off;
+        }
+    }
+}

@@ -1,0 +1,264 @@
+// Stand-in for UnityEngine's Mesh, MeshFilter, renderers, Light and Camera (engine not available here): plain holders
+// that keep what is set and give it back; mesh bounds and normals are computed for real. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+
+    public struct BoneWeight
+    {
+        public int boneIndex0 { get; set; }
+        public int boneIndex1 { get; set; }
+        public int boneIndex2 { get; set; }
+        public int boneIndex3 { get; set; }
+        public float weight0 { get; set; }
+        public float weight1 { get; set; }
+        public float weight2 { get; set; }
+        public float weight3 { get; set; }
+    }
+
+    public sealed class Mesh : Object
+    {
+        Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
+        Vector2[] m_Uv = new Vector2[0];
+        Color[] m_Colors = new Color[0];
+        BoneWeight[] m_BoneWeights = new BoneWeight[0];
+        Matrix4x4[] m_Bindposes = new Matrix4x4[0];
+        List<int[]> subMeshes = new List<int[]> { new int[0] };
+
+        static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
+
+        public Vector3[] vertices { get => Copy(m_Vertices); set => m_Vertices = Copy(value); }
+        public Vector3[] normals { get => Copy(m_Normals); set => m_Normals = Copy(value); }
+        public Vector2[] uv { get => Copy(m_Uv); set => m_Uv = Copy(value); }
+        public Color[] colors { get => Copy(m_Colors); set => m_Colors = Copy(value); }
+        public Color32[] colors32
+        {
+            get { var a = new Color32[m_Colors.Length]; for (int i = 0; i < a.Length; i++) a[i] = m_Colors[i]; return a; }
+            set { m_Colors = new Color[value == null ? 0 : value.Length]; for (int i = 0; i < m_Colors.Length; i++) m_Colors[i] = value[i]; }
+        }
+        public BoneWeight[] boneWeights { get => Copy(m_BoneWeights); set => m_BoneWeights = Copy(value); }
+        public Matrix4x4[] bindposes { get => Copy(m_Bindposes); set => m_Bindposes = Copy(value); }
+        public Bounds bounds { get; set; }
+        public IndexFormat indexFormat { get; set; }
+        public int vertexCount => m_Vertices.Length;
+        public int subMeshCount
+        {
+            get => subMeshes.Count;
+            set
+            {
+                subMeshes = new List<int[]>(subMeshes);
+                while (subMeshes.Count < value) subMeshes.Add(new int[0]);
+                if (value >= 0 && value < subMeshes.Count) subMeshes.RemoveRange(value, subMeshes.Count - value);
+            }
+        }
+        public int[] triangles
+        {
+            get { var all = new List<int>(); foreach (var s in subMeshes) all.AddRange(s); return all.ToArray(); }
+            set { subMeshes = new List<int[]> { Copy(value) }; RecalculateBounds(); }
+        }
+
+        public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToArray();
+        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
+        public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
+        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
+        public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
+        public void SetColors(Color[] inColors) => colors = inColors;
+        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_Uv = uvs.ToArray(); }
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
+        {
+            subMeshes = new List<int[]>(subMeshes);   // copy on write: an instantiated mesh may share the list
+            while (subMeshes.Count <= submesh) subMeshes.Add(new int[0]);
+            subMeshes[submesh] = Copy(triangles);
+            if (calculateBounds) RecalculateBounds();
+        }
+        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
+        public void MarkDynamic() { }
+
+        public void Clear(bool keepVertexLayout = true)
+        {
+            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Uv = new Vector2[0];
+            m_Colors = new Color[0]; m_BoneWeights = new BoneWeight[0];
+            subMeshes = new List<int[]> { new int[0] }; bounds = default;
+        }
+
+        public void RecalculateBounds()
+        {
+            if (m_Vertices.Length == 0) { bounds = default; return; }
+            Vector3 lo = m_Vertices[0], hi = m_Vertices[0];
+            foreach (var v in m_Vertices) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
+            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+        }
+
+        // Area-weighted face normals summed per vertex.
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[m_Vertices.Length];
+            foreach (var tris in subMeshes)
+                for (int i = 0; i + 2 < tris.Length; i += 3)
+                {
+                    int a = tris[i], b = tris[i + 1], c = tris[i + 2];
+                    Vector3 f = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
+                    n[a] += f; n[b] += f; n[c] += f;
+                }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
+            m_Normals = n;
+        }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        Mesh m_Mesh;
+        int m_OwnedBy;      // instance id of the filter that made m_Mesh its own copy (a clone must copy again)
+        bool m_Owned { get => m_OwnedBy == GetInstanceID(); set => m_OwnedBy = value ? GetInstanceID() : 0; }
+        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Owned = false; } }
+        // Like the engine, the first read gives this filter its own copy of the shared mesh.
+        public Mesh mesh
+        {
+            get
+            {
+                if (m_Mesh && !m_Owned) { m_Mesh = Instantiate(m_Mesh); m_Owned = true; }
+                else if (!m_Mesh) { m_Mesh = new Mesh(); m_Owned = true; }
+                return m_Mesh;
+            }
+            set { m_Mesh = value; m_Owned = true; }
+        }
+    }
+
+    public class Renderer : Component
+    {
+        Material[] m_Materials = new Material[0];
+        bool[] m_Owned = new bool[0];   // which slots hold this renderer's own copy; only valid for m_OwnedBy
+        int m_OwnedBy;
+        MaterialPropertyBlock m_Block;
+        bool m_Enabled = true;
+
+        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+
+        public Material sharedMaterial
+        {
+            get => m_Materials.Length > 0 ? m_Materials[0] : null;
+            set { if (m_Materials.Length == 0) sharedMaterials = new[] { value }; else { m_Materials[0] = value; m_Owned[0] = false; } }
+        }
+        public Material[] sharedMaterials
+        {
+            get => (Material[])m_Materials.Clone();
+            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); m_Owned = new bool[m_Materials.Length]; }
+        }
+        // Reading material(s) gives this renderer its own copies of the shared materials, as the engine does.
+        public Material material
+        {
+            get { if (m_Materials.Length == 0) return null; Own(0); return m_Materials[0]; }
+            set => sharedMaterial = value;
+        }
+        public Material[] materials
+        {
+            get { for (int i = 0; i < m_Materials.Length; i++) Own(i); return (Material[])m_Materials.Clone(); }
+            set => sharedMaterials = value;
+        }
+        void Own(int i)
+        {
+            if (m_OwnedBy != GetInstanceID()) { m_Owned = new bool[m_Materials.Length]; m_OwnedBy = GetInstanceID(); }
+            if (m_Owned[i] || !m_Materials[i]) return;
+            var copy = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
+            m_Materials[i] = copy; m_Owned[i] = true;
+        }
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            if (properties == null || properties.isEmpty) { m_Block = null; return; }
+            m_Block = new MaterialPropertyBlock { values = new Dictionary<string, object>(properties.values) };
+        }
+        public void GetPropertyBlock(MaterialPropertyBlock dest)
+        {
+            dest.values = m_Block == null ? new Dictionary<string, object>() : new Dictionary<string, object>(m_Block.values);
+        }
+        public bool HasPropertyBlock() => m_Block != null;
+
+        internal virtual Mesh RenderMesh => GetComponent<MeshFilter>()?.sharedMesh;
+        public Bounds localBounds { get => m_Local ?? (RenderMesh ? RenderMesh.bounds : default); set => m_Local = value; }
+        Bounds? m_Local;
+        // World-space box around the transformed local bounds.
+        public Bounds bounds
+        {
+            get
+            {
+                Bounds lb = localBounds; Vector3 c = lb.center, e = lb.extents;
+                var t = transform; var r = new Bounds(t.TransformPoint(c), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    r.Encapsulate(t.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return r;
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform rootBone { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        internal override Mesh RenderMesh => sharedMesh;
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+    }
+
+    public class LineRenderer : Renderer
+    {
+        Vector3[] points = new Vector3[0];
+        public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
+        public void SetPosition(int index, Vector3 position) => points[index] = position;
+        public Vector3 GetPosition(int index) => points[index];
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+    }
+
+    public class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float minVertexDistance { get; set; } = 0.1f;
+        public void Clear() { }     // no trail points are recorded here
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull;
+        static readonly List<Camera> enabledCameras = new List<Camera>();
+
+        void OnEnable() { if (!enabledCameras.Contains(this)) enabledCameras.Add(this); }
+        void OnDisable() => enabledCameras.Remove(this);
+
+        // The first enabled camera tagged "MainCamera"; null when there is none.
+        public static Camera main => enabledCameras.Find(c => c && c.isActiveAndEnabled && c.CompareTag("MainCamera"));
+        // Only set while a camera renders, which never happens here.
+        public static Camera current => null;
+    }
+}
