@@ -683,7 +683,8 @@ namespace ItachiMod
         public static Material Soft3D(Material m, float invFade, int queue, bool vertexColour)
         {
             m.renderQueue = queue;
-            if (m.HasProperty("_InvFade")) { m.SetFloat("_InvFade", invFade); m.EnableKeyword("SOFTPARTICLES_ON"); }
+            m.SetFloat("_InvFade", invFade);
+            m.EnableKeyword("SOFTPARTICLES_ON");
             foreach (var k in new[] { "VERTEXCOLOR", "VERTEXALPHA" })
                 if (vertexColour) m.EnableKeyword(k); else m.DisableKeyword(k);
             if (m.HasProperty("_VertexColorOn")) m.SetFloat("_VertexColorOn", vertexColour ? 1f : 0f);

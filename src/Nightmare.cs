@@ -1277,7 +1277,7 @@ namespace ItachiMod
                 return;
             }
             // Only hits with these two damage colour indices count as ticks of this sequence.
-            if (m.damageColorIndex != (DamageColorIndex)2 && m.damageColorIndex != (DamageColorIndex)8)
+            if (m.damageColorIndex != TsukuyomiServer.StabColor && m.damageColorIndex != TsukuyomiServer.FinalColor)
             {
                 return;
             }

@@ -1,5 +1,5 @@
-// Stand-in for BepInEx.Logging (mod loader not available here): lines go to Console.Out in the
-// loader's "[Level  :Source] text" shape and are raised on LogWritten so a host can capture them.
+// Stand-in for BepInEx.Logging (mod loader not available here): lines in the loader's "[Level  :Source] text"
+// shape go to the listeners on LogWritten (a host), or to Console.Out while nobody listens.
 using System;
 
 namespace BepInEx.Logging
@@ -28,8 +28,9 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data)
         {
             string line = "[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data;
-            Console.Out.WriteLine(line);
-            LogWritten?.Invoke(line);
+            Action<string> listeners = LogWritten;
+            if (listeners != null) listeners(line);
+            else Console.Out.WriteLine(line);
         }
 
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);

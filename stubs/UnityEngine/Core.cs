@@ -41,8 +41,7 @@ namespace UnityEngine
         {
             if (!IsNull(obj)) Engine.ScheduleDestroy(obj, t);
         }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
         {
             if (!IsNull(obj)) Engine.DestroyNow(obj);
         }
@@ -91,10 +90,8 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && !m_destroyed && (m_transform.m_parent == null || m_transform.m_parent.m_go.activeInHierarchy);
         public void SetActive(bool value)
@@ -160,7 +157,7 @@ namespace UnityEngine
                 if (p != null && (includeInactive || p.m_go.m_activeSelf)) p.m_go.Collect(type, includeInactive, into, first, false);
             }
         }
-        internal T Find<T>(bool includeInactive, bool down)
+        T Find<T>(bool includeInactive, bool down)
         {
             var l = new List<Component>();
             Collect(typeof(T), includeInactive, l, true, down);
@@ -187,13 +184,11 @@ namespace UnityEngine
         public Transform transform => m_go?.m_transform;
         internal override string GetName() => m_go != null ? m_go.name : base.GetName();
         internal override void SetName(string v) { if (m_go != null) m_go.name = v; else base.SetName(v); }
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string t) => m_go.tag == t;
         // Whether the component wants callbacks (Behaviour: its enabled flag).
         internal virtual bool WantsEnabled => true;
 
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
@@ -230,15 +225,13 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            var so = (T)Activator.CreateInstance(typeof(T), true);
             so.name = "";
             Engine.Call(so, "Awake");
             Engine.Call(so, "OnEnable");
             return so;
         }
     }
-
 }
