@@ -148,7 +148,7 @@ namespace RoR2
             b.AddComponent<TeamComponent>();
             var health = b.AddComponent<HealthComponent>();
 
-            EntityStateMachine bodyMachine = Machine(b, "Body", typeof(GenericCharacterMain), typeof(GenericCharacterMain));
+            EntityStateMachine bodyMachine = Machine(b, "Body", typeof(SpawnTeleporterState), typeof(GenericCharacterMain));
             EntityStateMachine weapon = Machine(b, "Weapon", typeof(Idle), typeof(Idle));
             b.AddComponent<NetworkStateMachine>().stateMachines = new[] { bodyMachine, weapon };
             var skills = b.AddComponent<SkillLocator>();
