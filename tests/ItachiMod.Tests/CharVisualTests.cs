@@ -4,6 +4,7 @@ using Xunit;
 
 namespace ItachiMod.Tests
 {
+    [Collection(GameCollection.Name)]
     public class CharVisualTests
     {
         // The strike jobs (slash timing, hit pauses, kick aim) rest on the rig showing the frame

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using BepInEx.Logging;
 using Xunit;
 
 namespace ItachiMod.Tests
 {
+    [Collection(GameCollection.Name)]
     public class PackTests
     {
         static readonly JsonSerializerOptions Fields = new JsonSerializerOptions { IncludeFields = true };
@@ -69,13 +69,9 @@ namespace ItachiMod.Tests
             Assert.Throws(expected, () => LoadBytes(bad));
         }
 
-        /// <summary>Loads the shipped pack the way the plug-in does: Media.Load from the Assets folder beside the DLL.</summary>
-        internal static void LoadShippedMedia()
-        {
-            if (Plugin.Instance == null) Plugin.Instance = new Plugin();
-            if (Plugin.Log == null) Plugin.Log = new ManualLogSource("ItachiTests");
-            Media.Load();
-        }
+        /// <summary>Loads the shipped pack the way the plug-in does: Media.Load from the Assets folder beside the DLL
+        /// (the plug-in itself is started by the shared GameFixture).</summary>
+        internal static void LoadShippedMedia() => Media.Load();
 
         [Fact]
         public void ShippedPlaceholderLoadsThroughMedia()
