@@ -28,7 +28,6 @@ namespace RoR2
 
         public Loadout loadout { get; private set; } = new Loadout();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public bool hasBody => bodyInstanceObject;
 
         void Awake() { loadout = new Loadout(); }
 
@@ -213,7 +212,6 @@ namespace RoR2
     {
         public static SceneInfo instance { get; private set; }
         public NodeGraph groundNodes;
-        public NodeGraph airNodes;
 
         void OnEnable() { if (!instance) instance = this; }
         void OnDisable() { if (instance == this) instance = null; }

@@ -113,8 +113,6 @@ namespace RoR2
             a.OnUninstall();
         }
 
-        internal void UninstallAll() { foreach (var id in installed.Keys.ToArray()) Uninstall(id); }
-
         internal void GrantAchievement(AchievementDef d)
         {
             if (userProfile.HasAchievement(d.identifier)) return;

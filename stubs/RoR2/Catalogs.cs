@@ -78,7 +78,6 @@ namespace RoR2
         }
 
         static bool Valid(BodyIndex i) => i >= 0 && (int)i < prefabs.Length;
-        public static int bodyCount => prefabs.Length;
         public static BodyIndex FindBodyIndex(CharacterBody body) => body ? body.bodyIndex : BodyIndex.None;
         public static BodyIndex FindBodyIndex(GameObject bodyObject) => bodyObject ? FindBodyIndex(bodyObject.GetComponent<CharacterBody>()) : BodyIndex.None;
         public static BodyIndex FindBodyIndex(string bodyName) => bodyName != null && byName.TryGetValue(bodyName, out var i) ? i : BodyIndex.None;
@@ -103,7 +102,6 @@ namespace RoR2
             for (int i = 0; i < defs.Length; i++) defs[i].survivorIndex = (SurvivorIndex)i;
         }
 
-        public static int survivorCount => defs.Length;
         public static IEnumerable<SurvivorDef> orderedSurvivorDefs => defs.OrderBy(d => d.desiredSortPosition);
         public static SurvivorIndex FindSurvivorIndex(string survivorName)
         {
@@ -122,11 +120,6 @@ namespace RoR2
             for (int i = 0; i < defs.Length; i++) defs[i].buffIndex = (BuffIndex)i;
         }
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < defs.Length ? defs[(int)buffIndex] : null;
-        public static BuffIndex FindBuffIndex(string buffName)
-        {
-            var d = defs.FirstOrDefault(b => b.name == buffName);
-            return d ? d.buffIndex : BuffIndex.None;
-        }
     }
 
     public static class UnlockableCatalog
@@ -153,7 +146,6 @@ namespace RoR2
                 if (defs[i].prefabEffectComponent) defs[i].prefabEffectComponent.effectIndex = (EffectIndex)i;
             }
         }
-        public static EffectDef GetEffectDef(EffectIndex effectIndex) => effectIndex >= 0 && (int)effectIndex < defs.Length ? defs[(int)effectIndex] : null;
         public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
         {
             if (!effectPrefab) return EffectIndex.Invalid;
@@ -164,17 +156,11 @@ namespace RoR2
 
     public static class SkillCatalog
     {
-        static SkillDef[] skills = new SkillDef[0];
-        static SkillFamily[] families = new SkillFamily[0];
         internal static void Init(SkillDef[] skillDefs, SkillFamily[] skillFamilies)
         {
-            skills = skillDefs; families = skillFamilies;
-            for (int i = 0; i < skills.Length; i++) skills[i].skillIndex = i;
-            for (int i = 0; i < families.Length; i++) families[i].catalogIndex = i;
+            for (int i = 0; i < skillDefs.Length; i++) skillDefs[i].skillIndex = i;
+            for (int i = 0; i < skillFamilies.Length; i++) skillFamilies[i].catalogIndex = i;
         }
-        public static SkillDef GetSkillDef(int skillDefIndex) => skillDefIndex >= 0 && skillDefIndex < skills.Length ? skills[skillDefIndex] : null;
-        public static int FindSkillIndexByName(string skillName) => Array.FindIndex(skills, s => s.skillName == skillName);
-        public static SkillFamily GetSkillFamily(int skillFamilyIndex) => skillFamilyIndex >= 0 && skillFamilyIndex < families.Length ? families[skillFamilyIndex] : null;
     }
 
     public static class EntityStateCatalog

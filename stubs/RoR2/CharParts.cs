@@ -11,7 +11,6 @@ namespace RoR2
         // The model stays parented under the body here, so it follows the body without a per-frame copy.
         public Transform modelTransform;
         public Transform modelBaseTransform;
-        public bool dontDetatchFromParent;
         public bool noCorpse;
     }
 
@@ -30,8 +29,6 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
-            public bool hideOnDeath;
         }
 
         public CharacterBody body;
@@ -87,13 +84,10 @@ namespace RoR2
         }
     }
 
-    // Holds the hurt/stun wiring the game reads; hit-stun itself is not simulated in this stand-in.
+    // Holds the state machines a hurt/stun would go to; hit-stun itself is not simulated in this stand-in.
     public class SetStateOnHurt : MonoBehaviour
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public bool canBeHitStunned = true;
-        public bool canBeStunned = true;
-        public bool canBeFrozen = true;
     }
 }

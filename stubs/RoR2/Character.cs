@@ -76,8 +76,6 @@ namespace RoR2
         [NonSerialized] public bool statsDirty = true;
         public GameObject masterObject { get; set; }
         public float aimTimer { get; private set; }
-        public float outOfCombatStopwatch { get; private set; }
-        public bool outOfCombat => outOfCombatStopwatch >= 5f;
         public bool shouldAim => aimTimer > 0f && !isSprinting;
 
         bool sprinting;
@@ -149,7 +147,6 @@ namespace RoR2
         {
             float dt = Time.fixedDeltaTime;
             aimTimer = Mathf.Max(0f, aimTimer - dt);
-            outOfCombatStopwatch += dt;
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
             {
                 TimedBuff t = timedBuffs[i];
@@ -163,7 +160,6 @@ namespace RoR2
 
         public void MarkAllStatsDirty() { statsDirty = true; }
         public void SetAimTimer(float duration) { aimTimer = duration; }
-        internal void EnterCombat() { outOfCombatStopwatch = 0f; }
 
         public void RecalculateStats()
         {

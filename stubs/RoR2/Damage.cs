@@ -69,7 +69,6 @@ namespace RoR2
         public DamageColorIndex damageColorIndex;
         public ProcChainMask procChainMask;
         public bool rejected;
-        public bool canRejectForce = true;
     }
 
     public class DamageReport
@@ -85,7 +84,6 @@ namespace RoR2
         public readonly TeamIndex attackerTeamIndex;
         public readonly float damageDealt;
         public readonly float combinedHealthBeforeDamage;
-        public bool isCrit => damageInfo.crit;
         public DamageTypeCombo damageType => damageInfo.damageType;
 
         public DamageReport(DamageInfo info, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)

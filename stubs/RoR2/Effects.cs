@@ -29,10 +29,8 @@ namespace RoR2
         public Vector3 start;
         public float genericFloat;
         public uint genericUInt;
-        public bool genericBool;
         NetworkInstanceId rootObjectId = NetworkInstanceId.Invalid;
         NetworkInstanceId networkedObjectId = NetworkInstanceId.Invalid;
-        HurtBoxReference hurtBoxReference;
 
         // Objects travel as network ids, so only networked objects can be referenced.
         public GameObject rootObject
@@ -43,9 +41,6 @@ namespace RoR2
 
         public void SetNetworkedObjectReference(GameObject networkedObject) { networkedObjectId = IdOf(networkedObject); }
         public GameObject ResolveNetworkedObjectReference() => Util.FindNetworkObject(networkedObjectId);
-        public void SetHurtBoxReference(HurtBox hurtBox) { hurtBoxReference = HurtBoxReference.FromHurtBox(hurtBox); }
-        public void SetHurtBoxReference(GameObject gameObject) { hurtBoxReference = HurtBoxReference.FromRootObject(gameObject); }
-        public GameObject ResolveHurtBoxReference() => hurtBoxReference.ResolveGameObject();
 
         public EffectData Clone() => (EffectData)MemberwiseClone();
 

@@ -61,8 +61,6 @@ namespace RoR2
 
             float before = combinedHealth;
             health = Mathf.Max(0f, health - damage);
-            if (body && damage > 0f) body.EnterCombat();
-            if (by && damage > 0f) by.EnterCombat();
             if (damageInfo.force != Vector3.zero) ApplyForce(damageInfo.force);
 
             var report = new DamageReport(damageInfo, this, damage, before);
@@ -102,7 +100,6 @@ namespace RoR2
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public bool isBullseye;
-        public bool isSniperTarget;
         public short indexInGroup = -1;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
 
@@ -134,15 +131,6 @@ namespace RoR2
                 rootObject = hurtBox.healthComponent ? hurtBox.healthComponent.gameObject : hurtBox.gameObject,
                 hurtBoxIndexPlusOne = (byte)(hurtBox.healthComponent ? hurtBox.indexInGroup + 1 : 0)
             };
-        }
-
-        public static HurtBoxReference FromRootObject(GameObject root) => new HurtBoxReference { rootObject = root };
-
-        public GameObject ResolveGameObject()
-        {
-            if (hurtBoxIndexPlusOne == 0) return rootObject;
-            HurtBox h = ResolveHurtBox();
-            return h ? h.gameObject : null;
         }
 
         public HurtBox ResolveHurtBox()

@@ -13,7 +13,6 @@ namespace RoR2
             public bool hasPressBeenClaimed;
 
             public bool justPressed { get { return down && !wasDown; } }
-            public bool justReleased { get { return !down && wasDown; } }
 
             // Starts a new frame: the old state becomes wasDown; releasing frees the press claim.
             public void PushState(bool newState)
@@ -28,7 +27,7 @@ namespace RoR2
         private Vector3? _aimOrigin;
 
         public Vector3 moveVector;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact;
 
         public Vector3 aimDirection
         {

@@ -11,15 +11,12 @@ namespace RoR2
         public int mask => intVal >= 0 ? 1 << intVal : 0;
         LayerIndex(int layer) { intVal = layer; }
 
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
         public static readonly LayerIndex playerBody = new LayerIndex(8);
         public static readonly LayerIndex enemyBody = new LayerIndex(9);
-        public static readonly LayerIndex ragdoll = new LayerIndex(10);
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex debris = new LayerIndex(13);
         public static readonly LayerIndex projectile = new LayerIndex(14);
         public static readonly LayerIndex entityPrecise = new LayerIndex(22);
-        public static readonly LayerIndex fakeActor = new LayerIndex(23);
     }
 
     // Searches the live bullseye hurt boxes by team, distance, cone and line of sight against the world layer.
@@ -93,13 +90,6 @@ namespace RoR2
             CharacterMotor motor = gameObject.GetComponent<CharacterMotor>();
             if (motor && motor.Motor) motor.Motor.SetPosition(newPosition);
             else gameObject.transform.position = newPosition;
-        }
-
-        // Places the body so that its feet stand on targetFootPosition.
-        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition)
-        {
-            if (!body) return;
-            TeleportGameObject(body.gameObject, targetFootPosition + (body.transform.position - body.footPosition));
         }
     }
 }

@@ -87,7 +87,6 @@ namespace RoR2
             if (skillDef && skillDef.dontAllowPastMaxStocks && stock > maxStock) stock = maxStock;
         }
         public void DeductStock(int count) { stock = Mathf.Max(0, stock - count); }
-        public void RemoveAllStocks() { stock = 0; rechargeStopwatch = 0f; }
         public void Reset() { stock = maxStock; rechargeStopwatch = 0f; }
 
         public bool IsReady() { return skillDef && skillDef.IsReady(this); }
@@ -110,28 +109,13 @@ namespace RoR2
         public GenericSkill special;
         public PassiveSkill passiveSkill;
 
-        public GenericSkill[] allSkills { get { return GetComponents<GenericSkill>(); } }
-
         [Serializable]
         public struct PassiveSkill
         {
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
-        }
-
-        public GenericSkill GetSkill(SkillSlot slot)
-        {
-            switch (slot)
-            {
-                case SkillSlot.Primary: return primary;
-                case SkillSlot.Secondary: return secondary;
-                case SkillSlot.Utility: return utility;
-                case SkillSlot.Special: return special;
-                default: return null;
-            }
         }
 
         public SkillSlot FindSkillSlot(GenericSkill skill)
@@ -142,13 +126,6 @@ namespace RoR2
             if (skill == utility) return SkillSlot.Utility;
             if (skill == special) return SkillSlot.Special;
             return SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (GenericSkill s in allSkills)
-                if (s.skillName == skillName) return s;
-            return null;
         }
     }
 }
@@ -182,7 +159,6 @@ namespace RoR2.Skills
         public string skillName;
         public string skillNameToken;
         public string skillDescriptionToken;
-        public string[] keywordTokens = new string[0];
         public Sprite icon;
         public string activationStateMachineName;
         public SerializableEntityStateType activationState;

@@ -1,6 +1,4 @@
-// Stand-in for RoR2's teams (game not available here): team indices, masks, team membership and the friendly-fire rule.
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
+// Stand-in for RoR2's teams (game not available here): team indices, masks, each object's team and the friendly-fire rule.
 using UnityEngine;
 
 namespace RoR2
@@ -14,7 +12,6 @@ namespace RoR2
         public static readonly TeamMask all = new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
 
         public bool HasTeam(TeamIndex t) => t >= 0 && t < TeamIndex.Count && (a & (1 << (int)t)) != 0;
-        public void AddTeam(TeamIndex t) { if (t >= 0 && t < TeamIndex.Count) a |= (byte)(1 << (int)t); }
         public void RemoveTeam(TeamIndex t) { if (t >= 0 && t < TeamIndex.Count) a &= (byte)~(1 << (int)t); }
         public static TeamMask AllExcept(TeamIndex t) { TeamMask m = all; m.RemoveTeam(t); return m; }
         public static TeamMask GetEnemyTeams(TeamIndex t) { TeamMask m = AllExcept(t); m.RemoveTeam(TeamIndex.Neutral); return m; }
@@ -22,10 +19,6 @@ namespace RoR2
 
     public class TeamComponent : MonoBehaviour
     {
-        static readonly List<TeamComponent>[] members = NewLists();
-        static readonly ReadOnlyCollection<TeamComponent>[] readOnly = ReadOnlyLists();
-        static readonly ReadOnlyCollection<TeamComponent> empty = new List<TeamComponent>().AsReadOnly();
-
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
         public bool hideAllyCardDisplay;
         CharacterBody _body;
@@ -37,9 +30,7 @@ namespace RoR2
             set
             {
                 if (_teamIndex == value) return;
-                Unlist();
                 _teamIndex = value;
-                if (enabled && gameObject.activeInHierarchy) List();
                 SetHurtBoxTeams();
             }
         }
@@ -51,41 +42,11 @@ namespace RoR2
         {
             foreach (HurtBox h in GetComponentsInChildren<HurtBox>(true)) h.teamIndex = _teamIndex;
         }
-        void OnEnable() { List(); }
-        void OnDisable() { Unlist(); }
-
-        void List()
-        {
-            if (_teamIndex < 0 || _teamIndex >= TeamIndex.Count || members[(int)_teamIndex].Contains(this)) return;
-            members[(int)_teamIndex].Add(this);
-        }
-
-        void Unlist()
-        {
-            foreach (List<TeamComponent> l in members) l.Remove(this);
-        }
-
-        public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex t) =>
-            t >= 0 && t < TeamIndex.Count ? readOnly[(int)t] : empty;
 
         public static TeamIndex GetObjectTeam(GameObject o)
         {
             TeamComponent tc = o ? o.GetComponent<TeamComponent>() : null;
             return tc ? tc.teamIndex : TeamIndex.None;
-        }
-
-        static List<TeamComponent>[] NewLists()
-        {
-            var l = new List<TeamComponent>[(int)TeamIndex.Count];
-            for (int i = 0; i < l.Length; i++) l[i] = new List<TeamComponent>();
-            return l;
-        }
-
-        static ReadOnlyCollection<TeamComponent>[] ReadOnlyLists()
-        {
-            var r = new ReadOnlyCollection<TeamComponent>[members.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = members[i].AsReadOnly();
-            return r;
         }
     }
 
@@ -94,13 +55,7 @@ namespace RoR2
         public enum FriendlyFireMode { Off, FriendlyFire, FreeForAll }
         public static FriendlyFireMode friendlyFireMode = FriendlyFireMode.Off;
 
-        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeam) =>
-            Proceed(victim, attackerTeam);
-
-        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeam) =>
-            Proceed(victim, attackerTeam);
-
-        static bool Proceed(HealthComponent victim, TeamIndex attackerTeam)
+        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeam)
         {
             TeamIndex v = victim && victim.body && victim.body.teamComponent ? victim.body.teamComponent.teamIndex
                 : TeamComponent.GetObjectTeam(victim ? victim.gameObject : null);

@@ -130,16 +130,6 @@ namespace RoR2
             u.achievementManager.Refresh();
             return u;
         }
-
-        public static void ClearUsers()
-        {
-            foreach (LocalUser u in users.ToArray())
-            {
-                u.achievementManager.UninstallAll();
-                if (u.currentNetworkUser) UnityEngine.Object.Destroy(u.currentNetworkUser.gameObject);
-                users.Remove(u);
-            }
-        }
     }
 
     public class NetworkUser : NetworkBehaviour

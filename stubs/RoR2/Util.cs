@@ -76,7 +76,6 @@ namespace RoR2
         public float amplitude;
         public float frequency;
         public float cycleOffset;
-        public float Evaluate(float t) => amplitude * Mathf.Sin((t * frequency + cycleOffset) * 2f * Mathf.PI);
     }
 
     // A camera shake source; there is no camera rig here to read it, so it just lives out its duration.
@@ -86,7 +85,6 @@ namespace RoR2
         public float duration;
         public float radius;
         public bool scaleShakeRadiusWithLocalScale;
-        public bool amplitudeTimeDecay = true;
         float age;
 
         public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool scaleShakeRadiusWithLocalScale)
@@ -98,8 +96,6 @@ namespace RoR2
             e.scaleShakeRadiusWithLocalScale = scaleShakeRadiusWithLocalScale;
             return e;
         }
-
-        public float CurrentAmplitude => amplitudeTimeDecay && duration > 0f ? wave.amplitude * (1f - Mathf.Clamp01(age / duration)) : wave.amplitude;
 
         void Update()
         {

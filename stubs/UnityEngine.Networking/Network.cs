@@ -21,11 +21,6 @@ namespace UnityEngine.Networking
         public override string ToString() => value.ToString();
     }
 
-    public class NetworkConnection
-    {
-        public int connectionId;
-    }
-
     // Present on every networked object; the id is handed out on Awake so objects that were never
     // spawned still have one (like a client-side object would after its spawn message).
     [DisallowMultipleComponent]
@@ -40,7 +35,6 @@ namespace UnityEngine.Networking
         // Set by the host for the object the local player drives.
         public bool isLocalPlayer;
         public bool hasAuthority = true;
-        public NetworkConnection clientAuthorityOwner;
 
         public NetworkInstanceId netId => id;
         public bool isServer => NetworkServer.active;

@@ -37,7 +37,6 @@ namespace UnityEngine.Networking
         }
 
         public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
-        public void Write(Quaternion v) { Write(v.x); Write(v.y); Write(v.z); Write(v.w); }
         public void Write(NetworkInstanceId v) => WritePackedUInt32(v.Value);
 
         public void Write(GameObject v)
@@ -79,7 +78,6 @@ namespace UnityEngine.Networking
         }
 
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
 
         public GameObject ReadGameObject()

@@ -59,8 +59,6 @@ namespace UnityEngine
             float slope = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
             new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
     }
@@ -208,7 +206,6 @@ namespace UnityEngine
 
     public sealed class AnimationState
     {
-        internal float fadeTarget = -1f, fadeRate;
         public AnimationClip clip { get; internal set; }
         public string name { get; set; }
         public bool enabled { get; set; }
@@ -218,7 +215,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public WrapMode wrapMode { get; set; }
         public float length => clip ? clip.length : 0f;
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
         public static implicit operator bool(AnimationState s) => s is object;
     }
 
@@ -232,7 +228,6 @@ namespace UnityEngine
         public AnimationState this[string name] => states.Find(s => s.name == name);
         public AnimationClip GetClip(string name) => this[name]?.clip;
         public bool isPlaying => states.Exists(s => s.enabled);
-        public bool IsPlaying(string name) => this[name] is AnimationState s && s.enabled;
 
         void Awake() => states = states.ConvertAll(s => new AnimationState
         { clip = s.clip, name = s.name, enabled = s.enabled, time = s.time, speed = s.speed, weight = s.weight, layer = s.layer, wrapMode = s.wrapMode });
@@ -251,23 +246,11 @@ namespace UnityEngine
             if (st == null) return false;
             foreach (var s in states) if (s != st && (mode == PlayMode.StopAll || s.layer == st.layer)) Halt(s);
             if (!st.enabled) st.time = 0f;
-            st.enabled = true; st.weight = 1f; st.fadeTarget = -1f;
+            st.enabled = true; st.weight = 1f;
             return true;
         }
 
-        // Fades the named state in over fadeLength seconds while the others on its layer fade out.
-        public void CrossFade(string animation, float fadeLength = 0.3f, PlayMode mode = PlayMode.StopSameLayer)
-        {
-            var st = this[animation];
-            if (st == null) return;
-            if (fadeLength <= 0f) { Play(animation, mode); return; }
-            foreach (var s in states)
-                if (s != st && s.enabled && (mode == PlayMode.StopAll || s.layer == st.layer)) { s.fadeTarget = 0f; s.fadeRate = 1f / fadeLength; }
-            if (!st.enabled) { st.time = 0f; st.weight = 0f; st.enabled = true; }
-            st.fadeTarget = 1f; st.fadeRate = 1f / fadeLength;
-        }
-
-        static void Halt(AnimationState s) { s.enabled = false; s.time = 0f; s.weight = 0f; s.fadeTarget = -1f; }
+        static void Halt(AnimationState s) { s.enabled = false; s.time = 0f; s.weight = 0f; }
         public void Stop() { foreach (var s in states) Halt(s); }
         public void Stop(string name) { var s = this[name]; if (s != null) Halt(s); }
 
@@ -298,13 +281,8 @@ namespace UnityEngine
             {
                 if (!s.enabled) continue;
                 s.time += dt * s.speed;
-                if (s.fadeTarget >= 0f)
-                {
-                    s.weight = Mathf.MoveTowards(s.weight, s.fadeTarget, s.fadeRate * dt);
-                    if (s.weight == s.fadeTarget) { if (s.fadeTarget == 0f) Halt(s); else s.fadeTarget = -1f; }
-                }
                 WrapMode w = s.wrapMode == WrapMode.Default ? wrapMode : s.wrapMode;
-                if (s.enabled && (w == WrapMode.Once || w == WrapMode.Default) && s.time >= s.length) { Sample(); Halt(s); }
+                if ((w == WrapMode.Once || w == WrapMode.Default) && s.time >= s.length) { Sample(); Halt(s); }
             }
             Sample();
         }

@@ -219,8 +219,6 @@ namespace UnityEngine
             }
             return Engine.StartCoroutine(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public class ScriptableObject : Object

@@ -47,23 +47,17 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         static HashSet<KeyCode> s_cur = new HashSet<KeyCode>(), s_prev = new HashSet<KeyCode>();
         public static void SetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
-        public static bool GetKey(KeyCode key) => s_cur.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_cur.Contains(key) && !s_prev.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !s_cur.Contains(key) && s_prev.Contains(key);
         internal static void NextFrame() { s_prev = s_cur; s_cur = new HashSet<KeyCode>(s_held); }
         internal static void ResetState() { s_held.Clear(); s_cur.Clear(); s_prev.Clear(); }
     }
 
-    // xorshift128 generator with a settable seed.
+    // xorshift128 generator with a fixed seed.
     public sealed class Random
     {
         static uint s0 = 123456789, s1 = 362436069, s2 = 521288629, s3 = 88675123;
         Random() { }
-        public static void InitState(int seed)
-        {
-            uint s = (uint)seed;
-            s0 = s; s1 = s0 * 1812433253u + 1u; s2 = s1 * 1812433253u + 1u; s3 = s2 * 1812433253u + 1u;
-        }
         static uint Next()
         {
             uint t = s0 ^ (s0 << 11);

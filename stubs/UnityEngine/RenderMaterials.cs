@@ -244,13 +244,6 @@ namespace UnityEngine
         int W(int m) => Math.Max(1, width >> m);
         int H(int m) => Math.Max(1, height >> m);
 
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) levels[0][y * width + x] = color; }
-        public Color GetPixel(int x, int y)
-        {
-            x = wrapModeU == TextureWrapMode.Repeat ? ((x % width) + width) % width : Mathf.Clamp(x, 0, width - 1);
-            y = wrapModeV == TextureWrapMode.Repeat ? ((y % height) + height) % height : Mathf.Clamp(y, 0, height - 1);
-            return levels[0][y * width + x];
-        }
         public void SetPixels(Color[] colors, int miplevel = 0)
         {
             if (colors == null || colors.Length != levels[miplevel].Length) throw new ArgumentException("SetPixels: array size does not match the mip level");

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's Mesh, MeshFilter, renderers, Light and Camera (engine not available here): plain holders
-// that keep what is set and give it back; mesh bounds and normals are computed for real. Nothing is drawn.
-using System;
+// that keep what is set and give it back; mesh bounds are computed for real. Nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
@@ -94,21 +93,6 @@ namespace UnityEngine
             Vector3 lo = m_Vertices[0], hi = m_Vertices[0];
             foreach (var v in m_Vertices) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
             bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
-        }
-
-        // Area-weighted face normals summed per vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            foreach (var tris in subMeshes)
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    int a = tris[i], b = tris[i + 1], c = tris[i + 2];
-                    Vector3 f = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                    n[a] += f; n[b] += f; n[c] += f;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
         }
     }
 
@@ -217,17 +201,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
     }
 
-    public class LineRenderer : Renderer
-    {
-        Vector3[] points = new Vector3[0];
-        public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-    }
+    public class LineRenderer : Renderer { }
 
     public class TrailRenderer : Renderer
     {
