@@ -67,6 +67,7 @@ namespace ItachiExample
             if (Started) return;
             if (Plugin.Instance) throw new InvalidOperationException("the plug-in is already loaded in this process; reuse its Host");
             ManualLogSource.LogWritten += l => W(l);
+            Application.logMessageReceived += (msg, stack, type) => W("UNITY " + type + ": " + msg);
             Combat.Trace = l => W("TRACE " + l);
             AkSoundEngine.OnPosted += (ev, go) => W("SOUND " + ev + " on " + (go ? go.name : "?"));
             GlobalEventManager.onClientDamageNotified += OnDamage;

@@ -62,11 +62,13 @@ namespace RoR2.CharacterAI
     public class AISkillDriver : MonoBehaviour
     {
         public string customName;
+        public SkillSlot skillSlot = SkillSlot.None;
         public float minDistance, maxDistance = float.PositiveInfinity;
     }
 
     // Picks the nearest visible enemy and keeps it for enemyAttention seconds (taunts overwrite both), then
-    // steers the body's input bank at it: aim at its core, walk toward it.
+    // steers the body's input bank at it: aim at its core, walk toward it, and hold the skill button of the first
+    // driver whose distance range holds it.
     public class BaseAI : MonoBehaviour
     {
         public class Target
@@ -147,11 +149,22 @@ namespace RoR2.CharacterAI
             InputBankTest bank = body.inputBank;
             if (!bank) return;
             Target t = customTarget.gameObject ? customTarget : currentEnemy;
-            if (!t.GetBullseyePosition(out Vector3 at)) { bank.moveVector = Vector3.zero; return; }
-            Vector3 to = at - bank.aimOrigin;
-            if (to.sqrMagnitude > 0.0001f) bank.aimDirection = to.normalized;
-            Vector3 flat = at - body.footPosition; flat.y = 0f;
-            bank.moveVector = flat.magnitude > stopDistance ? flat.normalized : Vector3.zero;
+            SkillSlot slot = SkillSlot.None;
+            if (!t.GetBullseyePosition(out Vector3 at)) bank.moveVector = Vector3.zero;
+            else
+            {
+                Vector3 to = at - bank.aimOrigin;
+                if (to.sqrMagnitude > 0.0001f) bank.aimDirection = to.normalized;
+                Vector3 flat = at - body.footPosition; flat.y = 0f;
+                bank.moveVector = flat.magnitude > stopDistance ? flat.normalized : Vector3.zero;
+                float distance = (at - body.corePosition).magnitude;
+                AISkillDriver d = System.Array.Find(skillDrivers, s => s && distance >= s.minDistance && distance <= s.maxDistance);
+                if (d) slot = d.skillSlot;
+            }
+            bank.skill1.PushState(slot == SkillSlot.Primary);
+            bank.skill2.PushState(slot == SkillSlot.Secondary);
+            bank.skill3.PushState(slot == SkillSlot.Utility);
+            bank.skill4.PushState(slot == SkillSlot.Special);
         }
     }
 }

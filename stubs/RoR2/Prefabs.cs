@@ -116,6 +116,7 @@ namespace RoR2
             var cm = model.AddComponent<CharacterModel>();
             model.AddComponent<Animator>();
             var mesh = Child(model, "Mesh", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+            mesh.sharedMaterial = new Material(Shader.Find("Hopoo Games/Deferred/Standard")) { name = "mat" + name };
             cm.baseRendererInfos = new[] { new CharacterModel.RendererInfo { renderer = mesh } };
             return cm;
         }
@@ -207,7 +208,7 @@ namespace RoR2
             master.teamIndex = TeamIndex.Monster;
             m.AddComponent<BaseAI>();
             var swing = m.AddComponent<AISkillDriver>();
-            swing.customName = "GroundSwing"; swing.maxDistance = 6f;
+            swing.customName = "GroundSwing"; swing.skillSlot = SkillSlot.Primary; swing.maxDistance = 6f;
             var chase = m.AddComponent<AISkillDriver>();
             chase.customName = "Chase"; chase.minDistance = 6f;
             return m;

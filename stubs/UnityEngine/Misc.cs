@@ -11,8 +11,7 @@ namespace UnityEngine
     {
         static void Write(LogType type, string msg, string stack = "")
         {
-            (type == LogType.Log ? Console.Out : Console.Error).WriteLine(msg);
-            Application.Raise(msg, stack, type);
+            if (!Application.Raise(msg, stack, type)) (type == LogType.Log ? Console.Out : Console.Error).WriteLine(msg);
         }
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
@@ -23,10 +22,16 @@ namespace UnityEngine
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        // Every Debug log and every exception caught in an engine callback is reported here.
+        // Every Debug log and every exception caught in an engine callback is reported here (to the console while
+        // nobody listens).
         public static event LogCallback logMessageReceived;
-        internal static void Raise(string msg, string stack, LogType type) => logMessageReceived?.Invoke(msg, stack, type);
-        public static bool isBatchMode => true;
+        internal static bool Raise(string msg, string stack, LogType type)
+        {
+            LogCallback listeners = logMessageReceived;
+            listeners?.Invoke(msg, stack, type);
+            return listeners != null;
+        }
+        public static bool isBatchMode => false;   // a player's game, not a headless server
     }
 
     public enum KeyCode

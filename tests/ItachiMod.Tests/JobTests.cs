@@ -101,6 +101,7 @@ namespace ItachiMod.Tests
             Assert.False(away.HasBuff(Deception.Deceived));
             Assert.Equal(away.healthComponent.fullHealth, Hp(away));
             Assert.True(Loss("Ephemeral.shuriken1") > 0f);
+            Assert.Contains("SOUND Play_Itachi_S_EphForm on ItachiIllusion", Log);
         }
 
         [Fact]
@@ -114,6 +115,9 @@ namespace ItachiMod.Tests
             foreach (string s in new[] { "stab1", "stab2", "stab3", "stab4", "stab5", "stab6", "final", "break" })
                 Assert.True(Loss("Tsukuyomi." + s) > 0f, s);
             Assert.True(e.HasBuff(Deception.Deceived));
+            Assert.Contains("ITACHI_TSK nightmare victim=MercBody", Log);
+            Assert.True(int.Parse(Regex.Match(Log, @"TSK_LOOK renderers=(\d+)").Groups[1].Value) > 0, "the victim's look found no renderer");
+            Assert.DoesNotContain("UNITY Exception", Log);
         }
 
         [Fact]
@@ -198,12 +202,15 @@ namespace ItachiMod.Tests
         }
 
         [Fact]
-        public void Job16_MonsterMasterSpawnsItachiOnTheMonsterTeam()
+        public void Job16_MonsterMasterSpawnsItachiOnTheMonsterTeamAndItsM1HitsInRange()
         {
-            Run("monster 10 0 10");
+            Run("spawn", "monster 40 0 40", "wait 1");
+            Assert.DoesNotContain("by monster1", Log);
+            Run("clear", "monster 0 0 8", "wait 4");
             CharacterBody m = Body("monster1");
             Assert.Equal(BodyCatalog.FindBodyIndex(Plugin.Body), m.bodyIndex);
             Assert.Equal(TeamIndex.Monster, m.teamComponent.teamIndex);
+            Assert.Matches(@"HIT survivor -[\d.]+ by monster1 \[Primary\]", Log);
         }
 
         [Fact]
