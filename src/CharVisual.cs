@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace ItachiMod
 {
@@ -133,8 +132,9 @@ namespace ItachiMod
         static CharacterModel.RendererInfo[] Infos(Transform outfit)
         {
             if (!outfit) return new CharacterModel.RendererInfo[0];
-            return outfit.GetComponentsInChildren<Renderer>(true).Where(r => !r.name.EndsWith("_outline"))
-                .Select(r => new CharacterModel.RendererInfo { renderer = r, defaultMaterial = r.sharedMaterial, defaultShadowCastingMode = ShadowCastingMode.On })
+            // Outline shells are listed too, so hiding the model hides them; each keeps its own shadow setting.
+            return outfit.GetComponentsInChildren<Renderer>(true)
+                .Select(r => new CharacterModel.RendererInfo { renderer = r, defaultMaterial = r.sharedMaterial, defaultShadowCastingMode = r.shadowCastingMode })
                 .ToArray();
         }
 

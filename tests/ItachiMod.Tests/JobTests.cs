@@ -74,7 +74,13 @@ namespace ItachiMod.Tests
             Assert.Equal(far.healthComponent.fullHealth, Hp(far));
             Run("wait 8", "press shift", "wait 1");
             Vector3 stood = CrowDecoy.SwapTarget(Survivor).transform.position;
-            Run("press shift", "wait 2");
+            Run("press shift");
+            // The swap hides the whole model, outline shells included, and shows it all again after.
+            Renderer[] model = Survivor.modelLocator.modelTransform.GetComponentsInChildren<Renderer>();
+            Assert.Contains(model, r => r.name.EndsWith("_outline"));
+            Assert.DoesNotContain(model, r => r.enabled);
+            Run("wait 2");
+            Assert.All(model, r => Assert.True(r.enabled, r.name));
             Assert.True(Flat(Survivor.transform.position - stood) < 0.5f, "the survivor is not where the decoy stood");
         }
 
