@@ -177,6 +177,9 @@ namespace ItachiMod.Tests
         {
             Run("skin casual", "spawn");
             Assert.Equal(1, CharVisual.Find(Survivor).ShownSkin);
+            Transform model = Survivor.modelLocator.modelTransform;
+            Assert.Equal(1, model.GetComponent<ModelSkinController>().currentSkinIndex);
+            Assert.Equal(new[] { "Skin1" }, model.GetComponentsInChildren<Transform>().Select(t => t.name).Where(n => n.StartsWith("Skin")));
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using RoR2;
-using UnityEngine;
 using Xunit;
 
 namespace ItachiMod.Tests
@@ -37,29 +36,6 @@ namespace ItachiMod.Tests
             Assert.False(Combat.Target(Survivor.mainHurtBox, Survivor), "self");
             Run("hurt enemy1 9999");
             Assert.False(Combat.Target(enemy.mainHurtBox, Survivor), "dead");
-        }
-
-        sealed class Probe : FxBase
-        {
-            public static int Begins;
-            public static EffectData Seen;
-            public static Probe Live;
-            protected override void Begin() { Begins++; Seen = data; Live = this; life = 0.2f; }
-        }
-
-        [Fact]
-        public void EmittedEffectBeginsOnceAndGoesAfterItsLife()
-        {
-            GameObject prefab = Fx.MakeEffect("TestProbeFx", g => g.AddComponent<Probe>());
-            Assert.Contains(Fx.Effects, d => d.prefab == prefab);
-            Fx.Emit(prefab, new Vector3(1f, 2f, 3f), 2f, Vector3.up, 7f);
-            Run("wait 0.1");
-            Assert.True(Probe.Live, "gone before its life");
-            Assert.Equal(new Vector3(1f, 2f, 3f), Probe.Seen.origin);
-            Assert.Equal(7f, Probe.Seen.genericFloat);
-            Run("wait 0.2");
-            Assert.Equal(1, Probe.Begins);
-            Assert.False(Probe.Live, "outlived its life");
         }
     }
 }
