@@ -31,20 +31,16 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -55,7 +51,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue has to be at least minValue");
             MinValue = minValue;
@@ -78,16 +74,14 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, Type type, object defaultValue, ConfigDescription description)
         {
             ConfigFile = file;
-            Definition = definition;
             SettingType = type;
             Description = description ?? new ConfigDescription("");
             DefaultValue = defaultValue;
@@ -110,8 +104,8 @@ namespace BepInEx.Configuration
         private T value;
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(file, typeof(T), defaultValue, description)
         {
             value = (T)ClampValue(defaultValue);
         }
@@ -147,8 +141,6 @@ namespace BepInEx.Configuration
         // Values in the file that nothing has bound yet; kept so saving never drops them.
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
@@ -170,7 +162,7 @@ namespace BepInEx.Configuration
                 if (existing is ConfigEntry<T> same) return same;
                 throw new ArgumentException("Setting " + definition + " is already bound with type " + existing.SettingType.Name);
             }
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             entries[definition] = entry;
             if (OrphanedEntries.TryGetValue(definition, out string stored))
             {

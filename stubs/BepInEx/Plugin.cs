@@ -26,15 +26,13 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -64,7 +62,7 @@ namespace BepInEx
                 {
                     BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
                     if (meta == null) throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin]");
-                    info = new PluginInfo { Metadata = meta, Instance = this, Location = location ?? GetType().Assembly.Location };
+                    info = new PluginInfo { Metadata = meta, Location = location ?? GetType().Assembly.Location };
                 }
                 return info;
             }

@@ -16,9 +16,6 @@ namespace EntityStates
         private Type type;
 
         public SerializableEntityStateType(Type stateType) : this() { this.stateType = stateType; }
-        public SerializableEntityStateType(string typeName) : this() { _typeName = typeName ?? ""; }
-
-        public string typeName { get { return _typeName ?? ""; } }
 
         public Type stateType
         {
@@ -53,11 +50,9 @@ namespace EntityStates
         protected CharacterBody characterBody { get { return GetComponent<CharacterBody>(); } }
         protected CharacterMotor characterMotor { get { return GetComponent<CharacterMotor>(); } }
         protected CharacterDirection characterDirection { get { return GetComponent<CharacterDirection>(); } }
-        protected HealthComponent healthComponent { get { return GetComponent<HealthComponent>(); } }
         protected InputBankTest inputBank { get { return GetComponent<InputBankTest>(); } }
         protected SkillLocator skillLocator { get { return GetComponent<SkillLocator>(); } }
         protected ModelLocator modelLocator { get { return GetComponent<ModelLocator>(); } }
-        protected TeamComponent teamComponent { get { return GetComponent<TeamComponent>(); } }
         protected Rigidbody rigidbody { get { return GetComponent<Rigidbody>(); } }
         protected RigidbodyMotor rigidbodyMotor { get { return GetComponent<RigidbodyMotor>(); } }
 
@@ -112,11 +107,6 @@ namespace EntityStates
     public class BaseState : EntityState
     {
         protected float attackSpeedStat = 1f;
-        protected float damageStat;
-        protected float critStat;
-        protected float moveSpeedStat;
-
-        protected bool isGrounded { get { CharacterMotor m = characterMotor; return !m || m.isGrounded; } }
 
         public override void OnEnter()
         {
@@ -125,41 +115,12 @@ namespace EntityStates
             if (body)
             {
                 attackSpeedStat = body.attackSpeed;
-                damageStat = body.damage;
-                critStat = body.crit;
-                moveSpeedStat = body.moveSpeed;
             }
         }
-
-        protected bool RollCrit() { return critStat > 0f && UnityEngine.Random.Range(0f, 100f) < critStat; }
     }
 
     public class BaseSkillState : BaseState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-
-        // The button bound to the slot that activated this state is held.
-        protected bool IsKeyDownAuthority()
-        {
-            GenericSkill slot = activatorSkillSlot;
-            InputBankTest bank = inputBank;
-            if (!slot || !bank) return false;
-            SkillLocator loc = skillLocator;
-            switch (loc ? loc.FindSkillSlot(slot) : SkillSlot.None)
-            {
-                case SkillSlot.Primary: return bank.skill1.down;
-                case SkillSlot.Secondary: return bank.skill2.down;
-                case SkillSlot.Utility: return bank.skill3.down;
-                case SkillSlot.Special: return bank.skill4.down;
-            }
-            ExtraSkillSlots.ExtraSkillLocator extra = GetComponent<ExtraSkillSlots.ExtraSkillLocator>();
-            ExtraSkillSlots.ExtraInputBankTest extraBank = GetComponent<ExtraSkillSlots.ExtraInputBankTest>();
-            if (!extra || !extraBank) return false;
-            if (slot == extra.extraFirst) return extraBank.extraSkill1.down;
-            if (slot == extra.extraSecond) return extraBank.extraSkill2.down;
-            if (slot == extra.extraThird) return extraBank.extraSkill3.down;
-            if (slot == extra.extraFourth) return extraBank.extraSkill4.down;
-            return false;
-        }
     }
 }

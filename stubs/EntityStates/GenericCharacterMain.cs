@@ -1,6 +1,5 @@
 // Stand-in for the game's GenericCharacterMain (game not available here): turns the InputBankTest into movement,
-// jumps and skill activations every physics step. Also does what the ExtraSkillSlots mod adds to PerformInputs.
-using ExtraSkillSlots;
+// jumps and skill activations every physics step.
 using RoR2;
 using UnityEngine;
 
@@ -14,16 +13,12 @@ namespace EntityStates
         protected bool sprintInputReceived;
         protected bool hasCharacterMotor;
         protected bool hasCharacterDirection;
-        protected bool hasInputBank;
-        protected bool hasSkillLocator;
 
         public override void OnEnter()
         {
             base.OnEnter();
             hasCharacterMotor = characterMotor;
             hasCharacterDirection = characterDirection;
-            hasInputBank = inputBank;
-            hasSkillLocator = skillLocator;
         }
 
         public override void FixedUpdate()
@@ -95,16 +90,6 @@ namespace EntityStates
                 HandleSkill(loc.secondary, ref bank.skill2);
                 HandleSkill(loc.utility, ref bank.skill3);
                 HandleSkill(loc.special, ref bank.skill4);
-            }
-            // The ExtraSkillSlots mod's addition: the four extra slots from their own buttons.
-            ExtraSkillLocator extra = GetComponent<ExtraSkillLocator>();
-            ExtraInputBankTest extraBank = GetComponent<ExtraInputBankTest>();
-            if (extra && extraBank)
-            {
-                HandleSkill(extra.extraFirst, ref extraBank.extraSkill1);
-                HandleSkill(extra.extraSecond, ref extraBank.extraSkill2);
-                HandleSkill(extra.extraThird, ref extraBank.extraSkill3);
-                HandleSkill(extra.extraFourth, ref extraBank.extraSkill4);
             }
         }
 

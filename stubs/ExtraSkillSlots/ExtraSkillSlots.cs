@@ -1,5 +1,4 @@
-// Stand-in for the ExtraSkillSlots helper mod (not available here): four more skill slots and their buttons.
-// The mod's addition to GenericCharacterMain.PerformInputs lives in the stand-in GenericCharacterMain.
+// Stand-in for the ExtraSkillSlots helper mod (not available here): the extra skill slots the plug-in fills.
 using RoR2;
 using UnityEngine;
 
@@ -9,18 +8,5 @@ namespace ExtraSkillSlots
     {
         public GenericSkill extraFirst;
         public GenericSkill extraSecond;
-        public GenericSkill extraThird;
-        public GenericSkill extraFourth;
-
-        // The mod gives every body with extra slots the matching input bank.
-        void Awake()
-        {
-            if (!GetComponent<ExtraInputBankTest>()) gameObject.AddComponent<ExtraInputBankTest>();
-        }
-    }
-
-    public class ExtraInputBankTest : MonoBehaviour
-    {
-        public InputBankTest.ButtonState extraSkill1, extraSkill2, extraSkill3, extraSkill4;
     }
 }

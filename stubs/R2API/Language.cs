@@ -11,11 +11,5 @@ namespace R2API
             if (string.IsNullOrEmpty(key)) throw new ArgumentException("LanguageAPI.Add: empty token");
             RoR2.Language.SetString(null, key, value);
         }
-
-        public static void Add(string key, string value, string language)
-        {
-            if (string.IsNullOrEmpty(key)) throw new ArgumentException("LanguageAPI.Add: empty token");
-            RoR2.Language.SetString(string.IsNullOrEmpty(language) ? null : language, key, value);
-        }
     }
 }

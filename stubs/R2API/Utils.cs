@@ -1,5 +1,5 @@
 // Stand-in for R2API.Utils (helper mod not available here): the multiplayer compatibility attribute
-// a plug-in declares; only kept, nothing enforces it in a single process.
+// a plug-in declares; nothing enforces it in a single process.
 using System;
 
 namespace R2API.Utils
@@ -19,14 +19,7 @@ namespace R2API.Utils
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel CompatibilityLevel { get; }
-        public VersionStrictness VersionStrictness { get; }
-
         public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod,
-                                    VersionStrictness versionStrictness = VersionStrictness.EveryoneNeedSameModVersion)
-        {
-            CompatibilityLevel = compatibility;
-            VersionStrictness = versionStrictness;
-        }
+                                    VersionStrictness versionStrictness = VersionStrictness.EveryoneNeedSameModVersion) { }
     }
 }

@@ -61,7 +61,6 @@ namespace RoR2.CharacterAI
 {
     public class AISkillDriver : MonoBehaviour
     {
-        public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
         public float minDistance, maxDistance = float.PositiveInfinity;
     }

@@ -13,21 +13,17 @@ namespace RoR2
     public class RegisterAchievementAttribute : Attribute
     {
         public readonly string identifier, unlockableRewardIdentifier, prerequisiteAchievementIdentifier;
-        public readonly uint lunarCoinReward;
-        public readonly Type serverTrackerType;
         public RegisterAchievementAttribute(string identifier, string unlockableRewardIdentifier, string prerequisiteAchievementIdentifier, uint lunarCoinReward, Type serverTrackerType = null)
         {
             this.identifier = identifier; this.unlockableRewardIdentifier = unlockableRewardIdentifier;
             this.prerequisiteAchievementIdentifier = prerequisiteAchievementIdentifier;
-            this.lunarCoinReward = lunarCoinReward; this.serverTrackerType = serverTrackerType;
         }
     }
 
     public class AchievementDef
     {
         public string identifier, unlockableRewardIdentifier, prerequisiteAchievementIdentifier, nameToken, descriptionToken;
-        public Type type, serverTrackerType;
-        public uint lunarCoinReward;
+        public Type type;
     }
 
     public static class AchievementManager
@@ -62,7 +58,7 @@ namespace RoR2
                         identifier = a.identifier, unlockableRewardIdentifier = a.unlockableRewardIdentifier,
                         prerequisiteAchievementIdentifier = a.prerequisiteAchievementIdentifier,
                         nameToken = token + "_NAME", descriptionToken = token + "_DESCRIPTION",
-                        type = t, serverTrackerType = a.serverTrackerType, lunarCoinReward = a.lunarCoinReward
+                        type = t
                     };
                     defs.Add(def);
                     UnlockableDef reward = UnlockableCatalog.GetUnlockableDef(def.unlockableRewardIdentifier);
@@ -130,7 +126,6 @@ namespace RoR2.Achievements
         public LocalUser localUser;
         public UserAchievementManager owner;
         public AchievementDef achievementDef;
-        public UserProfile userProfile => localUser?.userProfile;
 
         public virtual void OnInstall() { }
         public virtual void OnUninstall() { }

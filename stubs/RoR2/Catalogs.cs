@@ -43,9 +43,7 @@ namespace RoR2
         {
             BodyCatalog.Init(packs.SelectMany(p => p.bodyPrefabs).ToArray());
             MasterCatalog.Init(packs.SelectMany(p => p.masterPrefabs).ToArray());
-            SkillCatalog.Init(packs.SelectMany(p => p.skillDefs).ToArray(), packs.SelectMany(p => p.skillFamilies).ToArray());
             BuffCatalog.Init(packs.SelectMany(p => p.buffDefs).ToArray());
-            EffectCatalog.Init(packs.SelectMany(p => p.effectDefs).ToArray());
             UnlockableCatalog.Init(packs.SelectMany(p => p.unlockableDefs).ToArray());
             SurvivorCatalog.Init(packs.SelectMany(p => p.survivorDefs).ToArray());
             EntityStateCatalog.Init(packs.SelectMany(p => p.entityStateTypes));
@@ -57,19 +55,16 @@ namespace RoR2
         static GameObject[] prefabs = new GameObject[0];
         static GenericSkill[][] skillSlots = new GenericSkill[0][];
         static SkinDef[][] skins = new SkinDef[0][];
-        static readonly Dictionary<string, BodyIndex> byName = new Dictionary<string, BodyIndex>();
 
         internal static void Init(GameObject[] bodies)
         {
             prefabs = bodies;
-            byName.Clear();
             skillSlots = new GenericSkill[bodies.Length][];
             skins = new SkinDef[bodies.Length][];
             for (int i = 0; i < bodies.Length; i++)
             {
                 var body = bodies[i].GetComponent<CharacterBody>();
                 if (body) body.bodyIndex = (BodyIndex)i;
-                byName[bodies[i].name] = (BodyIndex)i;
                 skillSlots[i] = bodies[i].GetComponents<GenericSkill>();
                 var locator = bodies[i].GetComponent<ModelLocator>();
                 var msc = locator && locator.modelTransform ? locator.modelTransform.GetComponent<ModelSkinController>() : null;
@@ -80,7 +75,6 @@ namespace RoR2
         static bool Valid(BodyIndex i) => i >= 0 && (int)i < prefabs.Length;
         public static BodyIndex FindBodyIndex(CharacterBody body) => body ? body.bodyIndex : BodyIndex.None;
         public static BodyIndex FindBodyIndex(GameObject bodyObject) => bodyObject ? FindBodyIndex(bodyObject.GetComponent<CharacterBody>()) : BodyIndex.None;
-        public static BodyIndex FindBodyIndex(string bodyName) => bodyName != null && byName.TryGetValue(bodyName, out var i) ? i : BodyIndex.None;
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => Valid(bodyIndex) ? prefabs[(int)bodyIndex] : null;
         public static GenericSkill[] GetBodyPrefabSkillSlots(BodyIndex bodyIndex) => Valid(bodyIndex) ? skillSlots[(int)bodyIndex] : new GenericSkill[0];
         public static SkinDef[] GetBodySkins(BodyIndex bodyIndex) => Valid(bodyIndex) ? skins[(int)bodyIndex] : new SkinDef[0];
@@ -117,7 +111,6 @@ namespace RoR2
         internal static void Init(BuffDef[] buffs)
         {
             defs = buffs;
-            for (int i = 0; i < defs.Length; i++) defs[i].buffIndex = (BuffIndex)i;
         }
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < defs.Length ? defs[(int)buffIndex] : null;
     }
@@ -132,35 +125,6 @@ namespace RoR2
         }
         public static UnlockableDef GetUnlockableDef(string name) => name == null ? null : defs.FirstOrDefault(d => d.cachedName == name);
         public static UnlockableDef GetUnlockableDef(UnlockableIndex index) => index >= 0 && (int)index < defs.Length ? defs[(int)index] : null;
-    }
-
-    public static class EffectCatalog
-    {
-        static EffectDef[] defs = new EffectDef[0];
-        internal static void Init(EffectDef[] effects)
-        {
-            defs = effects;
-            for (int i = 0; i < defs.Length; i++)
-            {
-                defs[i].index = (EffectIndex)i;
-                if (defs[i].prefabEffectComponent) defs[i].prefabEffectComponent.effectIndex = (EffectIndex)i;
-            }
-        }
-        public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
-        {
-            if (!effectPrefab) return EffectIndex.Invalid;
-            for (int i = 0; i < defs.Length; i++) if (defs[i].prefab == effectPrefab) return (EffectIndex)i;
-            return EffectIndex.Invalid;
-        }
-    }
-
-    public static class SkillCatalog
-    {
-        internal static void Init(SkillDef[] skillDefs, SkillFamily[] skillFamilies)
-        {
-            for (int i = 0; i < skillDefs.Length; i++) skillDefs[i].skillIndex = i;
-            for (int i = 0; i < skillFamilies.Length; i++) skillFamilies[i].catalogIndex = i;
-        }
     }
 
     public static class EntityStateCatalog

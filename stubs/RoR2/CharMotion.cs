@@ -76,7 +76,6 @@ namespace RoR2
                 disableAirControlUntilCollision = false;
             }
             Motor.SetPosition(pos);
-            Motor.BaseVelocity = velocity;
         }
     }
 
@@ -85,7 +84,6 @@ namespace RoR2
         public Transform targetTransform;
         public float turnSpeed = 720f;
         public Vector3 moveVector;
-        public Animator modelAnimator;
         float _yaw;
 
         public float yaw

@@ -10,16 +10,12 @@ namespace RoR2
     {
         // The model stays parented under the body here, so it follows the body without a per-frame copy.
         public Transform modelTransform;
-        public Transform modelBaseTransform;
         public bool noCorpse;
     }
 
     public class ItemDisplayRuleSet : ScriptableObject { }
 
-    public class FootstepHandler : MonoBehaviour
-    {
-        public string baseFootstepString;
-    }
+    public class FootstepHandler : MonoBehaviour { }
 
     public class CharacterModel : MonoBehaviour
     {

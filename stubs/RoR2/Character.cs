@@ -19,7 +19,6 @@ namespace RoR2
         public bool isCooldown;
         public bool isElite;
         public Sprite iconSprite;
-        public BuffIndex buffIndex = BuffIndex.None;
     }
 
     public class CharacterBody : NetworkBehaviour
@@ -86,14 +85,13 @@ namespace RoR2
 
         // Parts are looked up on first use and kept (so a part added after Awake is still found).
         HealthComponent _health; TeamComponent _team; CharacterMotor _motor; CharacterDirection _direction;
-        InputBankTest _input; SkillLocator _skills; ModelLocator _model; Rigidbody _rigidbody;
+        InputBankTest _input; ModelLocator _model; Rigidbody _rigidbody;
         T Part<T>(ref T cache) where T : Component => cache ? cache : (cache = GetComponent<T>());
         public HealthComponent healthComponent => Part(ref _health);
         public TeamComponent teamComponent => Part(ref _team);
         public CharacterMotor characterMotor => Part(ref _motor);
         public CharacterDirection characterDirection => Part(ref _direction);
         public InputBankTest inputBank => Part(ref _input);
-        public SkillLocator skillLocator => Part(ref _skills);
         public ModelLocator modelLocator => Part(ref _model);
         public Rigidbody rigidbody => Part(ref _rigidbody);
 
@@ -228,20 +226,6 @@ namespace RoR2
             }
             timedBuffs.Add(new TimedBuff { def = def, timer = duration });
             AddBuff(def);
-        }
-
-        public void AddTimedBuff(BuffDef def, float duration, int maxStacks)
-        {
-            if (!def) return;
-            if (def.canStack && GetBuffCount(def) >= maxStacks)
-            {
-                // At the cap the stack closest to running out is refreshed instead.
-                TimedBuff oldest = null;
-                foreach (TimedBuff t in timedBuffs) if (t.def == def && (oldest == null || t.timer < oldest.timer)) oldest = t;
-                if (oldest != null) oldest.timer = duration;
-                return;
-            }
-            AddTimedBuff(def, duration);
         }
 
         public void ClearTimedBuffs(BuffDef def)

@@ -18,8 +18,7 @@ namespace RoR2.ContentManagement
 
     public abstract class ContentLoadArgs
     {
-        public float progress { get; private set; }
-        public void ReportProgress(float value) { progress = Mathf.Clamp01(value); }
+        public void ReportProgress(float value) { }
     }
     public sealed class LoadStaticContentAsyncArgs : ContentLoadArgs { }
     public sealed class GetContentPackAsyncArgs : ContentLoadArgs
@@ -36,8 +35,6 @@ namespace RoR2.ContentManagement
         readonly List<T> assets = new List<T>();
         readonly HashSet<string> names = new HashSet<string>();
         public NamedAssetCollection(Func<T, string> nameProvider) { nameOf = nameProvider; }
-
-        public int Length => assets.Count;
 
         public void Add(T[] newAssets)
         {

@@ -39,22 +39,13 @@ namespace RoR2
             damageType = type; damageTypeExtended = extended; damageSource = source;
         }
 
-        public static implicit operator DamageTypeCombo(DamageType t) => new DamageTypeCombo(t, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
-        public static implicit operator DamageType(DamageTypeCombo c) => c.damageType;
-        public static DamageTypeCombo operator |(DamageTypeCombo c, DamageType t) { c.damageType |= t; return c; }
-        public static bool operator ==(DamageTypeCombo a, DamageTypeCombo b) => a.Equals(b);
-        public static bool operator !=(DamageTypeCombo a, DamageTypeCombo b) => !a.Equals(b);
         public bool Equals(DamageTypeCombo o) => damageType == o.damageType && damageTypeExtended == o.damageTypeExtended && damageSource == o.damageSource;
         public override bool Equals(object o) => o is DamageTypeCombo c && Equals(c);
         public override int GetHashCode() => ((int)damageType * 397) ^ ((int)damageTypeExtended * 31) ^ (int)damageSource;
         public override string ToString() => damageType + "|" + damageTypeExtended + "|" + damageSource;
     }
 
-    [Serializable]
-    public struct ProcChainMask
-    {
-        public uint mask;
-    }
+    public struct ProcChainMask { }
 
     public class DamageInfo
     {
@@ -67,36 +58,20 @@ namespace RoR2
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-        public ProcChainMask procChainMask;
         public bool rejected;
     }
 
     public class DamageReport
     {
-        public readonly DamageInfo damageInfo;
-        public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
-        public readonly CharacterMaster victimMaster;
-        public readonly TeamIndex victimTeamIndex;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
-        public readonly CharacterMaster attackerMaster;
-        public readonly TeamIndex attackerTeamIndex;
-        public readonly float damageDealt;
-        public readonly float combinedHealthBeforeDamage;
-        public DamageTypeCombo damageType => damageInfo.damageType;
 
-        public DamageReport(DamageInfo info, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo info, HealthComponent victim)
         {
-            damageInfo = info; this.victim = victim; this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
-            victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
             attacker = info.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
-            attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamComponent.GetObjectTeam(attacker);
         }
     }
 
@@ -110,7 +85,6 @@ namespace RoR2
         public Vector3 position;
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
-        public bool hitLowHealth;
     }
 
     public interface IOnIncomingDamageServerReceiver { void OnIncomingDamageServer(DamageInfo damageInfo); }

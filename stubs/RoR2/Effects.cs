@@ -4,18 +4,12 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum EffectIndex { Invalid = -1 }
-
     public class EffectDef
     {
         public GameObject prefab;
-        public EffectIndex index = EffectIndex.Invalid;
-        public EffectComponent prefabEffectComponent;
-        public EffectDef() { }
         public EffectDef(GameObject effectPrefab)
         {
             prefab = effectPrefab;
-            prefabEffectComponent = effectPrefab ? effectPrefab.GetComponent<EffectComponent>() : null;
         }
         public string prefabName => prefab ? prefab.name : null;
     }
@@ -25,7 +19,6 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
         public Vector3 start;
         public float genericFloat;
         public uint genericUInt;
@@ -53,7 +46,6 @@ namespace RoR2
 
     public class EffectComponent : MonoBehaviour
     {
-        public EffectIndex effectIndex = EffectIndex.Invalid;
         public EffectData effectData;
         public bool positionAtReferencedTransform;
         public bool parentToReferencedTransform;
@@ -79,11 +71,7 @@ namespace RoR2
             if (!effectPrefab || effectData == null) return;
             GameObject o = Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
             EffectComponent ec = o.GetComponent<EffectComponent>();
-            if (ec)
-            {
-                ec.effectData = effectData.Clone();
-                ec.effectIndex = EffectCatalog.FindEffectIndexFromPrefab(effectPrefab);
-            }
+            if (ec) ec.effectData = effectData.Clone();
         }
     }
 }

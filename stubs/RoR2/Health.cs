@@ -15,8 +15,6 @@ namespace RoR2
         public CharacterBody body => _body ? _body : (_body = GetComponent<CharacterBody>());
         public float fullHealth => body ? body.maxHealth : health;
         public float combinedHealth => health;   // no shield or barrier in this stand-in
-        public float fullCombinedHealth => fullHealth;
-        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
         public bool alive => health > 0f;
 
         // Called by CharacterBody.RecalculateStats: a fresh body starts full, a raised maximum adds the difference.
@@ -59,17 +57,16 @@ namespace RoR2
             damage = Mathf.Max(0f, damage);
             if ((damageInfo.damageType.damageType & DamageType.NonLethal) != 0) damage = Mathf.Min(damage, Mathf.Max(0f, health - 1f));
 
-            float before = combinedHealth;
             health = Mathf.Max(0f, health - damage);
             if (damageInfo.force != Vector3.zero) ApplyForce(damageInfo.force);
 
-            var report = new DamageReport(damageInfo, this, damage, before);
+            var report = new DamageReport(damageInfo, this);
             foreach (IOnTakeDamageServerReceiver r in GetComponents<IOnTakeDamageServerReceiver>()) r.OnTakeDamageServer(report);
             GlobalEventManager.ServerDamageDealt(report);
             GlobalEventManager.ClientDamageNotified(new DamageDealtMessage {
                 victim = gameObject, attacker = damageInfo.attacker, damage = damage, crit = damageInfo.crit,
                 position = damageInfo.position, damageType = damageInfo.damageType,
-                damageColorIndex = damageInfo.damageColorIndex, hitLowHealth = alive && combinedHealthFraction < 0.25f
+                damageColorIndex = damageInfo.damageColorIndex
             });
             if (!alive) Die(report);
         }
@@ -115,7 +112,6 @@ namespace RoR2
     {
         public HurtBox[] hurtBoxes = new HurtBox[0];
         public HurtBox mainHurtBox;
-        public int bullseyeCount;
     }
 
     [Serializable]

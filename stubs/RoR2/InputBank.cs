@@ -27,7 +27,7 @@ namespace RoR2
         private Vector3? _aimOrigin;
 
         public Vector3 moveVector;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
 
         public Vector3 aimDirection
         {
@@ -46,8 +46,6 @@ namespace RoR2
             }
             set { _aimOrigin = value; }
         }
-
-        public Ray GetAimRay() { return new Ray(aimOrigin, aimDirection); }
     }
 }
 

@@ -32,7 +32,6 @@ namespace RoR2
         }
 
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
-        public static string GetString(string token, string language) => (FindLanguageByName(language) ?? currentLanguage).GetLocalizedStringByToken(token);
 
         internal static void SetString(string language, string token, string text)
         {

@@ -130,7 +130,7 @@ namespace RoR2
             var capsule = b.AddComponent<CapsuleCollider>();
             capsule.radius = 0.5f; capsule.height = 1.82f;
             var rb = b.AddComponent<Rigidbody>();
-            rb.isKinematic = true; rb.useGravity = false; rb.mass = 100f;
+            rb.isKinematic = true; rb.mass = 100f;
             b.AddComponent<KinematicCharacterMotor>().Capsule = capsule;
             var direction = b.AddComponent<CharacterDirection>();
             var motor = b.AddComponent<CharacterMotor>();
@@ -170,8 +170,7 @@ namespace RoR2
             GameObject model = cm.gameObject;
             cm.body = cb;
             direction.targetTransform = modelBase.transform;
-            direction.modelAnimator = model.GetComponent<Animator>();
-            model.AddComponent<FootstepHandler>().baseFootstepString = "Play_player_footstep";
+            model.AddComponent<FootstepHandler>();
             var skin = ScriptableObject.CreateInstance<SkinDef>();
             skin.name = "skin" + name + "Default"; skin.nameToken = "DEFAULT_SKIN";
             skin.rootObject = model; skin.rendererInfos = cm.baseRendererInfos;
@@ -184,11 +183,10 @@ namespace RoR2
             hbc.radius = 0.5f; hbc.height = 1.82f;
             var hb = hbo.AddComponent<HurtBox>();
             hb.healthComponent = health; hb.hurtBoxGroup = group; hb.isBullseye = true; hb.indexInGroup = 0;
-            group.hurtBoxes = new[] { hb }; group.mainHurtBox = hb; group.bullseyeCount = 1;
+            group.hurtBoxes = new[] { hb }; group.mainHurtBox = hb;
 
             var locator = b.AddComponent<ModelLocator>();
             locator.modelTransform = model.transform;
-            locator.modelBaseTransform = modelBase.transform;
             return b;
         }
 
@@ -208,9 +206,9 @@ namespace RoR2
             master.teamIndex = TeamIndex.Monster;
             m.AddComponent<BaseAI>();
             var swing = m.AddComponent<AISkillDriver>();
-            swing.customName = "GroundSwing"; swing.skillSlot = SkillSlot.Primary; swing.maxDistance = 6f;
+            swing.skillSlot = SkillSlot.Primary; swing.maxDistance = 6f;
             var chase = m.AddComponent<AISkillDriver>();
-            chase.customName = "Chase"; chase.minDistance = 6f;
+            chase.minDistance = 6f;
             return m;
         }
 

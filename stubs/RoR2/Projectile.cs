@@ -1,22 +1,12 @@
 // Stand-in for RoR2's projectile and orb namespaces (game not available here); src only imports them, so each holds
-// just the basic ownership record the game hangs everything else on.
-using UnityEngine;
+// one empty type.
 
 namespace RoR2.Projectile
 {
-    public class ProjectileController : MonoBehaviour
-    {
-        public GameObject owner;
-        public float procCoefficient = 1f;
-    }
+    public class ProjectileController { }
 }
 
 namespace RoR2.Orbs
 {
-    public abstract class Orb
-    {
-        public Vector3 origin;
-        public HurtBox target;
-        public float duration;
-    }
+    public abstract class Orb { }
 }

@@ -15,7 +15,6 @@ namespace RoR2
         public static readonly LayerIndex enemyBody = new LayerIndex(9);
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex debris = new LayerIndex(13);
-        public static readonly LayerIndex projectile = new LayerIndex(14);
         public static readonly LayerIndex entityPrecise = new LayerIndex(22);
     }
 

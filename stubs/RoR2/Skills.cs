@@ -27,8 +27,6 @@ namespace RoR2
         public float baseRechargeInterval { get { return skillDef ? skillDef.baseRechargeInterval : 0f; } }
         public float finalRechargeInterval { get { return Mathf.Max(0f, baseRechargeInterval); } }
         public float cooldownRemaining { get { return stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch); } }
-        public string skillNameToken { get { return skillDef ? skillDef.skillNameToken : ""; } }
-        public Sprite icon { get { return skillDef ? skillDef.GetCurrentIcon(this) : null; } }
         public bool mustKeyPress { get { return skillDef && skillDef.mustKeyPress; } }
 
         void Awake()
@@ -87,9 +85,7 @@ namespace RoR2
             if (skillDef && skillDef.dontAllowPastMaxStocks && stock > maxStock) stock = maxStock;
         }
         public void DeductStock(int count) { stock = Mathf.Max(0, stock - count); }
-        public void Reset() { stock = maxStock; rechargeStopwatch = 0f; }
 
-        public bool IsReady() { return skillDef && skillDef.IsReady(this); }
         public bool CanExecute() { return skillDef && skillDef.CanExecute(this); }
         public void OnExecute() { if (skillDef) skillDef.OnExecute(this); }
 
@@ -117,16 +113,6 @@ namespace RoR2
             public string skillDescriptionToken;
             public Sprite icon;
         }
-
-        public SkillSlot FindSkillSlot(GenericSkill skill)
-        {
-            if (!skill) return SkillSlot.None;
-            if (skill == primary) return SkillSlot.Primary;
-            if (skill == secondary) return SkillSlot.Secondary;
-            if (skill == utility) return SkillSlot.Utility;
-            if (skill == special) return SkillSlot.Special;
-            return SkillSlot.None;
-        }
     }
 }
 
@@ -136,7 +122,6 @@ namespace RoR2.Skills
     {
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
-        public int catalogIndex { get; set; } = -1;
 
         public SkillDef defaultSkillDef
         {
@@ -147,7 +132,6 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
             public ViewablesCatalog.Node viewableNode;
         }
     }
@@ -176,7 +160,6 @@ namespace RoR2.Skills
         public bool cancelSprintingOnActivation = true;
         public bool canceledFromSprinting;
         public bool mustKeyPress;
-        public int skillIndex { get; set; } = -1;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) { return null; }
         public virtual void OnUnassigned(GenericSkill skillSlot) { }

@@ -8,7 +8,6 @@ namespace RoR2
     public struct TeamMask
     {
         public byte a;
-        public static readonly TeamMask none = default;
         public static readonly TeamMask all = new TeamMask { a = (byte)((1 << (int)TeamIndex.Count) - 1) };
 
         public bool HasTeam(TeamIndex t) => t >= 0 && t < TeamIndex.Count && (a & (1 << (int)t)) != 0;
@@ -21,8 +20,6 @@ namespace RoR2
     {
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
         public bool hideAllyCardDisplay;
-        CharacterBody _body;
-        public CharacterBody body => _body ? _body : (_body = GetComponent<CharacterBody>());
 
         public TeamIndex teamIndex
         {

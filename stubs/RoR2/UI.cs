@@ -30,8 +30,5 @@ namespace RoR2.UI
 
 namespace RoR2.ConVar
 {
-    public abstract class BaseConVar
-    {
-        public string name;
-    }
+    public abstract class BaseConVar { }
 }

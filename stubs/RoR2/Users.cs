@@ -200,7 +200,6 @@ namespace RoR2
 
         public string nameToken;
         public Sprite icon;
-        public UnlockableDef unlockableDef;
         // The model the references below point into; Apply maps them onto another copy of it by path.
         public GameObject rootObject;
         public SkinDef[] baseSkins = new SkinDef[0];

@@ -28,7 +28,6 @@ namespace RoR2
     // A marker shown over a target: the visualizer prefab is instantiated while active and placed on targetTransform.
     public class Indicator
     {
-        public readonly GameObject owner;
         public readonly GameObject visualizerPrefab;
         public GameObject visualizerInstance { get; private set; }
         public Transform visualizerTransform => visualizerInstance ? visualizerInstance.transform : null;
@@ -37,7 +36,6 @@ namespace RoR2
 
         public Indicator(GameObject owner, GameObject visualizerPrefab)
         {
-            this.owner = owner;
             this.visualizerPrefab = visualizerPrefab;
         }
 
@@ -75,16 +73,12 @@ namespace RoR2
     {
         public float amplitude;
         public float frequency;
-        public float cycleOffset;
     }
 
     // A camera shake source; there is no camera rig here to read it, so it just lives out its duration.
     public class ShakeEmitter : MonoBehaviour
     {
-        public Wave wave;
         public float duration;
-        public float radius;
-        public bool scaleShakeRadiusWithLocalScale;
         float age;
 
         public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool scaleShakeRadiusWithLocalScale)
@@ -92,8 +86,7 @@ namespace RoR2
             var o = new GameObject("ShakeEmitter");
             o.transform.position = position;
             ShakeEmitter e = o.AddComponent<ShakeEmitter>();
-            e.wave = wave; e.duration = duration; e.radius = radius;
-            e.scaleShakeRadiusWithLocalScale = scaleShakeRadiusWithLocalScale;
+            e.duration = duration;
             return e;
         }
 

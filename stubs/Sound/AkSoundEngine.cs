@@ -39,8 +39,6 @@ public static class AkSoundEngine
 
     private sealed class Playing
     {
-        public string eventName;
-        public GameObject gameObject;
         public float startTime;
     }
 
@@ -56,7 +54,7 @@ public static class AkSoundEngine
     {
         if (string.IsNullOrEmpty(in_pszEventName) || !in_gameObjectID) return AK_INVALID_PLAYING_ID;
         uint id = nextPlayingId++;
-        playing[id] = new Playing { eventName = in_pszEventName, gameObject = in_gameObjectID, startTime = Time.time };
+        playing[id] = new Playing { startTime = Time.time };
         Posted.Add(in_pszEventName);
         OnPosted?.Invoke(in_pszEventName, in_gameObjectID);
         return id;

@@ -37,8 +37,6 @@ namespace UnityEngine.Networking
         public bool hasAuthority = true;
 
         public NetworkInstanceId netId => id;
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
 
         // A fresh id on Awake (a clone must not keep its original's), or at spawn if never awoken.
         private void Awake() => AssignId();
@@ -75,9 +73,6 @@ namespace UnityEngine.Networking
         }
 
         public NetworkInstanceId netId => networkIdentity ? networkIdentity.netId : NetworkInstanceId.Zero;
-        public bool isServer => NetworkServer.active && networkIdentity;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => networkIdentity && networkIdentity.hasAuthority;
         public bool isLocalPlayer => networkIdentity && networkIdentity.isLocalPlayer;
         // Default: nothing to send. Subclasses write their state and say whether anything was written.
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) { return false; }
@@ -118,11 +113,6 @@ namespace UnityEngine.Networking
         }
 
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkIdentity.Find(netId);
-    }
-
-    public static class NetworkClient
-    {
-        public static bool active = true;
     }
 
     public static class ClientScene

@@ -15,26 +15,13 @@ namespace UnityEngine.Networking
 
         public byte[] ToArray() { w.Flush(); return stream.ToArray(); }
 
-        // One overload per primitive so a narrow value never silently widens to another overload.
+        // One overload per primitive the plug-in writes, so a narrow value never silently widens to another overload.
         public void Write(byte v) => w.Write(v);
         public void Write(sbyte v) => w.Write(v);
         public void Write(bool v) => w.Write(v);
-        public void Write(short v) => w.Write(v);
         public void Write(ushort v) => w.Write(v);
         public void Write(int v) => w.Write(v);
-        public void Write(uint v) => w.Write(v);
-        public void Write(long v) => w.Write(v);
-        public void Write(ulong v) => w.Write(v);
         public void Write(float v) => w.Write(v);
-        public void Write(double v) => w.Write(v);
-
-        public void Write(string v)
-        {
-            if (v == null) { w.Write((ushort)0); return; }
-            byte[] b = Encoding.UTF8.GetBytes(v);
-            w.Write((ushort)b.Length);
-            w.Write(b);
-        }
 
         public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
         public void Write(NetworkInstanceId v) => WritePackedUInt32(v.Value);
@@ -57,25 +44,13 @@ namespace UnityEngine.Networking
         private readonly BinaryReader r;
 
         public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer ?? new byte[0]), Encoding.UTF8); }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
 
         public byte ReadByte() => r.ReadByte();
         public sbyte ReadSByte() => r.ReadSByte();
         public bool ReadBoolean() => r.ReadBoolean();
-        public short ReadInt16() => r.ReadInt16();
         public ushort ReadUInt16() => r.ReadUInt16();
         public int ReadInt32() => r.ReadInt32();
-        public uint ReadUInt32() => r.ReadUInt32();
-        public long ReadInt64() => r.ReadInt64();
-        public ulong ReadUInt64() => r.ReadUInt64();
         public float ReadSingle() => r.ReadSingle();
-        public double ReadDouble() => r.ReadDouble();
-
-        public string ReadString()
-        {
-            int n = r.ReadUInt16();
-            return n == 0 ? "" : Encoding.UTF8.GetString(r.ReadBytes(n));
-        }
 
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());

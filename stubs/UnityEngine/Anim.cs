@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's animation types (engine not available here): AnimationCurve and Gradient evaluate for
-// real; legacy Animation keeps clips and states, advances them with Time and poses transforms from the clips'
+// Stand-in for UnityEngine's animation types (engine not available here): AnimationCurve evaluates for real,
+// Gradient only takes its keys; legacy Animation keeps clips and states, advances them with Time and poses transforms from the clips'
 // Transform curves; Animator is plain data.
 using System;
 using System.Collections.Generic;
@@ -7,8 +7,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-    public enum GradientMode { Blend, Fixed }
-    public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
     public enum AnimationCullingType { AlwaysAnimate, BasedOnRenderers }
 
     public struct Keyframe
@@ -65,53 +63,17 @@ namespace UnityEngine
 
     public struct GradientColorKey
     {
-        public Color color; public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+        public GradientColorKey(Color col, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha; public float time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        GradientColorKey[] m_Color = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        GradientAlphaKey[] m_Alpha = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public GradientMode mode { get; set; }
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_Color.Clone(); set => SetKeys(value, m_Alpha); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_Alpha.Clone(); set => SetKeys(m_Color, value); }
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            m_Color = (GradientColorKey[])(colorKeys ?? new GradientColorKey[0]).Clone();
-            m_Alpha = (GradientAlphaKey[])(alphaKeys ?? new GradientAlphaKey[0]).Clone();
-            Array.Sort(m_Color, (a, b) => a.time.CompareTo(b.time));
-            Array.Sort(m_Alpha, (a, b) => a.time.CompareTo(b.time));
-        }
-
-        // Blend: linear between the surrounding keys; Fixed: the first key at or after the time.
-        float Sample(int n, Func<int, float> t, Func<int, float> v, float time, float none)
-        {
-            if (n == 0) return none;
-            if (time <= t(0)) return v(0);
-            for (int i = 1; i < n; i++)
-                if (time <= t(i))
-                {
-                    if (mode == GradientMode.Fixed) return v(i);
-                    float span = t(i) - t(i - 1);
-                    return span <= 0f ? v(i) : Mathf.Lerp(v(i - 1), v(i), (time - t(i - 1)) / span);
-                }
-            return v(n - 1);
-        }
-
-        public Color Evaluate(float time)
-        {
-            var c = m_Color; var a = m_Alpha;
-            return new Color(Sample(c.Length, i => c[i].time, i => c[i].color.r, time, 1f), Sample(c.Length, i => c[i].time, i => c[i].color.g, time, 1f),
-                             Sample(c.Length, i => c[i].time, i => c[i].color.b, time, 1f), Sample(a.Length, i => a[i].time, i => a[i].alpha, time, 1f));
-        }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public sealed class AnimationClip : Object
@@ -227,7 +189,6 @@ namespace UnityEngine
         public WrapMode wrapMode { get; set; }
         public AnimationState this[string name] => states.Find(s => s.name == name);
         public AnimationClip GetClip(string name) => this[name]?.clip;
-        public bool isPlaying => states.Exists(s => s.enabled);
 
         void Awake() => states = states.ConvertAll(s => new AnimationState
         { clip = s.clip, name = s.name, enabled = s.enabled, time = s.time, speed = s.speed, weight = s.weight, layer = s.layer, wrapMode = s.wrapMode });
@@ -239,20 +200,8 @@ namespace UnityEngine
             if (!this.clip) this.clip = clip;
         }
 
-        public bool Play() => clip && Play(states.Find(s => s.clip == clip)?.name);
-        public bool Play(string animation, PlayMode mode = PlayMode.StopSameLayer)
-        {
-            var st = this[animation];
-            if (st == null) return false;
-            foreach (var s in states) if (s != st && (mode == PlayMode.StopAll || s.layer == st.layer)) Halt(s);
-            if (!st.enabled) st.time = 0f;
-            st.enabled = true; st.weight = 1f;
-            return true;
-        }
-
         static void Halt(AnimationState s) { s.enabled = false; s.time = 0f; s.weight = 0f; }
         public void Stop() { foreach (var s in states) Halt(s); }
-        public void Stop(string name) { var s = this[name]; if (s != null) Halt(s); }
 
         // Poses the transforms from every enabled state, blended by weight.
         public void Sample()

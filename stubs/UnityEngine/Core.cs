@@ -54,13 +54,10 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
             => (T)Cloner.Instantiate(original, parent, instantiateInWorldSpace, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Cloner.Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Cloner.Instantiate(original, parent, true, position, rotation);
 
         // Live (not destroyed) objects of the type; components and GameObjects only when active in the hierarchy.
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -78,7 +75,6 @@ namespace UnityEngine
         internal Transform m_transform;
         internal bool m_activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
         {

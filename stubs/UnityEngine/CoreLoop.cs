@@ -26,19 +26,12 @@ namespace UnityEngine
 
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_owner;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         internal int m_frame;
-        internal float m_until;
         internal Coroutine m_waitFor;
     }
 
@@ -277,7 +270,7 @@ namespace UnityEngine
             foreach (Coroutine c in s_coroutines) if (ReferenceEquals(c.m_owner, owner)) c.m_done = true;
         }
 
-        // Runs the coroutine until its next wait (null: next frame, WaitForSeconds, another Coroutine); a yielded
+        // Runs the coroutine until its next wait (null: next frame, another Coroutine); a yielded
         // IEnumerator runs nested, right away.
         static void Advance(Coroutine co)
         {
@@ -293,10 +286,8 @@ namespace UnityEngine
                 object y = top.Current;
                 co.m_frame = Time.frameCount;
                 co.m_waitFor = null;
-                co.m_until = 0f;
                 if (y is IEnumerator nested) { co.m_stack.Push(nested); continue; }
                 if (y is Coroutine other) { if (other.m_done) continue; co.m_waitFor = other; }
-                else if (y is WaitForSeconds w) co.m_until = Time.time + w.m_Seconds;
                 return;
             }
         }
@@ -308,7 +299,7 @@ namespace UnityEngine
                 if (co.m_done) continue;
                 if (!co.m_owner || !co.m_owner.m_go.activeInHierarchy) { co.m_done = true; continue; }
                 if (co.m_frame >= Time.frameCount) continue;
-                if (co.m_waitFor != null ? !co.m_waitFor.m_done : Time.time + 1e-5f < co.m_until) continue;
+                if (co.m_waitFor != null && !co.m_waitFor.m_done) continue;
                 Advance(co);
             }
         }

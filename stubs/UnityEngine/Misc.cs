@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's Debug, Application, Input, Random, Rect, Bounds, Ray and attributes
-// (engine not available here): plain holders and maths; logs go to the console, keys are set by the host.
+// (engine not available here): plain holders and maths; logs go to Application's listeners (the console while there are none), keys are
+// set by the host.
 using System;
 using System.Collections.Generic;
 
@@ -11,9 +12,8 @@ namespace UnityEngine
     {
         static void Write(LogType type, string msg, string stack = "")
         {
-            if (!Application.Raise(msg, stack, type)) (type == LogType.Log ? Console.Out : Console.Error).WriteLine(msg);
+            if (!Application.Raise(msg, stack, type)) Console.Error.WriteLine(msg);
         }
-        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
         public static void LogException(Exception e) => Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace ?? "");
@@ -45,7 +45,7 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
     }
 
-    // Keyboard state set by the host (SetKey); each Time.Step takes a snapshot, so GetKeyDown/GetKeyUp hold for
+    // Keyboard state set by the host (SetKey); each Time.Step takes a snapshot, so GetKeyDown holds for
     // exactly the frame the change was first seen in.
     public static class Input
     {
@@ -53,7 +53,6 @@ namespace UnityEngine
         static HashSet<KeyCode> s_cur = new HashSet<KeyCode>(), s_prev = new HashSet<KeyCode>();
         public static void SetKey(KeyCode key, bool down) { if (down) s_held.Add(key); else s_held.Remove(key); }
         public static bool GetKeyDown(KeyCode key) => s_cur.Contains(key) && !s_prev.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !s_cur.Contains(key) && s_prev.Contains(key);
         internal static void NextFrame() { s_prev = s_cur; s_cur = new HashSet<KeyCode>(s_held); }
         internal static void ResetState() { s_held.Clear(); s_cur.Clear(); s_prev.Clear(); }
     }

@@ -12,8 +12,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider ? m_Collider.attachedRigidbody : null;
         internal Collider m_Collider;
     }
 
@@ -23,7 +21,6 @@ namespace UnityEngine
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         void Awake() { if (!live.Contains(this)) live.Add(this); }
         void OnDestroy() { live.Remove(this); }
@@ -261,13 +258,10 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
-        public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
     }
 
     public struct SoftJointLimit

@@ -99,21 +99,14 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => Put(name, value, ShaderPropertyType.Float);
         public void SetFloat(int nameID, float value) => SetFloat(Shader.IdName(nameID), value);
         public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdName(nameID));
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public void SetColor(string name, Color value) => Put(name, value, ShaderPropertyType.Color);
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdName(nameID), value);
         public Color GetColor(string name) => Get(name, new Color(0f, 0f, 0f, 0f));
-        public Color GetColor(int nameID) => GetColor(Shader.IdName(nameID));
         public void SetVector(string name, Vector4 value) => Put(name, value, ShaderPropertyType.Vector);
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdName(nameID), value);
         public void SetTexture(string name, Texture value) => Put(name, value, ShaderPropertyType.Texture);
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdName(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdName(nameID));
     }
 
     public class MaterialPropertyBlock : PropertyStore
@@ -167,7 +160,6 @@ namespace UnityEngine
 
         // A property exists when this material has a value for it or its shader is known to have it.
         public bool HasProperty(string name) => values.ContainsKey(name) || (m_Shader && m_Shader.FindPropertyIndex(name) >= 0);
-        public bool HasProperty(int nameID) => HasProperty(Shader.IdName(nameID));
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -198,7 +190,6 @@ namespace UnityEngine
         public TextureWrapMode wrapModeV { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public virtual int mipmapCount => 1;
         public TextureDimension dimension => TextureDimension.Tex2D;
         internal virtual Color[] Pixels => null;
     }
@@ -225,7 +216,7 @@ namespace UnityEngine
             for (int m = 0; m < n; m++) levels[m] = new Color[Math.Max(1, width >> m) * Math.Max(1, height >> m)];
         }
 
-        public override int mipmapCount => levels.Length;
+        public int mipmapCount => levels.Length;
         internal override Color[] Pixels => levels[0];
         internal void SetFormat(TextureFormat f) => format = f;
 
@@ -248,11 +239,6 @@ namespace UnityEngine
         {
             if (colors == null || colors.Length != levels[miplevel].Length) throw new ArgumentException("SetPixels: array size does not match the mip level");
             Array.Copy(colors, levels[miplevel], colors.Length);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel = 0)
-        {
-            int w = W(miplevel);
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) levels[miplevel][(y + j) * w + x + i] = colors[j * blockWidth + i];
         }
         public Color[] GetPixels(int miplevel = 0) => (Color[])levels[miplevel].Clone();
         public void SetPixels32(Color32[] colors, int miplevel = 0)
@@ -318,10 +304,9 @@ namespace UnityEngine
     {
         internal Color[] pixels;
         public static RenderTexture active { get; set; }
-        public RenderTextureFormat format { get; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
         {
-            base.width = Math.Max(1, width); base.height = Math.Max(1, height); this.format = format;
+            base.width = Math.Max(1, width); base.height = Math.Max(1, height);
             pixels = new Color[this.width * this.height];
         }
         internal override Color[] Pixels => pixels;
@@ -346,11 +331,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        // pivot is kept in pixels, as the engine reports it
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public static class RenderSettings

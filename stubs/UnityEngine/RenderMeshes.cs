@@ -34,7 +34,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => Copy(m_Vertices); set => m_Vertices = Copy(value); }
         public Vector3[] normals { get => Copy(m_Normals); set => m_Normals = Copy(value); }
         public Vector2[] uv { get => Copy(m_Uv); set => m_Uv = Copy(value); }
-        public Color[] colors { get => Copy(m_Colors); set => m_Colors = Copy(value); }
         public Color32[] colors32
         {
             get { var a = new Color32[m_Colors.Length]; for (int i = 0; i < a.Length; i++) a[i] = m_Colors[i]; return a; }
@@ -62,11 +61,7 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_Uv = uvs.ToArray(); }
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
@@ -76,7 +71,6 @@ namespace UnityEngine
             subMeshes[submesh] = Copy(triangles);
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
         public void MarkDynamic() { }
 
@@ -98,28 +92,12 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh m_Mesh;
-        int m_OwnedBy;      // instance id of the filter that made m_Mesh its own copy (a clone must copy again)
-        bool m_Owned { get => m_OwnedBy == GetInstanceID(); set => m_OwnedBy = value ? GetInstanceID() : 0; }
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Owned = false; } }
-        // Like the engine, the first read gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh && !m_Owned) { m_Mesh = Instantiate(m_Mesh); m_Owned = true; }
-                else if (!m_Mesh) { m_Mesh = new Mesh(); m_Owned = true; }
-                return m_Mesh;
-            }
-            set { m_Mesh = value; m_Owned = true; }
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
     {
         Material[] m_Materials = new Material[0];
-        bool[] m_Owned = new bool[0];   // which slots hold this renderer's own copy; only valid for m_OwnedBy
-        int m_OwnedBy;
         MaterialPropertyBlock m_Block;
         bool m_Enabled = true;
 
@@ -130,30 +108,12 @@ namespace UnityEngine
         public Material sharedMaterial
         {
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set { if (m_Materials.Length == 0) sharedMaterials = new[] { value }; else { m_Materials[0] = value; m_Owned[0] = false; } }
+            set { if (m_Materials.Length == 0) sharedMaterials = new[] { value }; else m_Materials[0] = value; }
         }
         public Material[] sharedMaterials
         {
             get => (Material[])m_Materials.Clone();
-            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); m_Owned = new bool[m_Materials.Length]; }
-        }
-        // Reading material(s) gives this renderer its own copies of the shared materials, as the engine does.
-        public Material material
-        {
-            get { if (m_Materials.Length == 0) return null; Own(0); return m_Materials[0]; }
-            set => sharedMaterial = value;
-        }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < m_Materials.Length; i++) Own(i); return (Material[])m_Materials.Clone(); }
-            set => sharedMaterials = value;
-        }
-        void Own(int i)
-        {
-            if (m_OwnedBy != GetInstanceID()) { m_Owned = new bool[m_Materials.Length]; m_OwnedBy = GetInstanceID(); }
-            if (m_Owned[i] || !m_Materials[i]) return;
-            var copy = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
-            m_Materials[i] = copy; m_Owned[i] = true;
+            set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -170,18 +130,6 @@ namespace UnityEngine
         internal virtual Mesh RenderMesh => GetComponent<MeshFilter>()?.sharedMesh;
         public Bounds localBounds { get => m_Local ?? (RenderMesh ? RenderMesh.bounds : default); set => m_Local = value; }
         Bounds? m_Local;
-        // World-space box around the transformed local bounds.
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds lb = localBounds; Vector3 c = lb.center, e = lb.extents;
-                var t = transform; var r = new Bounds(t.TransformPoint(c), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    r.Encapsulate(t.TransformPoint(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-                return r;
-            }
-        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -197,7 +145,6 @@ namespace UnityEngine
 
     public class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
     }
 
@@ -232,7 +179,5 @@ namespace UnityEngine
 
         // The first enabled camera tagged "MainCamera"; null when there is none.
         public static Camera main => enabledCameras.Find(c => c && c.isActiveAndEnabled && c.CompareTag("MainCamera"));
-        // Only set while a camera renders, which never happens here.
-        public static Camera current => null;
     }
 }

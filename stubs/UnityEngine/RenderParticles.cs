@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's ParticleSystem and ParticleSystemRenderer (engine not available here): modules are
-// plain data written back to their system; the system counts what it emits and lets particles expire by
-// Time.time. Nothing is simulated in space and nothing is drawn.
+// plain data written back to their system. Nothing is simulated and nothing is drawn.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -14,7 +13,6 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color, Gradient }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -22,7 +20,6 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
@@ -35,44 +32,27 @@ namespace UnityEngine
             // What the modules' "...Multiplier" properties read and write: the (max) constant or the curve multiplier.
             internal MinMaxCurve WithScale(float v) { var c = this; if (mode == ParticleSystemCurveMode.Constant || mode == ParticleSystemCurveMode.TwoConstants) c.constantMax = v; else c.curveMultiplier = v; return c; }
             internal float Scale => mode == ParticleSystemCurveMode.Constant || mode == ParticleSystemCurveMode.TwoConstants ? constantMax : curveMultiplier;
-
-            public float Evaluate(float time, float lerpFactor = 1f)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(constantMin, constantMax, lerpFactor);
-                    case ParticleSystemCurveMode.Curve: return curve == null ? 0f : curve.Evaluate(time) * curveMultiplier;
-                    default: return constantMax;
-                }
-            }
         }
 
         public struct MinMaxGradient
         {
-            public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get; set; }
-            public Gradient gradient { get; set; }
-            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; }
-            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
+            public MinMaxGradient(Color color) : this() { }
+            public MinMaxGradient(Gradient gradient) : this() { }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-            public Color Evaluate(float time) => mode == ParticleSystemGradientMode.Gradient ? (gradient == null ? Color.white : gradient.Evaluate(time)) : color;
         }
 
-        // Overrides for one Emit call; only the values set replace the system's start values.
+        // Overrides for one Emit call.
         public struct EmitParams
         {
-            internal Vector3? m_Position, m_Velocity, m_Size3D;
-            internal float? m_Size, m_Lifetime, m_Rotation, m_AngularVelocity;
-            internal Color32? m_Color;
-            public Vector3 position { get => m_Position ?? Vector3.zero; set => m_Position = value; }
-            public Vector3 velocity { get => m_Velocity ?? Vector3.zero; set => m_Velocity = value; }
-            public float startSize { get => m_Size ?? 0f; set => m_Size = value; }
-            public Vector3 startSize3D { get => m_Size3D ?? Vector3.zero; set => m_Size3D = value; }
-            public float startLifetime { get => m_Lifetime ?? 0f; set => m_Lifetime = value; }
-            public Color32 startColor { get => m_Color ?? new Color32(0, 0, 0, 0); set => m_Color = value; }
-            public float rotation { get => m_Rotation ?? 0f; set => m_Rotation = value; }
-            public float angularVelocity { get => m_AngularVelocity ?? 0f; set => m_AngularVelocity = value; }
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public float startSize { get; set; }
+            public Vector3 startSize3D { get; set; }
+            public float startLifetime { get; set; }
+            public Color32 startColor { get; set; }
+            public float rotation { get; set; }
+            public float angularVelocity { get; set; }
         }
 
         // Shared plumbing for the module structs: each property is stored in the system under "module.property".
@@ -119,7 +99,6 @@ namespace UnityEngine
             public bool enabled { get => d.G(true); set => d.S(value); }
             public ParticleSystemShapeType shapeType { get => d.G(ParticleSystemShapeType.Cone); set => d.S(value); }
             public float radius { get => d.G(1f); set => d.S(value); }
-            public float angle { get => d.G(25f); set => d.S(value); }
             public Vector3 position { get => d.G(Vector3.zero); set => d.S(value); }
             public Vector3 rotation { get => d.G(Vector3.zero); set => d.S(value); }
             public Vector3 scale { get => d.G(Vector3.one); set => d.S(value); }
@@ -197,10 +176,6 @@ namespace UnityEngine
         }
 
         internal Dictionary<string, object> values = new Dictionary<string, object>();
-        List<float> deaths = new List<float>();     // Time.time at which each live particle expires
-        bool playing = true, emitting = true;       // playOnAwake: a new system starts playing
-        float playTime, lastSync = Time.time, owed;
-        readonly System.Random rng = new System.Random();
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -217,87 +192,10 @@ namespace UnityEngine
         // An instantiated copy shares the original's settings until its first write (clones get a new id).
         void Own() { if (m_OwnerId != GetInstanceID()) { values = new Dictionary<string, object>(values); m_OwnerId = GetInstanceID(); } }
 
-        void Awake()
-        {
-            lastSync = Time.time;
-            if (!main.playOnAwake) playing = emitting = false;
-        }
-
-        // Catches up with the clock: continuous emission at rateOverTime while emitting, expiry of old particles.
-        void Sync()
-        {
-            float now = Time.time, dt = now - lastSync;
-            lastSync = now;
-            if (dt > 0f && playing && emitting)
-            {
-                var m = main;
-                float left = m.loop ? dt : Mathf.Max(0f, Mathf.Min(dt, m.duration - playTime));
-                var em = emission;
-                if (em.enabled && left > 0f)
-                {
-                    owed += em.rateOverTime.Evaluate(playTime / Mathf.Max(1e-4f, m.duration), (float)rng.NextDouble()) * left;
-                    int n = (int)owed; owed -= n;
-                    for (int i = 0; i < n; i++) Add(now - left * (1f - (i + 1f) / n), null);
-                }
-                playTime += dt;
-                if (m.loop) playTime %= Mathf.Max(1e-4f, m.duration);
-                else if (playTime >= m.duration) emitting = false;
-            }
-            deaths.RemoveAll(t => t <= now);
-            if (playing && !emitting && deaths.Count == 0) playing = false;
-        }
-
-        void Add(float born, float? lifetime)
-        {
-            if (deaths.Count >= main.maxParticles) return;
-            float life = lifetime ?? main.startLifetime.Evaluate(0f, (float)rng.NextDouble());
-            deaths.Add(born + life);
-        }
-
-        ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-
-        public bool isPlaying { get { Sync(); return playing; } }
-        public int particleCount { get { Sync(); return deaths.Count; } }
-        public float time { get { Sync(); return playTime; } set { Sync(); playTime = value; } }
-
-        public void Play(bool withChildren = true)
-        {
-            foreach (var p in Systems(withChildren))
-            {
-                p.Sync();
-                if (!p.playing || !p.emitting) p.playTime = 0f;
-                p.playing = p.emitting = true;
-            }
-        }
-
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-        {
-            foreach (var p in Systems(withChildren))
-            {
-                p.Sync();
-                p.emitting = false; p.owed = 0f;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.deaths.Clear();
-                p.playing = p.deaths.Count > 0;
-                p.playTime = 0f;
-            }
-        }
-
-        public void Clear(bool withChildren = true)
-        {
-            foreach (var p in Systems(withChildren)) { p.Sync(); p.deaths.Clear(); }
-        }
-
-        public void Emit(int count)
-        {
-            Sync();
-            for (int i = 0; i < count; i++) Add(Time.time, null);
-        }
-
-        public void Emit(EmitParams emitParams, int count)
-        {
-            Sync();
-            for (int i = 0; i < count; i++) Add(Time.time, emitParams.m_Lifetime);
-        }
+        // Nothing reads a system's particles back, so playing, stopping and emitting change nothing here.
+        public void Play(bool withChildren = true) { }
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
+        public void Emit(EmitParams emitParams, int count) { }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -307,6 +205,5 @@ namespace UnityEngine
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
         public float cameraVelocityScale { get; set; }
-        public Mesh mesh { get; set; }
     }
 }
