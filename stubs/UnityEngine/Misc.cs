@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's Debug, Application, Input, Random, Rect, Bounds, Ray and attributes
-// (engine not available here): plain holders and maths; logs go to Application's listeners (the console while there are none), keys are
-// set by the host.
+// (engine not available here): plain holders and maths; logs go to Application's listeners (the console while
+// there are none), keys are set by the host.
 using System;
 using System.Collections.Generic;
 
