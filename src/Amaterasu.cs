@@ -164,7 +164,9 @@ namespace ItachiMod {
       if (!hc) { Destroy(this); return; }
       if (!hc.alive) { if (caster) AmaPatch.Spawn(caster, hc.body ? hc.body.footPosition : transform.position);
         Combat.Trace?.Invoke("AMA_BURN end=death " + hc.name + " after=" + (Time.fixedTime - started).ToString("0.0") + "s"); Destroy(this); return; }
-      if (Time.fixedTime >= until) { Combat.Trace?.Invoke("AMA_BURN end=time " + hc.name + " after=" + (Time.fixedTime - started).ToString("0.0") + "s"); Destroy(this); return; }
+      // The burn outlives its expiry by the same 0.01 margin as the ticks, so a tick due at the
+      // expiry step still lands.
+      if (Time.fixedTime >= until + 0.01f) { Combat.Trace?.Invoke("AMA_BURN end=time " + hc.name + " after=" + (Time.fixedTime - started).ToString("0.0") + "s"); Destroy(this); return; }
       // After the caster respawns, the burn picks up the new body from the master.
       if (!caster && casterMaster) { var cb = casterMaster.GetBody(); if (cb) caster = cb; }
       if (caster) { casterDamage = caster.damage; if (caster.teamComponent) team = caster.teamComponent.teamIndex; }

@@ -95,6 +95,14 @@ namespace ItachiMod.Tests
             Assert.True(Regex.Matches(Log, @"DAMAGE source=Amaterasu\.burn ").Count >= 3);
             Assert.True(!target || !target.alive, "the burning target survived");
             Assert.True(Loss("Amaterasu.patch") > 0f && Hp(neighbour) < neighbour.healthComponent.fullHealth);
+
+            // A boss burn of two seconds ticks every half second, the last at its expiry: four ticks.
+            float boss = Tuning.AmaBossDuration.Value;
+            Tuning.AmaBossDuration.Value = 2f;
+            Game.Out.GetStringBuilder().Clear();
+            try { Run("clear", "spawn", "enemy 0 0 15 still boss level=20", "aim 0 1 15", "press r", "wait 4"); }
+            finally { Tuning.AmaBossDuration.Value = boss; }
+            Assert.Equal(4, Regex.Matches(Log, @"DAMAGE source=Amaterasu\.burn ").Count);
         }
 
         [Fact]
