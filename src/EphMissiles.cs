@@ -181,6 +181,8 @@ namespace ItachiMod
                         ItachiFx.Feathers(p, 1, 0.05f, vel / Mathf.Max(dt, 0.001f) * 0.2f);
                     }
                 }
+                // Past the crossfade only the star flies on.
+                else m.crow.gameObject.SetActive(false);
                 if (g >= MorphAt)
                 {
                     float w = Mathf.Clamp01((g - MorphAt) / MorphTime);

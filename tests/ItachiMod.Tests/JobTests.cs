@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -108,7 +109,19 @@ namespace ItachiMod.Tests
         [Fact]
         public void Job07_EphemeralDeceivesAndStrikesTheWatchers()
         {
-            Run("spawn", "enemy -5 0 20", "enemy 5 0 20", "enemy 0 0 -20 still away", "aim 0 1 20", "wait 0.3", "press x", "wait 4");
+            Run("spawn", "enemy -5 0 20", "enemy 5 0 20", "enemy 0 0 -20 still away", "aim 0 1 20", "wait 0.3", "press x");
+            // A crow shows only while it flies: once it has turned into a shuriken, none stays behind at a standstill.
+            var crows = new Dictionary<Transform, Vector3>();
+            int frozen = 0;
+            for (int i = 0; i < 200; i++)
+            {
+                Host.Step();
+                foreach (EphMissiles flock in Object.FindObjectsOfType<EphMissiles>())
+                    foreach (Transform c in flock.transform)
+                        if (c.name != "ItachiEphCrow" || !c.gameObject.activeSelf) crows.Remove(c);
+                        else { if (crows.TryGetValue(c, out Vector3 p) && p == c.position) frozen++; crows[c] = c.position; }
+            }
+            Assert.Equal(0, frozen);
             foreach (string n in new[] { "enemy1", "enemy2" })
                 Assert.True(Body(n).HasBuff(Deception.Deceived) && Hp(Body(n)) < Body(n).healthComponent.fullHealth, n);
             CharacterBody away = Body("enemy3");
