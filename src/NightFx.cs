@@ -742,9 +742,10 @@ namespace ItachiMod
         }
         static void Trim(Dictionary<int, Texture2D> cache)
         {
-            // Past 48 entries the whole cache is destroyed and cleared, not just one entry.
+            // Past 48 entries the whole cache is cleared, not just one entry. The copies are not
+            // destroyed, since materials made earlier may still draw them; the engine frees those
+            // that nothing uses any more.
             if (cache.Count <= 48) return;
-            foreach (var kv in cache) if (kv.Value) Object.Destroy(kv.Value);
             cache.Clear();
         }
 
@@ -757,7 +758,7 @@ namespace ItachiMod
             // A null source gives null.
             if (src == null) return null;
             int id = src.GetInstanceID();
-            // The "&& tex" test treats an entry destroyed by Trim as a miss.
+            // The "&& tex" test treats a destroyed entry as a miss.
             if (negTex.TryGetValue(id, out var tex) && tex) return tex;
             Trim(negTex);
             try

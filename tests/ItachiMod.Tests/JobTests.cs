@@ -136,7 +136,25 @@ namespace ItachiMod.Tests
         {
             Run("spawn", "enemy 0 0 10 still level=20", "aim enemy1", "wait 0.3", "press c");
             CharacterBody e = Body("enemy1");
-            var states = States(e, "Body", 6f);
+            // The victim wears more textures than the grey copies' cache holds: each copy stays whole while it is shown.
+            var worn = new List<Renderer>();
+            var own = new List<Material>();
+            for (int i = 0; i < 50; i++)
+            {
+                var r = new GameObject("patch" + i).AddComponent<MeshRenderer>();
+                r.transform.SetParent(e.modelLocator.modelTransform, false);
+                r.sharedMaterial = new Material(Shader.Find("Patch")) { renderQueue = 3000, mainTexture = new Texture2D(4, 4) };
+                worn.Add(r); own.Add(r.sharedMaterial);
+            }
+            var states = new List<System.Type>();
+            int shown = 0;
+            for (int f = 0; f < 300; f++)
+            {
+                states.AddRange(States(e, "Body", 0.02f));
+                for (int i = 0; i < worn.Count; i++)
+                    if (worn[i].sharedMaterial != own[i]) { shown++; Assert.True(worn[i].sharedMaterial.mainTexture, "patch" + i); }
+            }
+            Assert.True(shown > 0, "the grey copies never showed");
             Assert.Contains(typeof(TsukuyomiHeld), states);
             Assert.IsType<GenericCharacterMain>(EntityStateMachine.FindByCustomName(e.gameObject, "Body").state);
             foreach (string s in new[] { "stab1", "stab2", "stab3", "stab4", "stab5", "stab6", "final", "break" })
