@@ -38,6 +38,7 @@ namespace UnityEngine
     internal static class Engine
     {
         internal static readonly List<Component> s_components = new List<Component>();
+        static double s_clock;
         static readonly List<KeyValuePair<Object, float>> s_destroyQueue = new List<KeyValuePair<Object, float>>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
 
@@ -205,10 +206,9 @@ namespace UnityEngine
         {
             Time.deltaTime = dt;
             Time.fixedDeltaTime = dt;
-            Time.time += dt;
-            Time.fixedTime += dt;
-            Time.unscaledTime += dt;
-            Time.realtimeSinceStartup += dt;
+            // Like the engine, the clock is kept in double precision and read as float.
+            s_clock += dt;
+            Time.time = Time.fixedTime = Time.unscaledTime = Time.realtimeSinceStartup = (float)s_clock;
             Time.frameCount++;
             Input.NextFrame();
             Phase(h => h.FixedUpdate);
@@ -251,6 +251,7 @@ namespace UnityEngine
             s_destroyQueue.Clear();
             Cleanup();
             Time.time = Time.fixedTime = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
+            s_clock = 0d;
             Time.deltaTime = Time.fixedDeltaTime = 0.02f;
             Time.frameCount = 0;
             Input.ResetState();
