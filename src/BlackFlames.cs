@@ -204,6 +204,8 @@ namespace ItachiMod
                     u.black.Stop(true, ParticleSystemStopBehavior.StopEmitting); u.rim.Stop(true, ParticleSystemStopBehavior.StopEmitting);
                     if (!b) u.root.transform.SetParent(null, true); // body already gone - we can't follow it in
                 }
+                // A burn reapplied while the flames fade lights them again and keeps the rig.
+                if (still && u.stopAt >= 0f) { u.stopAt = -1f; u.black.Play(); u.rim.Play(); }
                 // The 0.8 s grace outlasts the longest particle life (0.75 s), so fading particles
                 // finish before the rig is destroyed.
                 if (u.stopAt >= 0f && Time.time - u.stopAt > 0.8f) { Destroy(u.root); live.Remove(b); continue; }

@@ -128,7 +128,7 @@ namespace ItachiMod
             // Both counters start at 0, so nothing is dropped until MatVersion is first changed.
             if (matBuilt == MatVersion) return;
             matBuilt = MatVersion;
-            ringOverMat = chunkMat = dustMat = ballMat = null;
+            ringOverMat = chunkMat = dustMat = ballMat = clodMat = null;
             softAdd = scorchMat = lineMat = ringMat = emberMat = smokeMat = hotMat = fireMat = null;
         }
 

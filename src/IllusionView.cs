@@ -261,8 +261,9 @@ namespace ItachiMod
                 broke = true;
                 Crows.Burst(spot, 6, Vector3.zero, seed + 5);
                 ItachiFx.Feathers(Chest, 4, 0.3f, Vector3.zero);
-                // Rewinding start keeps t equal to BreakAt on later frames, so the fade and reset
-                // follow as usual.
+                // Rewinding start keeps t equal to BreakAt on later frames, so the reset follows as
+                // usual. No gather starts, and the copy, hidden or half formed, drops out at once.
+                gather = true;
                 start = Time.time - Eph.BreakAt;
                 t = Eph.BreakAt;
             }
@@ -319,8 +320,9 @@ namespace ItachiMod
             }
             else
             {
-                // Fades out over 0.16 s after the break, with the tint dropping to 0.4.
-                float u = Mathf.Clamp01((t - Eph.BreakAt) / 0.16f);
+                // Fades out over 0.16 s after the break (at once after a quiet collapse), with the
+                // tint dropping to 0.4.
+                float u = quiet ? 1f : Mathf.Clamp01((t - Eph.BreakAt) / 0.16f);
                 alpha = 1f - u;
                 tint = 1f - 0.6f * u;
             }

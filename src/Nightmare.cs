@@ -1181,11 +1181,14 @@ namespace ItachiMod
             Vector3 exit = tip + dir * Mathf.Min(rV * 1.5f, 2.2f);
 
             // The line and star materials are static and created on first use. Collapse can also
-            // create starMat, because it may run before any stab.
+            // create starMat, because it may run before any stab, so it is kept if it exists.
             if (!lineMat)
             {
                 lineMat = NightFx.Unlit(Fx.Soft, 3002, true, 0);
                 lineMat.SetColor("_TintColor", new Color(1f, 0.82f, 0.82f, 1f));
+            }
+            if (!starMat)
+            {
                 starMat = NightFx.Unlit(Fx.Soft, 3003, true, 0);
                 starMat.SetColor("_TintColor", new Color(1f, 0.95f, 0.95f, 1f));
             }

@@ -494,7 +494,10 @@ namespace ItachiMod
                     {
                         // The scale stays at 1 until fade ≈ 0.57 (about 0.69 s), then shrinks to
                         // 0.4 at 1.2 s, where the object is destroyed.
-                        float fade = (t - f.sStuckT) / 1.2f; f.sVis.localScale = Vector3.one * SScale * Mathf.Clamp01(1.4f - fade * 1.4f + .4f);
+                        // Divided by the parent's scale relative to this one's, so a shuriken stuck in a
+                        // scaled hurtbox keeps its size.
+                        Vector3 ps = f.sVis.parent.lossyScale, own = transform.lossyScale;
+                        float fade = (t - f.sStuckT) / 1.2f; f.sVis.localScale = new Vector3(own.x / ps.x, own.y / ps.y, own.z / ps.z) * SScale * Mathf.Clamp01(1.4f - fade * 1.4f + .4f);
                         if (fade > 1f) { Destroy(f.sVis.gameObject); f.sVis = null; }
                     }
                 }
