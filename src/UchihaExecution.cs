@@ -23,12 +23,15 @@ namespace ItachiMod {
             : Specs[2];
         public const int Hits = 4;
         /// <summary>
-        /// These are static, so they are shared by every instance of this state. lastEnd starts at
-        /// -9 so that the first entry is more than 0.8 s after it and begins at hit 0.
+        /// The combo position is kept on each body, so characters running this state side by side
+        /// keep their own. lastEnd starts at -9 so that the first entry is more than 0.8 s after
+        /// it and begins at hit 0.
         /// </summary>
-        private static float lastEnd = -9f;
+        private sealed class Chain : MonoBehaviour { public float lastEnd = -9f; public int nextStage, lastLabel = -1, sideFlip; }
+        private Chain chain => characterBody.GetComponent<Chain>() ?? characterBody.gameObject.AddComponent<Chain>();
+        private float lastEnd { get => chain.lastEnd; set => chain.lastEnd = value; }
         private static int lastSlot = -1;
-        private static int nextStage;
+        private int nextStage { get => chain.nextStage; set => chain.nextStage = value; }
 
         public int stage;
         public UnityEngine.Vector3 target;
@@ -74,7 +77,8 @@ namespace ItachiMod {
         private static readonly RaycastHit[] slotHits = new RaycastHit[24];
         public static bool SlotCheck = true;
         public static float VisNeed = 0.6f;
-        private static int lastLabel = -1, sideFlip;
+        private int lastLabel { get => chain.lastLabel; set => chain.lastLabel = value; }
+        private int sideFlip { get => chain.sideFlip; set => chain.sideFlip = value; }
         private static string lastBlocker = "";
         private static readonly float[][] LabelAngles = { new[] { -100f, -80f, -125f, -55f, -35f }, new[] { 100f, 80f, 125f, 55f, 35f } };
         private static readonly float[] Extras = { 0f, 0.6f, 1.2f, 2.0f };
@@ -135,6 +139,8 @@ namespace ItachiMod {
             characterBody.SetAimTimer(duration + 0.5f); StartAimMode(duration + 0.3f);
             ComboSlow.Set(characterBody, duration);
             aim = StrikeAim.Find(target, hasLock, lockOn);
+            // A target in the air within reach sets air, which holds the authority's fall.
+            if (isAuthority) air = CloneSpot(aim, 0f, 0f).airborne;
             CharVisual v = CharVisual.Find(characterBody);
             if (v && v.Anim && v.Anim[spec.body]) {
                 float playSeconds = Mathf.Min(duration, hitAge + spec.follow * Scale);

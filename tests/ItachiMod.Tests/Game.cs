@@ -54,7 +54,7 @@ namespace ItachiMod.Tests
         protected GameTest(GameFixture game)
         {
             Game = game;
-            // The game's clock never goes back, and the plug-in's static timers (the M1 chain window) rely on it:
+            // The game's clock never goes back, and the plug-in's static timers (a shared sound cooldown, for one) rely on it:
             // after the stage's reset, the clock resumes past where the last test left it.
             float resume = UnityEngine.Time.time + 5f;
             Host.NewStage();
