@@ -1,4 +1,4 @@
-// Stand-in for the other mod (Konoha) that src/unlock.cs finds by reflection: it announces that a
+// Stand-in for the other mod (Konoha) that src/ItachiUnlock.cs finds by reflection: it announces that a
 // character read the Uchiha tablet.
 using System;
 
