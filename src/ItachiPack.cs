@@ -66,7 +66,7 @@ namespace ItachiMod
                     ib += ilen[h];
                 }
 
-                var all2 = new Dictionary<string, ModelData>();
+                var models = new Dictionary<string, ModelData>();
                 int nModels = br.ReadInt32();
                 for (int m = 0; m < nModels; m++)
                 {
@@ -89,12 +89,12 @@ namespace ItachiMod
                         sm.color = Floats(br, br.ReadInt32());
                         // Returns the shared pool array itself, so meshes that use the same ref
                         // share one array.
-                        sm.v = CopyF(pool, br.ReadInt32());
-                        sm.n = CopyF(pool, br.ReadInt32());
-                        sm.uv = CopyF(pool, br.ReadInt32());
-                        sm.bw = CopyF(pool, br.ReadInt32());
-                        sm.bi = CopyI(idx, br.ReadInt32());
-                        sm.tri = CopyI(idx, br.ReadInt32());
+                        sm.v = PoolF(pool, br.ReadInt32());
+                        sm.n = PoolF(pool, br.ReadInt32());
+                        sm.uv = PoolF(pool, br.ReadInt32());
+                        sm.bw = PoolF(pool, br.ReadInt32());
+                        sm.bi = PoolI(idx, br.ReadInt32());
+                        sm.tri = PoolI(idx, br.ReadInt32());
                         model.meshes[k] = sm;
                     }
                     model.clips = new ClipData[br.ReadInt32()];
@@ -141,11 +141,11 @@ namespace ItachiMod
                         model.clips[q] = c;
                     }
                     // A repeated key overwrites the earlier model.
-                    all2[key] = model;
+                    models[key] = model;
                 }
                 // The whole file must be consumed.
                 if (br.BaseStream.Position != all.Length) throw new InvalidDataException("ItachiModels.bin: trailing bytes");
-                return all2;
+                return models;
             }
         }
 
@@ -182,7 +182,7 @@ namespace ItachiMod
             for (int k = 0; k < n; k++) a[k] = r.ReadSingle();
             return a;
         }
-        static float[] CopyF(float[][] pool, int index) { return index < 0 ? null : pool[index]; }
-        static int[] CopyI(int[][] pool, int index) { return index < 0 ? null : pool[index]; }
+        static float[] PoolF(float[][] pool, int index) { return index < 0 ? null : pool[index]; }
+        static int[] PoolI(int[][] pool, int index) { return index < 0 ? null : pool[index]; }
     }
 }

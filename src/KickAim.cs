@@ -55,9 +55,9 @@ namespace ItachiMod
 
             // With the defaults the raise starts at 0.1125 s, peaks at hitT, holds Hold × scale,
             // then fades over Out × scale. It only starts to count once the leg weight passes 0.5.
-            float peakAt = hitT * InFrac;
+            float raiseFrom = hitT * InFrac;
             float keyW = age < hitT
-                ? Mathf.Clamp01((age - peakAt) / Mathf.Max(0.001f, hitT - peakAt))
+                ? Mathf.Clamp01((age - raiseFrom) / Mathf.Max(0.001f, hitT - raiseFrom))
                 : 1f - Mathf.Clamp01((age - hitT - Hold * scale) / Mathf.Max(0.001f, Out * scale));
             keyW = keyW * keyW * (3f - 2f * keyW) * Mathf.Clamp01((legWeight - 0.5f) * 2f);
             if (keyW <= 0f) return;

@@ -58,7 +58,7 @@ public sealed class Plugin : BaseUnityPlugin
         Build();
         // The provider runs later, during content loading, and only copies what Build already
         // created.
-        ContentManager.collectContentPackProviders += @add => @add(new Provider());
+        ContentManager.collectContentPackProviders += addProvider => addProvider(new Provider());
         RecalculateStatsAPI.GetStatCoefficients += ComboSlow.Hook;
         GlobalEventManager.onClientDamageNotified += Nightmare.OnDamageNotified;
         GlobalEventManager.onClientDamageNotified += CrowDecoy.OnDamageNotified;

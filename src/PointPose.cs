@@ -27,7 +27,7 @@ namespace ItachiMod
         CharVisual v;
         CharacterBody body;
         float t0, until;
-        Transform up, fo, ha, f1;
+        Transform upperArm, forearm, hand, finger1;
 
         public static void Raise(CharVisual v, CharacterBody b, float seconds)
         {
@@ -57,46 +57,46 @@ namespace ItachiMod
             float hold = Time.time - t0, left = until - Time.time;
             if (left <= -FadeOut) { enabled = false; return; }
             // With FadeIn 0.2, 0.1 s in gives S(0.5) = 0.5 before the fade-out factor.
-            float j = S(hold / FadeIn) * S((left + FadeOut) / FadeOut);
-            if (j <= 0f) return;
+            float weight = S(hold / FadeIn) * S((left + FadeOut) / FadeOut);
+            if (weight <= 0f) return;
 
-            if (!up)
+            if (!upperArm)
             {
-                up = v.Bone("r upperarm");
-                fo = v.Bone("r forearm");
-                ha = v.Bone("r hand");
-                f1 = v.Bone("r finger1");
+                upperArm = v.Bone("r upperarm");
+                forearm = v.Bone("r forearm");
+                hand = v.Bone("r hand");
+                finger1 = v.Bone("r finger1");
             }
             // The finger is optional; without the arm and hand there is nothing to pose.
-            if (!up || !fo || !ha) { enabled = false; return; }
+            if (!upperArm || !forearm || !hand) { enabled = false; return; }
 
             // The pointing direction: the aim flattened and its yaw clamped around the facing,
             // pitched by the aim's elevation plus Lower.
-            var v3 = v.transform.forward; v3.y = 0f;
-            var facing = v3.sqrMagnitude > 0.01f ? v3.normalized : Vector3.forward;
+            var fwd = v.transform.forward; fwd.y = 0f;
+            var facing = fwd.sqrMagnitude > 0.01f ? fwd.normalized : Vector3.forward;
             var side = Vector3.Cross(Vector3.up, facing);
             var aim = body && body.inputBank ? body.inputBank.aimDirection : facing;
             var flat = aim; flat.y = 0f;
             flat = flat.sqrMagnitude > 0.01f ? flat.normalized : facing;
             float yaw = Mathf.Clamp(Vector3.SignedAngle(facing, flat, Vector3.up), -MaxYaw, MaxYaw);
             // A positive angle about the side axis pitches the arm down.
-            float elev = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f)) * 57.29578f, -30f, 35f) + Lower;
+            float elev = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(aim.y, -1f, 1f)) * Mathf.Rad2Deg, -30f, 35f) + Lower;
             var pd = Quaternion.AngleAxis(yaw, Vector3.up) * (Quaternion.AngleAxis(elev, side) * facing);
             var dirU = (pd + Vector3.down * UpperDown + side * UpperOut).normalized;
             var dirF = (pd + Vector3.down * ForeDown).normalized;
 
             // The upper arm goes first because turning it moves the forearm and hand positions
             // used next.
-            var q = Quaternion.FromToRotation(fo.position - up.position, dirU) * up.rotation;
-            up.rotation = Quaternion.Slerp(up.rotation, q, j);
-            q = Quaternion.FromToRotation(ha.position - fo.position, dirF) * fo.rotation;
-            fo.rotation = Quaternion.Slerp(fo.rotation, q, j);
-            if (f1)
+            var q = Quaternion.FromToRotation(forearm.position - upperArm.position, dirU) * upperArm.rotation;
+            upperArm.rotation = Quaternion.Slerp(upperArm.rotation, q, weight);
+            q = Quaternion.FromToRotation(hand.position - forearm.position, dirF) * forearm.rotation;
+            forearm.rotation = Quaternion.Slerp(forearm.rotation, q, weight);
+            if (finger1)
             {
-                q = Quaternion.FromToRotation(f1.position - ha.position, (dirF + Vector3.down * 0.06f).normalized) * ha.rotation;
+                q = Quaternion.FromToRotation(finger1.position - hand.position, (dirF + Vector3.down * 0.06f).normalized) * hand.rotation;
                 // The hand follows at 0.8 of the weight, aimed slightly below the forearm
                 // direction.
-                ha.rotation = Quaternion.Slerp(ha.rotation, q, j * 0.8f);
+                hand.rotation = Quaternion.Slerp(hand.rotation, q, weight * 0.8f);
             }
         }
     }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
-using UR = UnityEngine.Random;
 
 namespace ItachiMod
 {
@@ -9,11 +8,11 @@ namespace ItachiMod
     public static class PrimaryVoice
     {
         // per-character plan: which step of the current string speaks
-        private sealed class St { public float last = -999f; public int target = -1; }
+        private sealed class Plan { public float last = -999f; public int target = -1; }
         /// <summary>
         /// Keyed by body instance id, one plan per character.
         /// </summary>
-        private static readonly Dictionary<int, St> state = new Dictionary<int, St>();
+        private static readonly Dictionary<int, Plan> plans = new Dictionary<int, Plan>();
 
         // At most one swing of a string speaks; the step is rolled when the
         // combo begins so a single string never talks nonstop.
@@ -21,13 +20,13 @@ namespace ItachiMod
         {
             if (!body) return;
             var id = body.GetInstanceID();
-            if (!state.TryGetValue(id, out var s)) state[id] = s = new St();
+            if (!plans.TryGetValue(id, out var s)) plans[id] = s = new Plan();
             if (stage == 0)
             {
                 // With the configured chance, the speaking step is the opener or the finisher at
                 // even odds. Otherwise it is -1, and no step in this string speaks.
                 s.target = Random.value < Tuning.PrimaryVoiceChance.Value
-                    ? UR.value < 0.5f ? 0 : finisher : -1;
+                    ? Random.value < 0.5f ? 0 : finisher : -1;
                 Combat.Trace?.Invoke("PRIMARYVOICE string start plan=" + s.target);
             }
             if (s.target != stage) return;

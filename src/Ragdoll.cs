@@ -65,11 +65,11 @@ namespace ItachiMod
                 CapsuleCollider cc = t.gameObject.AddComponent<CapsuleCollider>();
                 // A bone with no child found is given a length of 0.18.
                 float len = child ? child.localPosition.magnitude : 0.18f;
-                float wide = Mathf.Max(0.01f, t.lossyScale.x);
+                float worldScale = Mathf.Max(0.01f, t.lossyScale.x);
                 // The radius is divided by the bone's world scale so that the world radius stays
                 // 0.13, 0.11 or 0.06. At a scale of 0.01 the local radius becomes 13. The 0.01
                 // floor keeps a zero scale from dividing by zero.
-                cc.radius = (p[0] == "pelvis" || p[0] == "spine1" ? 0.13f : p[0] == "head" ? 0.11f : 0.06f) / wide;
+                cc.radius = (p[0] == "pelvis" || p[0] == "spine1" ? 0.13f : p[0] == "head" ? 0.11f : 0.06f) / worldScale;
                 // The height never drops below the diameter.
                 cc.height = Mathf.Max(cc.radius * 2f, len);
                 Vector3 along = child ? child.localPosition.normalized : Vector3.up;

@@ -68,7 +68,7 @@ namespace ItachiMod
             return a.upper && a.fore && a.hand ? a : null;
         }
 
-        float TW => hitT * WindAt;
+        float WindUpEnd => hitT * WindAt;
 
         /// <summary>swing angle in degrees: negative while winding up, 0 at the hit,
         /// positive in the follow-through</summary>
@@ -76,7 +76,7 @@ namespace ItachiMod
         {
             // Wind-up starts at 82% of the angle and eases to the full angle: −65.6° rising to
             // −80° with the defaults.
-            float wind = Wind * windMul, tw = TW;
+            float wind = Wind * windMul, tw = WindUpEnd;
             if (age < tw)
             {
                 float t = Mathf.Clamp01(age / Mathf.Max(0.001f, tw));
@@ -100,7 +100,7 @@ namespace ItachiMod
             // Fades in over the shorter of BlendIn × scale and the wind-up, holds, then fades out
             // after holdUntil. With the defaults it is fully out at 0.46 s. The result is
             // smoothstepped.
-            float w = Mathf.Clamp01(age / Mathf.Max(0.001f, Mathf.Min(BlendIn * scale, TW)));
+            float w = Mathf.Clamp01(age / Mathf.Max(0.001f, Mathf.Min(BlendIn * scale, WindUpEnd)));
             if (age > holdUntil)
                 w *= 1f - Mathf.Clamp01((age - holdUntil) / Mathf.Max(0.001f, OutTime * scale));
             return w * w * (3f - 2f * w);
@@ -116,10 +116,10 @@ namespace ItachiMod
                 armLen = (fore.position - upper.position).magnitude + (hand.position - fore.position).magnitude;
 
             Vector3 fwd = charRot * Vector3.forward, rt = charRot * Vector3.right;
-            Vector3 S = upper.position;
+            Vector3 shoulder = upper.position;
 
             // to where the target is
-            Vector3 raw = (aim.has ? aim.Surface(S) : S + fwd * DefaultReach) - S;
+            Vector3 raw = (aim.has ? aim.Surface(shoulder) : shoulder + fwd * DefaultReach) - shoulder;
             // 0.0025 is 5 cm squared. A closer target is replaced by a short forward vector so the
             // angles below stay defined.
             if (raw.sqrMagnitude < 0.0025f) raw = fwd * 0.05f;
@@ -148,7 +148,7 @@ namespace ItachiMod
             float rHit = Mathf.Clamp((rd - BladeLen * 0.55f) / armLen, 0.62f, RHit);
 
             float th = Theta(age);
-            Vector3 hpos = HandAt(th, S, a, n, fwd, rHit, out Vector3 blade);
+            Vector3 hpos = HandAt(th, shoulder, a, n, fwd, rHit, out Vector3 blade);
 
             Vector3 pole = rt * PoleOut - Vector3.up * PoleDown + fwd * PoleFwd;
             Ik.TwoBone(upper, fore, hand, hpos, pole, w);
@@ -170,7 +170,7 @@ namespace ItachiMod
 
             // during the strike, trail a ribbon along the blade's arc
 
-            if (ribbon && w > 0.5f && age >= TW && age <= hitT + followT + 0.02f)
+            if (ribbon && w > 0.5f && age >= WindUpEnd && age <= hitT + followT + 0.02f)
             {
                 // on the first frame, start a little behind the current angle
                 float from = float.IsNaN(lastTheta) ? Mathf.Max(th - RibbonFrom, -Wind * windMul) : lastTheta;
@@ -184,7 +184,7 @@ namespace ItachiMod
                     for (int i = 1; i <= seg; i++)
                     {
                         float f = Mathf.Lerp(from, th, i / (float)seg);
-                        var p = HandAt(f, S, a, n, fwd, rHit, out Vector3 bd);
+                        var p = HandAt(f, shoulder, a, n, fwd, rHit, out Vector3 bd);
                         rib.Add(p + bd * BladeBase, p + bd * (BladeLen * ribbonWidth), RibbonLife * Mathf.Max(0.6f, scale));
                     }
                 }
@@ -195,7 +195,7 @@ namespace ItachiMod
 
         /// <summary>Hand position and blade direction for a swing angle; the same mapping
         /// drives the ribbon, so the trail follows the cut exactly.</summary>
-        Vector3 HandAt(float th, Vector3 S, Vector3 a, Vector3 n, Vector3 F, float rHit, out Vector3 blade)
+        Vector3 HandAt(float th, Vector3 shoulder, Vector3 a, Vector3 n, Vector3 fwd, float rHit, out Vector3 blade)
         {
             // Reach eases from RWind at full wind-up to rHit at the hit, then toward RFollow by
             // the end of the follow-through. bv pushes the hand forward only while winding.
@@ -220,7 +220,7 @@ namespace ItachiMod
             // dir is flattened onto the swing plane, because the cone tilt lifts it out. If that
             // leaves almost nothing, dir itself is used.
             blade = Quaternion.AngleAxis(-lag, n) * (flat.sqrMagnitude > 1e-4f ? flat.normalized : dir);
-            return S + dir * (r * armLen) + F * (WindFwd * bv);
+            return shoulder + dir * (r * armLen) + fwd * (WindFwd * bv);
         }
 
         /// <summary>Forgets the last swing angle so a new strike does not join its
