@@ -63,8 +63,7 @@ namespace ItachiMod
             // its middle, so the handle reads as held rather than buried
             var pos = Vector3.Lerp(pinch, hand.position, PalmIn);
             // Blade forward runs along the knuckles, with its up side toward the back of the fist.
-            var fw = Quaternion.LookRotation(along, back);
-            kunai.SetPositionAndRotation(pos + along * GripAlong + back * GripIn, fw);
+            kunai.SetPositionAndRotation(pos + along * GripAlong + back * GripIn, Quaternion.LookRotation(along, back));
         }
 
         // Throwing pose: the kunai aligns with the forearm, so it runs along

@@ -124,7 +124,7 @@ namespace ItachiMod
         }
 
         // --------------------------------------------------------------------
-        // GENERIC HELPERS
+        // KILL LINES
 
         /// <summary>Itachi's own kill line, rolled once when the target dies</summary>
         public static void OnDamageNotified(DamageDealtMessage m)
@@ -142,9 +142,9 @@ namespace ItachiMod
             foreach (var p in pending) if (p.hc == hc) return;
 
             // NetworkIdentity.netId exists on the client too; every machine rolls the same line.
-            var netId   = m.victim.GetComponent<NetworkIdentity>();
+            var identity = m.victim.GetComponent<NetworkIdentity>();
             // Victims without a NetworkIdentity all use seed 0 and so share one roll.
-            var rollSeed = (uint)(netId ? netId.netId.Value : 0);
+            var rollSeed = identity ? identity.netId.Value : 0;
 
             // the victim may not be dead yet when the hit is reported;
             // watch it for a short while

@@ -123,8 +123,8 @@ namespace ItachiMod
                 {
                     // 63.5 is the centre between pixels 63 and 64, so nx and ny run from -1 to 1.
                     float nx = (x - 63.5f) / 63.5f, ny = (y - 63.5f) / 63.5f;
-                    // A squared radius below 0.30 gives a disc about 0.55 of the half-width
-                    // across, roughly 35 pixels.
+                    // A squared radius below 0.30 gives a disc whose radius is about 0.55 of
+                    // the half-width, roughly 35 pixels.
                     bool fan = nx * nx + ny * ny < 0.30f;
                     px[y * 128 + x] = fan ? new Color(0.9f, 0.15f, 0.12f) : new Color(0.12f, 0.05f, 0.05f);
                 }

@@ -176,7 +176,7 @@ namespace ItachiMod {
             if (!rig) { return; }
             Transform black = rig.Find("Skin0");
             Transform casual = rig.Find("Skin1");
-            bool useCasual = skin == 1 && casual != null;
+            bool useCasual = skin == CharVisual.CasualSkin && casual != null;
             if (black != null && black.gameObject.activeSelf == useCasual) { black.gameObject.SetActive(!useCasual); }
             if (casual != null && casual.gameObject.activeSelf != useCasual) { casual.gameObject.SetActive(useCasual); }
         }
@@ -236,8 +236,8 @@ namespace ItachiMod {
             string[] path = new string[bones.Length];
             for (int i = 0; i < bones.Length; i++) {
                 string p = data.bones[i].name;
-                int q = data.bones[i].parent;
-                while (q >= 0) { p = data.bones[q].name + "/" + p; q = data.bones[q].parent; }
+                int parent = data.bones[i].parent;
+                while (parent >= 0) { p = data.bones[parent].name + "/" + p; parent = data.bones[parent].parent; }
                 path[i] = p;
             }
             foreach (ClipData clip in data.clips) {
@@ -249,13 +249,13 @@ namespace ItachiMod {
                 float dt = clip.frames.Length > 1 ? clip.duration / (clip.frames.Length - 1) : 1f / 30f;
                 for (int i = 0; i < bones.Length; i++) {
                     // Ten channels per bone: position xyz, rotation xyzw, scale xyz.
-                    for (int key = 0; key < 10; key++) {
+                    for (int channel = 0; channel < 10; channel++) {
                         Keyframe[] kfs = new Keyframe[clip.frames.Length];
                         bool allSame = true;
                         float first = 0f;
                         for (int f = 0; f < kfs.Length; f++) {
                             PoseData p = clip.frames[f].bones[i];
-                            float v = key < 3 ? p.p[key] : key < 7 ? p.q[key - 3] : p.s[key - 7];
+                            float v = channel < 3 ? p.p[channel] : channel < 7 ? p.q[channel - 3] : p.s[channel - 7];
                             kfs[f] = new Keyframe(f * dt, v);
                             if (f == 0) { first = v; }
                             else if (v != first) { allSame = false; }
@@ -270,7 +270,7 @@ namespace ItachiMod {
                             kfs[f].inTangent = f > 0 ? (kfs[f].value - kfs[f - 1].value) / Mathf.Max(1e-4f, kfs[f].time - kfs[f - 1].time) : 0f;
                             kfs[f].outTangent = f + 1 < kfs.Length ? (kfs[f + 1].value - kfs[f].value) / Mathf.Max(1e-4f, kfs[f + 1].time - kfs[f].time) : 0f;
                         }
-                        string prop = key < 3 ? "localPosition." + "xyz"[key] : key < 7 ? "localRotation." + "xyzw"[key - 3] : "localScale." + "xyz"[key - 7];
+                        string prop = channel < 3 ? "localPosition." + "xyz"[channel] : channel < 7 ? "localRotation." + "xyzw"[channel - 3] : "localScale." + "xyz"[channel - 7];
                         c.SetCurve(path[i], typeof(Transform), prop, new AnimationCurve(kfs));
                     }
                 }
@@ -286,7 +286,7 @@ namespace ItachiMod {
             // The index is clamped to the valid meshes; a model with no meshes still throws.
             MeshData d = data.meshes[Mathf.Clamp(index, 0, data.meshes.Length - 1)];
             int vc = d.v.Length / 3;
-            Mesh mesh = new Mesh { name = "Itachi_" + data.meshes[Mathf.Clamp(index, 0, data.meshes.Length - 1)].name };
+            Mesh mesh = new Mesh { name = "Itachi_" + d.name };
             Vector3[] v = new Vector3[vc], n = new Vector3[vc];
             Vector2[] uv = new Vector2[vc];
             for (int k = 0; k < vc; k++) {
