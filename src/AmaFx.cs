@@ -19,15 +19,15 @@ namespace ItachiMod
             {
                 if (black) return black;
                 // Storm sprite-sheet flames when available, else procedural tongues.
-                var s44 = StormFlames ? Media.Texture("Storm_4efb_amt00_0.png") : null;
-                black = Fx.AlphaTex(s44 ? s44 : Tongues);
+                var sheet = StormFlames ? Media.Texture("Storm_4efb_amt00_0.png") : null;
+                black = Fx.AlphaTex(sheet ? sheet : Tongues);
                 black.SetColor("_TintColor", new Color(0f, 0f, 0f, 1f));
                 // The higher queue than Rim (3008) makes the body flames draw after the tendril
                 // layer.
                 black.renderQueue = 3010;
                 // BodySheet is only set when Black is first built, so it reads false until Black
                 // has been used; TendrilSheet depends on Rim in the same way.
-                BodySheet = s44 != null;
+                BodySheet = sheet != null;
                 return black;
             }
         }
@@ -37,11 +37,11 @@ namespace ItachiMod
             get
             {
                 if (rim) return rim;
-                var s22 = StormFlames ? Media.Texture("Storm_2efb_amt00_0.png") : null;
-                rim = Fx.AlphaTex(s22 ? s22 : Tongues);
+                var sheet = StormFlames ? Media.Texture("Storm_2efb_amt00_0.png") : null;
+                rim = Fx.AlphaTex(sheet ? sheet : Tongues);
                 rim.SetColor("_TintColor", new Color(0f, 0f, 0f, 0.96f));
                 rim.renderQueue = 3008;
-                TendrilSheet = s22 != null;
+                TendrilSheet = sheet != null;
                 return rim;
             }
         }
@@ -243,11 +243,11 @@ namespace ItachiMod
                 Quaternion face = cam ? cam.transform.rotation : Quaternion.LookRotation(-fwd);
                 // Pushes both quads 0.035 outward horizontally from the bone centre so they sit in
                 // front of the face instead of inside it.
-                Vector3 hip = (le + re) * 0.5f - b.position;
-                hip.y = 0;
-                hip = hip.sqrMagnitude > 1e-6f ? hip.normalized : fwd;
-                l.SetPositionAndRotation(le + hip * 0.035f, face);
-                r.SetPositionAndRotation(re + hip * 0.035f, face);
+                Vector3 outward = (le + re) * 0.5f - b.position;
+                outward.y = 0;
+                outward = outward.sqrMagnitude > 1e-6f ? outward.normalized : fwd;
+                l.SetPositionAndRotation(le + outward * 0.035f, face);
+                r.SetPositionAndRotation(re + outward * 0.035f, face);
                 // Fades in over 0.12 s and out over the last 0.35 s; for example with life 1, age
                 // 0.06 gives 0.5 and age 0.8 gives about 0.57.
                 float on = Mathf.Clamp01(age / 0.12f) * Mathf.Clamp01((life - age) / 0.35f);
@@ -309,7 +309,7 @@ namespace ItachiMod
         {
             float fadeAt;
             float a0;
-            List<Renderer> sc;
+            List<Renderer> scorches;
             MaterialPropertyBlock mpb;
 
             void Start()
@@ -333,7 +333,7 @@ namespace ItachiMod
                     Vector3 at = Quaternion.Euler(0f, ang, 0f) * Vector3.forward * rr;
                     // Casts from 1.5 above to 2 below the point on world geometry only; a miss
                     // leaves no scorch patch there.
-                    if (Physics.Raycast(data.origin + at + Vector3.up * 1.5f, Vector3.down, out var hit, 3.5f, (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                    if (Physics.Raycast(data.origin + at + Vector3.up * 1.5f, Vector3.down, out var hit, 3.5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     {
                         var go = Fx.Quad(transform, Scorch, "scorch");
                         // The 0.06 lift along the normal keeps the decal from z-fighting with the
@@ -395,7 +395,7 @@ namespace ItachiMod
                 // always finishes.
                 Destroy(gameObject, life + 1.2f);
                 fadeAt = Time.time + life;
-                sc = made;
+                scorches = made;
                 // Scorch alpha starts at 0.5, and the property block overrides the material's 0.75
                 // tint.
                 a0 = 0.5f;
@@ -403,13 +403,13 @@ namespace ItachiMod
 
             void LateUpdate()
             {
-                // sc stays null when Start bailed out, so nothing is faded then.
-                if (sc == null) return;
+                // scorches stays null when Start bailed out, so nothing is faded then.
+                if (scorches == null) return;
                 if (mpb == null) mpb = new MaterialPropertyBlock();
                 // Holds at a0 until fadeAt, then falls linearly to zero over 1.1 s.
                 float t = a0 * Mathf.Clamp01(1f - (Time.time - fadeAt) / 1.1f);
                 mpb.SetColor("_TintColor", new Color(0f, 0f, 0f, t));
-                foreach (var r in sc)
+                foreach (var r in scorches)
                     if (r) r.SetPropertyBlock(mpb);
             }
         }

@@ -61,8 +61,7 @@ namespace ItachiMod {
       if (isAuthority) {
         ok = Ama.Pick(characterBody, GetAimRay(), out var hb, out point);
         victim = ok && hb && hb.healthComponent ? hb.healthComponent.gameObject : null;
-        // Never zero, and it fits a ushort. Every peer gets the same seed, so the ignition visuals
-        // match.
+        // Never zero, and it fits a ushort. Every peer gets the same seed.
         seed = (ushort)Random.Range(1, 65000);
         // A miss refunds the stock it spent.
         if (!ok && activatorSkillSlot) activatorSkillSlot.AddOneStock();
@@ -178,9 +177,9 @@ namespace ItachiMod {
         Combat.Source = "Amaterasu.burn";
         // AmaBurn is per second, so each 0.5 second tick takes half. For example, 2.0 gives 1.0
         // per tick.
-        float first = Tuning.AmaBurn.Value * Ama.TickEvery;
-        if (caster) Combat.Deal(caster, hb, AmaFx.Centre(hc.gameObject), first, Tuning.AmaBurnProc.Value, crit, default, AmaDamage.AmaBurn, null, AmaDamage.AmaMark, DamageSource.Special);
-        else Orphan(hb, first);
+        float tickCoef = Tuning.AmaBurn.Value * Ama.TickEvery;
+        if (caster) Combat.Deal(caster, hb, AmaFx.Centre(hc.gameObject), tickCoef, Tuning.AmaBurnProc.Value, crit, default, AmaDamage.AmaBurn, null, AmaDamage.AmaMark, DamageSource.Special);
+        else Orphan(hb, tickCoef);
         Ama.Ticks++;
       }
     }
@@ -191,8 +190,8 @@ namespace ItachiMod {
       var di = new DamageInfo { attacker = null, inflictor = gameObject, damage = casterDamage * coef, crit = crit,
         position = AmaFx.Centre(hc.gameObject), force = Vector3.zero, procCoefficient = 0,
         damageType = new DamageTypeCombo(AmaDamage.AmaBurn, DamageTypeExtended.Generic, DamageSource.Special), damageColorIndex = AmaDamage.AmaMark };
-      float b = hc.combinedHealth; hc.TakeDamage(di);
-      Combat.Trace?.Invoke("DAMAGE source=Amaterasu.burn.orphan slot=Special victim=" + (vb ? vb.name : hc.name) + " coef=" + coef.ToString("0.00") + " loss=" + (b - hc.combinedHealth).ToString("0.0"));
+      float before = hc.combinedHealth; hc.TakeDamage(di);
+      Combat.Trace?.Invoke("DAMAGE source=Amaterasu.burn.orphan slot=Special victim=" + (vb ? vb.name : hc.name) + " coef=" + coef.ToString("0.00") + " loss=" + (before - hc.combinedHealth).ToString("0.0"));
     }
   }
 

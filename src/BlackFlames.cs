@@ -306,7 +306,7 @@ namespace ItachiMod
             return p;
         }
 
-        static void EmitShell(CharacterBody b, Burner u, float ty)
+        static void EmitShell(CharacterBody b, Burner u, float bodySize)
         {
             if (u.cols == null || u.cols.Length == 0 || u.area <= 0f) return;
             // Example: area 5 × 40 = 200 per second, kept within 70..750, then scaled by Lod.
@@ -323,12 +323,10 @@ namespace ItachiMod
                 int k = 0; while (k < u.cum.Length - 1 && u.cum[k] < r) k++;
                 // A destroyed collider costs that particle; it is not retried.
                 var col = u.cols[k]; if (!col) continue;
-                Vector3 normal;
-                float part;
-                var p = SurfacePoint(col, out normal, out part);
-                // Shell flames are never taller than body flames (ty) or than ShellSize times the
+                var p = SurfacePoint(col, out var normal, out var part);
+                // Shell flames are never taller than body flames (bodySize) or than ShellSize times the
                 // collider's part size.
-                float sz = Mathf.Min(ty, part * ShellSize) * Random.Range(0.75f, 1.15f);
+                float sz = Mathf.Min(bodySize, part * ShellSize) * Random.Range(0.75f, 1.15f);
                 var emit = new ParticleSystem.EmitParams();
                 emit.position = p + normal * ShellOut;
                 emit.velocity = normal * Random.Range(0.1f, 0.45f) + Vector3.up * Random.Range(0.2f, 0.6f);

@@ -18,7 +18,7 @@ namespace ItachiMod
         public static float MorphTime = 0.08f;        // fraction flight for the crossfade
         public static float StarDiameter = 0.62f;
         private static EphMissiles inst;
-        private static EphMissiles I
+        private static EphMissiles Instance
         {
             get
             {
@@ -32,7 +32,7 @@ namespace ItachiMod
             }
         }
 
-        private sealed class M
+        private sealed class Missile
         {
             public Transform crow, star;
             public MeshFilter mf;
@@ -44,12 +44,12 @@ namespace ItachiMod
             public bool sound;
             public int seed;
         }
-        private readonly List<M> all = new List<M>();
+        private readonly List<Missile> all = new List<Missile>();
         public static int Active, Strikes;
 
         public static void Launch(Vector3 from, CharacterBody target, float dur, bool sound, int seed, int k)
         {
-            var m = I.Get();
+            var m = Instance.Get();
             // Get returns null once MaxActive crows are already in flight, and the launch is
             // dropped. A missing target also returns early before the crow is marked on, so it
             // stays free.
@@ -81,7 +81,7 @@ namespace ItachiMod
             Active++;
         }
 
-        private M Get()
+        private Missile Get()
         {
             foreach (var x in all)
                 if (!x.on) return x;
@@ -110,7 +110,7 @@ namespace ItachiMod
             tr.endWidth = 0f;
             tr.minVertexDistance = 0.08f;
             tr.shadowCastingMode = ShadowCastingMode.Off;
-            var m = new M { crow = crowGo.transform, star = starGo.transform, mf = mf, trail = tr };
+            var m = new Missile { crow = crowGo.transform, star = starGo.transform, mf = mf, trail = tr };
             all.Add(m);
             crowGo.SetActive(false);
             starGo.SetActive(false);
@@ -129,10 +129,10 @@ namespace ItachiMod
             {
                 if (!m.on) continue;
                 float g = (Time.time - m.t0) / m.dur;
-                CharacterBody t = m.target;
+                CharacterBody target = m.target;
                 // If the target is gone, the crow aims 0.1 past its last point along its heading.
                 // Because last moves each frame, it keeps gliding forward instead of stopping.
-                Vector3 tc = t && t.healthComponent ? Eph.Centre(t) : m.last + (m.last - m.from).normalized * 0.1f;
+                Vector3 tc = target && target.healthComponent ? Eph.Centre(target) : m.last + (m.last - m.from).normalized * 0.1f;
                 if (g >= 1f)
                 {
                     m.on = false;
@@ -144,7 +144,7 @@ namespace ItachiMod
                     ItachiFx.Impact(tc + (m.last - tc).normalized * 0.2f, false, m.seed);
                     if (m.sound)
                     {
-                        Snd.Sfx("EphHit", t ? t.gameObject : gameObject);
+                        Snd.Sfx("EphHit", target ? target.gameObject : gameObject);
                         ItachiFx.Feathers(tc, 3, 0.2f, Vector3.zero);
                     }
                     continue;

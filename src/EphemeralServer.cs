@@ -29,43 +29,43 @@ namespace ItachiMod
         {
             // Runs only on the server, and needs the lure prefab to stand figures.
             if (!NetworkServer.active || !caster || !IllusionLure.Prefab) return;
-            var hits = Eph.Gather(caster, true);
+            var watchers = Eph.Gather(caster, true);
             Eph.Casts++;
-            Eph.LastVictims = hits.Count;
-            Combat.Trace?.Invoke("EPH_SERVER victims=" + hits.Count + " "
-                + string.Join(",", hits.Select(h => h.name.Replace("(Clone)", ""))));
+            Eph.LastVictims = watchers.Count;
+            Combat.Trace?.Invoke("EPH_SERVER victims=" + watchers.Count + " "
+                + string.Join(",", watchers.Select(h => h.name.Replace("(Clone)", ""))));
             // With tracing on, log the nearby bodies the cast did not gather.
             if (Combat.Trace != null)
                 foreach (var b in CharacterBody.readOnlyInstancesList)
                 {
-                    if (!b || hits.Contains(b) || b.isPlayerControlled || !Combat.TargetBody(b, caster) || b.GetComponent<IllusionLure>() || b.GetComponent<CrowDecoy>())
+                    if (!b || watchers.Contains(b) || b.isPlayerControlled || !Combat.TargetBody(b, caster) || b.GetComponent<IllusionLure>() || b.GetComponent<CrowDecoy>())
                         continue;
-                    var bp2 = b.inputBank ? b.inputBank.aimOrigin : b.corePosition;
-                    var to2 = caster.corePosition - bp2;
-                    if (to2.magnitude > Tuning.EphRange.Value + 10f) continue;
+                    var from = b.inputBank ? b.inputBank.aimOrigin : b.corePosition;
+                    var toward = caster.corePosition - from;
+                    if (toward.magnitude > Tuning.EphRange.Value + 10f) continue;
                     // the body's current AI target, and how far its aim and facing are off the caster
-                    string nd = "none";
-                    if (b.master) foreach (var o in b.master.GetComponents<RoR2.CharacterAI.BaseAI>()) if (o && o.currentEnemy != null && o.currentEnemy.gameObject) nd = o.currentEnemy.gameObject.name;
-                    float aim = b.inputBank ? Vector3.Angle(b.inputBank.aimDirection, to2) : -1f;
+                    string aiTarget = "none";
+                    if (b.master) foreach (var o in b.master.GetComponents<RoR2.CharacterAI.BaseAI>()) if (o && o.currentEnemy != null && o.currentEnemy.gameObject) aiTarget = o.currentEnemy.gameObject.name;
+                    float aim = b.inputBank ? Vector3.Angle(b.inputBank.aimDirection, toward) : -1f;
                     float face = 0f;
                     Vector3 fwd = b.characterDirection ? b.characterDirection.forward : Vector3.zero;
-                    fwd.y = 0f; var dir = to2; dir.y = 0f;
+                    fwd.y = 0f; var dir = toward; dir.y = 0f;
                     if (fwd.sqrMagnitude > 0.01f) face = Vector3.Angle(fwd, dir);
                     else face = -1f;
                     Combat.Trace(string.Format("EPH_MISS {0} d={1} aimAng={2} faceAng={3} aiTarget={4} los={5}",
-                        b.name, to2.magnitude.ToString("0.0"), aim.ToString("0"), face.ToString("0"), nd, Combat.Visible(bp2, caster.corePosition)));
+                        b.name, toward.magnitude.ToString("0.0"), aim.ToString("0"), face.ToString("0"), aiTarget, Combat.Visible(from, caster.corePosition)));
                 }
             // With no victims the counters are still updated but no server object is made.
-            if (hits.Count == 0) return;
+            if (watchers.Count == 0) return;
             var s = new GameObject("ItachiEphemeralServer").AddComponent<EphemeralServer>();
             s.caster = caster;
             s.t0 = Time.fixedTime;
             // One crit roll per cast, shared by every shuriken.
             s.crit = caster.RollCrit();
-            s.nShur = Eph.ShurikenPer(hits.Count);
+            s.nShur = Eph.ShurikenPer(watchers.Count);
             // A positive seed below 2^20; each group's lure gets seed + group index * 977.
             s.seed = UnityEngine.Random.Range(1, 1 << 20);
-            s.Setup(hits);
+            s.Setup(watchers);
         }
 
         sealed class Victim
@@ -82,7 +82,7 @@ namespace ItachiMod
             public float yaw;
             public GameObject lure;
             public HurtBox hb;
-            public readonly List<Victim> v = new List<Victim>();
+            public readonly List<Victim> members = new List<Victim>();
         }
 
         void Setup(List<CharacterBody> list)
@@ -96,13 +96,13 @@ namespace ItachiMod
                 foreach (var cand in groups)
                 {
                     // Distance is taken to the group's first member, not its centre.
-                    float d = (cand.v[0].b.corePosition - b.corePosition).magnitude;
+                    float d = (cand.members[0].b.corePosition - b.corePosition).magnitude;
                     if (d < best) { best = d; g = cand; }
                 }
                 // Once MaxFigures groups exist, a distant victim joins the nearest group anyway.
                 if (g == null || (best > Eph.GroupRadius && groups.Count < Eph.MaxFigures)) { g = new Group(); groups.Add(g); }
                 vv.group = groups.IndexOf(g);
-                g.v.Add(vv);
+                g.members.Add(vv);
                 victims.Add(vv);
                 if (b.master)
                     foreach (var ai in b.master.GetComponents<RoR2.CharacterAI.BaseAI>())
@@ -122,31 +122,31 @@ namespace ItachiMod
             {
                 var g = groups[gi];
                 Vector3 c = Vector3.zero;
-                foreach (var vv in g.v) c += vv.b.footPosition;
+                foreach (var vv in g.members) c += vv.b.footPosition;
                 // Never zero: a group is only created when a victim is added to it.
-                c /= g.v.Count;
+                c /= g.members.Count;
                 if (Combat.TryGround(c + Vector3.up * 0.5f, 80f, out var gp)) c = gp;
                 float radius = 0f;
-                foreach (var vv in g.v)
+                foreach (var vv in g.members)
                 {
                     var p = vv.b.footPosition; p.y = c.y;
                     radius = Mathf.Max(radius, (p - c).magnitude + Eph.Size(vv.b) * 0.5f);
                 }
                 // Try spots toward the caster first, alternating sides per group, then sideways and behind.
-                var car = caster.footPosition - c; car.y = 0f;
-                if (car.sqrMagnitude < 0.01f) car = Vector3.forward;
-                car.Normalize();
+                var toCaster = caster.footPosition - c; toCaster.y = 0f;
+                if (toCaster.sqrMagnitude < 0.01f) toCaster = Vector3.forward;
+                toCaster.Normalize();
                 // Odd and even groups lean to opposite sides, so neighbouring figures tend not to
                 // stand in the same spot.
-                var lat = Vector3.Cross(Vector3.up, car) * (gi % 2 == 0 ? 1f : -1f);
+                var lat = Vector3.Cross(Vector3.up, toCaster) * (gi % 2 == 0 ? 1f : -1f);
                 var spot = c;
                 bool clear = false;
                 float gap = (caster.footPosition - c).magnitude;
                 // The pull is at least 1.5 and stops 5 short of the caster; radius 3 and gap 20
                 // give max(5, 9) = 9, and a gap of 5 gives 1.5.
                 float pull = Mathf.Clamp(Mathf.Max(radius + 2f, gap * 0.45f), 1.5f, Mathf.Max(1.5f, gap - 5f));
-                foreach (var dir in new[] { (car * 0.85f + lat * 0.5f).normalized, (car * 0.85f - lat * 0.5f).normalized,
-                        lat, -lat, (-car * 0.85f + lat * 0.5f).normalized })
+                foreach (var dir in new[] { (toCaster * 0.85f + lat * 0.5f).normalized, (toCaster * 0.85f - lat * 0.5f).normalized,
+                        lat, -lat, (-toCaster * 0.85f + lat * 0.5f).normalized })
                 {
                     var cand = c + dir * pull;
                     // Skip a spot behind a wall.
@@ -162,7 +162,7 @@ namespace ItachiMod
                 g.yaw = offV.sqrMagnitude > 0.01f ? Quaternion.LookRotation(offV).eulerAngles.y : 0f;
                 // One lure per group.
                 g.lure = IllusionLure.ServerSpawn(caster, g.spot, g.yaw, seed + gi * 977, nShur,
-                    g.v.Select(x => x.b).ToArray());
+                    g.members.Select(x => x.b).ToArray());
                 var lc = g.lure ? g.lure.GetComponent<CharacterBody>() : null;
                 g.hb = lc ? lc.mainHurtBox : null;
             }

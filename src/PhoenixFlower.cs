@@ -199,17 +199,17 @@ namespace ItachiMod
     // Katon: on cast, 55% of the time, a voice line. Cooldown 5s per character.
     public static class KatonVoice
     {
-        private static readonly System.Collections.Generic.Dictionary<int, float> last = new Dictionary<int, float>();
+        private static readonly Dictionary<int, float> last = new Dictionary<int, float>();
         public static void Try(RoR2.CharacterBody b)
         {
             if (!b) return;
             int id = b.GetInstanceID();
             last.TryGetValue(id, out float l);
-            if (Time.time - l < VQ_PENDING_GUARD || Random.value > 0.55f) return;
+            if (Time.time - l < Cooldown || Random.value > 0.55f) return;
             // The cooldown starts only if the voice actually played.
             if (Snd.Voice(b, "Katon", 1.1f, false, -1, false)) last[id] = Time.time;
         }
-        private const float VQ_PENDING_GUARD = 5f;
+        private const float Cooldown = 5f;
     }
 
     // Phoenix volley: per-flame quadratic bezier from the launch direction to the target,
@@ -225,13 +225,13 @@ namespace ItachiMod
         {
             public Vector3 p, v, pPrev, spPrev, rp, rsp, p0, dir0, lastGoal;
             public float speed, turn, age, life, sSpeed0, u = 0f;
-            public bool hadTarget;     // this flame touched its target before losing track
+            public bool hadTarget;     // the target was alive on some tick, so lastGoal holds its last position
             public RoR2.HurtBox target; public Vector3 aimPt;
             public bool burst, dead;
             public readonly List<Vector3> path = new List<Vector3>();
             public Vector3 sp, sv, sweepFrom;
             public bool sFree, sDone, hasSweepFrom; public int sIdx = -1; public float sAge, sFreeT, sStuckT = -1f, burstAt = -1f;
-            public Transform vis, core, tongueA, tongueB, star; public TrailRenderer trail; public Light light;
+            public Transform vis; public Light light;
             public Transform sVis;
         }
         private readonly List<Flame> flames = new List<Flame>();
@@ -278,13 +278,12 @@ namespace ItachiMod
 
         private void Build(Flame f, int i)
         {
-            var in_ = new GameObject("flame" + i); in_.transform.SetParent(transform, false);
-            in_.transform.position = f.p; f.vis = in_.transform;
-            var lg = new GameObject("light"); lg.transform.SetParent(in_.transform, false);
+            var flameGo = new GameObject("flame" + i); flameGo.transform.SetParent(transform, false);
+            flameGo.transform.position = f.p; f.vis = flameGo.transform;
+            var lg = new GameObject("light"); lg.transform.SetParent(flameGo.transform, false);
             f.light = lg.AddComponent<Light>(); f.light.type = LightType.Point; f.light.range = 3.6f;
             f.light.intensity = 1.4f; f.light.color = new Color(1f, .55f, .2f); f.light.shadows = LightShadows.None;
-            var dmat = (Material)null;
-            var steel = ItachiFx.ShurikenMesh(out dmat);
+            var steel = ItachiFx.ShurikenMesh(out var dmat);
             var sobj = new GameObject("shuriken" + i); sobj.transform.SetParent(transform, false);
             var sf = sobj.AddComponent<MeshFilter>(); sf.sharedMesh = steel;
             var sr = sobj.AddComponent<MeshRenderer>();
@@ -315,7 +314,7 @@ namespace ItachiMod
                     // aimPt.
                     float dist = (goal - f.p0).magnitude;
                     Vector3 ctrl = f.p0 + f.dir0 * (dist * CtrlFrac);
-                    // u advances at constant arc speed: |B'(u)| = 2(1-u)|C-p0| + 2u|P3-C|
+                    // u advances at constant arc speed: B'(u) = 2(1-u)(C-p0) + 2u(goal-C)
                     Vector3 dBdu = 2f * (1f - f.u) * (ctrl - f.p0) + 2f * f.u * (goal - ctrl);
                     // Dividing by |B'(u)| keeps each step near speed*dt in metres whatever the
                     // curve's shape: at speed 40 and dt 0.02 a flame moves about 0.8 m per tick.
