@@ -42,7 +42,7 @@ namespace ItachiMod
 
         public void Wear(int skin) => Rigs.Wear(rig, skin);
         public Vector3 Dir { get; private set; }
-        public Vector3 TipNow => katana ? katana.position + katana.forward * 0.86f * Scale : Tip;   // tip follows its own weapon
+        public Vector3 TipNow => katana ? katana.position + katana.forward * NightFx.KatanaLength * Scale : Tip;   // tip follows its own weapon
         public Vector3 Chest => root ? root.transform.position + Vector3.up * 1.15f * Scale : Feet;
 
         // Cached per source material.
@@ -156,7 +156,7 @@ namespace ItachiMod
 
             // Fixed shoulder, then the arm is solved to reach the fixed tip; feet are wherever the
             // shoulder stands.
-            float dist = (Reach + GripGap + 0.86f) * Scale;
+            float dist = (Reach + GripGap + NightFx.KatanaLength) * Scale;
             var anchor = Anchor * Scale;
             root.transform.localScale = Vector3.one * Scale;
             // Height is clamped to half the reach so the square root below stays real, e.g. dist
@@ -195,11 +195,11 @@ namespace ItachiMod
 
             // The wrist target sits one blade length plus grip gap short of the tip, pulled back
             // by Travel until s reaches 1; capping s at 1.06 pushes it 0.047 m past at scale 1.
-            var tipNow = Tip - Dir * ((0.86f + GripGap) * Scale) - Dir * (Travel * Scale * (1f - Mathf.Min(s, 1.06f)));
+            var wristTarget = Tip - Dir * ((NightFx.KatanaLength + GripGap) * Scale) - Dir * (Travel * Scale * (1f - Mathf.Min(s, 1.06f)));
             if (upper && fore && hand)
             {
                 var pole = right * PoleX + Vector3.up * PoleY + fwd * PoleZ;
-                TwoBone(upper, fore, hand, tipNow, pole);
+                TwoBone(upper, fore, hand, wristTarget, pole);
 
                 // Hold the blade's length along the grip line, palm on the grip.
                 if (k1 && k4)

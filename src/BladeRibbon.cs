@@ -17,12 +17,12 @@ namespace ItachiMod
         /// </summary>
         static readonly List<BladeRibbon> pool = new List<BladeRibbon>();
 
-        struct S
+        struct EdgeSample
         {
-            public Vector3 a, b;
-            public float t, life;
+            public Vector3 inner, outer;
+            public float born, life;
         }
-        readonly List<S> pts = new List<S>();
+        readonly List<EdgeSample> pts = new List<EdgeSample>();
         readonly List<Vector3> vs = new List<Vector3>();
         readonly List<Vector2> uv = new List<Vector2>();
         readonly List<int> tri = new List<int>();
@@ -49,8 +49,8 @@ namespace ItachiMod
                 for (int x = 0; x < 64; x++)
                 {
                     float cx = x / 63f, cy = y / 63f;
-                    // The outer edge is brightest, from a v⁴ ramp plus a band near 0.8–0.93, and
-                    // the last 5% fades to the rim. The u^2.2 streak dims the oldest end.
+                    // The outer edge is brightest, from a v⁴ ramp plus a smooth step up from 0.8 to
+                    // 0.93, and the last 5% fades to the rim. The u^2.2 streak dims the oldest end.
                     float mask = (Mathf.Pow(cy, 4f) * 0.75f + Step(0.80f, 0.93f, cy) * 0.25f)
                                * (1f - Step(0.95f, 1f, cy));
                     float streak = Mathf.Pow(cx, 2.2f);
@@ -98,7 +98,7 @@ namespace ItachiMod
 
         public void Add(Vector3 inner, Vector3 outer, float life)
         {
-            pts.Add(new S { a = inner, b = outer, t = Time.time, life = life });
+            pts.Add(new EdgeSample { inner = inner, outer = outer, born = Time.time, life = life });
             // At most 160 points are kept; the oldest is dropped first.
             if (pts.Count > 160) pts.RemoveAt(0);
             lastAdd = Time.time;
@@ -116,7 +116,7 @@ namespace ItachiMod
             builtFrame = Time.frameCount;
             float now = Time.time;
             // Each point expires by its own lifetime.
-            pts.RemoveAll(p => now - p.t >= p.life);
+            pts.RemoveAll(p => now - p.born >= p.life);
             vs.Clear(); uv.Clear(); tri.Clear();
             mesh.Clear();
 
@@ -128,7 +128,7 @@ namespace ItachiMod
             for (int i = 0; i < n; i++)
             {
                 var p = pts[i];
-                vs.Add(p.a); vs.Add(p.b);
+                vs.Add(p.inner); vs.Add(p.outer);
                 // u runs from 0 at the oldest point to 1 at the newest. v is 0 on the inner edge
                 // and 1 on the outer.
                 float u = i / (float)(n - 1);
@@ -150,8 +150,8 @@ namespace ItachiMod
             float life = pts[n - 1].life;
             // Brightness stays full for life × (1 − FadeTail) after the last Add, then falls
             // linearly. With a life of 0.1, it is full for 0.045 s and dark at 0.1 s.
-            float lit = now - lastAdd;
-            float f = Bright * Mathf.Clamp01(1f - Mathf.Max(0f, lit - life * (1f - FadeTail))
+            float sinceAdd = now - lastAdd;
+            float f = Bright * Mathf.Clamp01(1f - Mathf.Max(0f, sinceAdd - life * (1f - FadeTail))
                                             / Mathf.Max(0.001f, life * FadeTail));
             mpb.SetColor("_TintColor", new Color(0.93f, 0.96f, 1f, f));
             mr.SetPropertyBlock(mpb);

@@ -69,17 +69,17 @@ namespace ItachiMod
 
         private void Tick()
         {
-            var a = Time.time - t0;
-            var grow = Mathf.Clamp01(a / 0.45f);
+            var age = Time.time - t0;
+            var grow = Mathf.Clamp01(age / 0.45f);
             // Alpha ramps down over the last 0.5 s. With life 3, alpha is 0.5 at 2.75 s.
-            var shrink = Mathf.Clamp01((life - a) / 0.5f);
-            if (a > life) { Destroy(gameObject); return; }
+            var alpha = Mathf.Clamp01((life - age) / 0.5f);
+            if (age > life) { Destroy(gameObject); return; }
             // Ease-out growth to full Length at 0.45 s. At grow 0.5, len is 0.75 × 0.06 = 0.045.
             var len = Length * grow * (2f - grow);
             strip.localPosition = Vector3.down * len * 0.5f;
             // A floor of 0.002 keeps the scale nonzero at the first tick.
             strip.localScale = new Vector3(Width, Mathf.Max(0.002f, len), 1f);
-            mpb.SetColor("_TintColor", new Color(0.42f, 0f, 0.03f, shrink));
+            mpb.SetColor("_TintColor", new Color(0.42f, 0f, 0.03f, alpha));
             r.SetPropertyBlock(mpb);
         }
     }

@@ -147,8 +147,8 @@ namespace ItachiMod
                             Vector2 next = new Vector2(Mathf.Cos(ang + 0.5f), Mathf.Sin(ang + 0.5f)) * 0.48f;
                             // The tail sits 60% of the way from the head toward a point 0.5 rad
                             // further round the same 0.48 radius.
-                            float dt = Vector2.Distance(new Vector2(dx, dy), Vector2.Lerp(head, next, 0.6f));
-                            float tail = Mathf.Clamp01((0.07f - dt) / 0.03f);
+                            float dTail = Vector2.Distance(new Vector2(dx, dy), Vector2.Lerp(head, next, 0.6f));
+                            float tail = Mathf.Clamp01((0.07f - dTail) / 0.03f);
                             float m = Mathf.Max(blob, tail);
                             if (m > 0f) { k = Color.Lerp(k, new Color(0.05f, 0.01f, 0.02f), m); a = Mathf.Max(a, m); }
                         }
@@ -198,10 +198,10 @@ namespace ItachiMod
 
         sealed class Marks : MonoBehaviour
         {
-            sealed class M
+            sealed class Mark
             {
-                public CharacterBody b;
-                public Transform t, g;
+                public CharacterBody body;
+                public Transform sigil, glow;
                 public Renderer r, gr;
                 public float born;
                 public MaterialPropertyBlock mpb;
@@ -211,8 +211,8 @@ namespace ItachiMod
             /// Mark objects are pooled. Released ones go to free and are reused before Make creates
             /// new ones.
             /// </summary>
-            readonly List<M> live = new List<M>();
-            readonly Stack<M> free = new Stack<M>();
+            readonly List<Mark> live = new List<Mark>();
+            readonly Stack<Mark> free = new Stack<Mark>();
             float scan;
             public static int Shown;
 
@@ -227,16 +227,16 @@ namespace ItachiMod
                     foreach (CharacterBody b in CharacterBody.readOnlyInstancesList)
                     {
                         // A body already in live is skipped, so each body shows at most one mark.
-                        if (!b || !b.HasBuff(Deceived) || live.Exists(x => x.b == b))
+                        if (!b || !b.HasBuff(Deceived) || live.Exists(x => x.body == b))
                             continue;
                         // At most 40 marks are shown. Extra deceived bodies wait for a later scan.
                         if (live.Count >= 40)
                             break;
-                        M m = free.Count > 0 ? free.Pop() : Make();
-                        m.b = b;
+                        Mark m = free.Count > 0 ? free.Pop() : Make();
+                        m.body = b;
                         m.born = Time.time;
-                        m.t.gameObject.SetActive(true);
-                        m.g.gameObject.SetActive(true);
+                        m.sigil.gameObject.SetActive(true);
+                        m.glow.gameObject.SetActive(true);
                         live.Add(m);
                     }
                 }
@@ -247,19 +247,19 @@ namespace ItachiMod
                 // The loop walks backwards so that RemoveAt does not skip the next entry.
                 for (int i = live.Count - 1; i >= 0; i--)
                 {
-                    M m = live[i];
+                    Mark m = live[i];
                     // A mark is released when its body is gone, loses the buff, has no health
                     // component or is dead.
-                    if (!m.b || !m.b.HasBuff(Deceived) || !m.b.healthComponent || !m.b.healthComponent.alive)
+                    if (!m.body || !m.body.HasBuff(Deceived) || !m.body.healthComponent || !m.body.healthComponent.alive)
                     {
-                        m.b = null;
-                        m.t.gameObject.SetActive(false);
-                        m.g.gameObject.SetActive(false);
+                        m.body = null;
+                        m.sigil.gameObject.SetActive(false);
+                        m.glow.gameObject.SetActive(false);
                         live.RemoveAt(i);
                         free.Push(m);
                         continue;
                     }
-                    Bounds bb = Eph.Bounds(m.b);
+                    Bounds bb = Eph.Bounds(m.body);
                     // For example, a body 2 wide gives 0.22. The size is clamped to the range 0.18
                     // to 0.42.
                     float size = Mathf.Clamp(bb.size.x * 0.11f, 0.18f, 0.42f);
@@ -268,31 +268,31 @@ namespace ItachiMod
                     // shrinks from 1.6× to 1× its size.
                     float fade = Mathf.Clamp01((Time.time - m.born) / 0.15f);
                     float pulse = 1f + 0.08f * Mathf.Sin(Time.time * 6f);
-                    m.t.position = pos;
-                    m.g.position = pos;
+                    m.sigil.position = pos;
+                    m.glow.position = pos;
                     if (cam)
                     {
                         // The sigil faces the camera and spins at 40° per second. The glow only
                         // faces the camera.
-                        m.t.rotation = cam.transform.rotation * Quaternion.Euler(0f, 0f, Time.time * 40f);
-                        m.g.rotation = cam.transform.rotation;
+                        m.sigil.rotation = cam.transform.rotation * Quaternion.Euler(0f, 0f, Time.time * 40f);
+                        m.glow.rotation = cam.transform.rotation;
                     }
-                    m.t.localScale = Vector3.one * size * pulse * Mathf.Lerp(1.6f, 1f, fade);
-                    m.g.localScale = Vector3.one * size * 1.3f;
+                    m.sigil.localScale = Vector3.one * size * pulse * Mathf.Lerp(1.6f, 1f, fade);
+                    m.glow.localScale = Vector3.one * size * 1.3f;
                     // Only the sigil gets the per-mark alpha. The glow keeps its material tint.
                     m.mpb.SetColor("_TintColor", new Color(1f, 1f, 1f, fade * 0.85f));
                     m.r.SetPropertyBlock(m.mpb);
                 }
             }
 
-            M Make()
+            Mark Make()
             {
                 GameObject mark = Fx.Quad(transform, MarkMat, "ItachiDeceivedMark");
                 GameObject glow = Fx.Quad(transform, MarkGlow, "ItachiDeceivedGlow");
-                return new M
+                return new Mark
                 {
-                    t = mark.transform,
-                    g = glow.transform,
+                    sigil = mark.transform,
+                    glow = glow.transform,
                     r = mark.GetComponent<Renderer>(),
                     gr = glow.GetComponent<Renderer>(),
                     mpb = new MaterialPropertyBlock()

@@ -31,28 +31,28 @@ namespace ItachiMod
                     if (eye && iris)
                     {
                         var tex = new Texture2D(eye.width, eye.height, TextureFormat.RGBA32, true);
-                        var a = eye.GetPixels(); var m = iris.GetPixels();
-                        float cl = eye.width * 0.5f, cc = eye.height * 0.5f;
-                        // Disk radius scales with width; a 512-pixel width gives R = 58.
+                        var eyePx = eye.GetPixels(); var irisPx = iris.GetPixels();
+                        float cx = eye.width * 0.5f, cy = eye.height * 0.5f;
+                        // Disk radius scales with width; eyePx 512-pixel width gives R = 58.
                         float R = eye.width * 0.11328125f;
                         float rm = Mathf.Min(iris.width, iris.height) * 0.48f;
                         for (int y = 0; y < eye.height; y++)
                             for (int x = 0; x < eye.width; x++)
                             {
-                                float px = x - cl, py = y - cc;
+                                float px = x - cx, py = y - cy;
                                 float di = Mathf.Sqrt(px * px + py * py);
                                 if (di > R) continue;
-                                // Maps the disk of radius R onto a circle of radius rm around the
+                                // Maps the disk of radius R onto eyePx circle of radius rm around the
                                 // iris texture's center.
                                 int mx = Mathf.Clamp((int)(iris.width * 0.5f + px / R * rm), 0, iris.width - 1);
                                 int my = Mathf.Clamp((int)(iris.height * 0.5f + py / R * rm), 0, iris.height - 1);
-                                var c = m[my * iris.width + mx];
+                                var c = irisPx[my * iris.width + mx];
                                 // Soft edge over the outer 2.5 pixels of the disk.
                                 float fade = Mathf.Clamp01((R - di) / 2.5f);
-                                a[y * eye.width + x] = Color.Lerp(a[y * eye.width + x], new Color(c.r, c.g, c.b, 1f), c.a * fade);
+                                eyePx[y * eye.width + x] = Color.Lerp(eyePx[y * eye.width + x], new Color(c.r, c.g, c.b, 1f), c.a * fade);
                             }
                         // Apply(true) rebuilds the mipmaps the texture was created with.
-                        tex.SetPixels(a); tex.Apply(true); tex.wrapMode = TextureWrapMode.Repeat;
+                        tex.SetPixels(eyePx); tex.Apply(true); tex.wrapMode = TextureWrapMode.Repeat;
                         mat.mainTexture = tex;
                     }
                 }

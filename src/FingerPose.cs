@@ -24,14 +24,14 @@ namespace ItachiMod
         static Dictionary<string, Quaternion> fist, rest;
         CharVisual v;
         float t0, until;
-        Transform[] cb, sb;
+        Transform[] closedBones, straightBones;
         bool glinted;
 
         public static void Raise(CharVisual v, float seconds)
         {
             if (!v) return;
             // The component is reused on repeat raises, so a new raise restarts the fade-in and
-            // extends the hold.
+            // resets the hold.
             var c = v.GetComponent<FingerPose>() ?? v.gameObject.AddComponent<FingerPose>();
             c.v = v;
             c.t0 = Time.time;
@@ -92,29 +92,29 @@ namespace ItachiMod
             if (left <= -0.2f) { enabled = false; return; }
             // The weight rises 0 to 1 over the first 0.08 s and falls 1 to 0 over the 0.2 s after
             // the end; 0.04 s in gives 0.5.
-            float j = Mathf.Clamp01(hold / 0.08f) * Mathf.Clamp01((left + 0.2f) / 0.2f);
+            float weight = Mathf.Clamp01(hold / 0.08f) * Mathf.Clamp01((left + 0.2f) / 0.2f);
 
             Load();
             // Bones are looked up once; one missing then is skipped on every frame.
-            if (cb == null)
+            if (closedBones == null)
             {
-                cb = Closed.Select(s => v.Bone(s)).ToArray();
-                sb = Straight.Select(s => v.Bone(s)).ToArray();
+                closedBones = Closed.Select(s => v.Bone(s)).ToArray();
+                straightBones = Straight.Select(s => v.Bone(s)).ToArray();
             }
             // Written late, after the animation has posed the hand.
-            for (int i = 0; i < cb.Length; i++)
-                if (cb[i] && fist.TryGetValue(Closed[i], out var q))
-                    cb[i].localRotation = Quaternion.Slerp(cb[i].localRotation, q, j);
-            for (int i = 0; i < sb.Length; i++)
-                if (sb[i] && rest.TryGetValue(Straight[i], out var q))
-                    sb[i].localRotation = Quaternion.Slerp(sb[i].localRotation, q, j);
+            for (int i = 0; i < closedBones.Length; i++)
+                if (closedBones[i] && fist.TryGetValue(Closed[i], out var q))
+                    closedBones[i].localRotation = Quaternion.Slerp(closedBones[i].localRotation, q, weight);
+            for (int i = 0; i < straightBones.Length; i++)
+                if (straightBones[i] && rest.TryGetValue(Straight[i], out var q))
+                    straightBones[i].localRotation = Quaternion.Slerp(straightBones[i].localRotation, q, weight);
 
             // A glint, once, just past the straightened fingertip
-            if (!glinted && hold >= 0.12f && sb.Length > 2 && sb[2])
+            if (!glinted && hold >= 0.12f && straightBones.Length > 2 && straightBones[2])
             {
                 glinted = true;
                 // The fingertip point is pushed out by 0.8 of the last finger segment's length.
-                var gp = sb[2].position + (sb[2].position - sb[1].position) * 0.8f;
+                var gp = straightBones[2].position + (straightBones[2].position - straightBones[1].position) * 0.8f;
                 ItachiFx.Quad(AmaFx.GlintMat, gp, 0.5f, 0.32f, 90f, 1.2f, 0f, new Vector2(1f, 0.1f), 1.4f);
                 ItachiFx.Quad(AmaFx.GlintMat, gp, 0.55f, 0.32f, 0f, 1.2f, 0f, new Vector2(1f, 0.1f), 1.4f);
                 ItachiFx.Quad(AmaFx.GlintMat, gp, 0.16f, 0.3f, 0f, 1.1f, 0f, null, 1.3f);

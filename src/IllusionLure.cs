@@ -143,10 +143,10 @@ namespace ItachiMod
             l.serverBorn = Time.time;
             // Throws if victims is null; every entry must be non-null.
             l.victimIds = victims.Select(v => v.netId).ToArray();
-            TeamComponent at = o.GetComponent<TeamComponent>();
-            if (at && caster.teamComponent)
+            TeamComponent team = o.GetComponent<TeamComponent>();
+            if (team && caster.teamComponent)
             {
-                at.teamIndex = caster.teamComponent.teamIndex;
+                team.teamIndex = caster.teamComponent.teamIndex;
             }
             CharacterDirection dir = o.GetComponent<CharacterDirection>();
             if (dir)

@@ -22,14 +22,14 @@ namespace ItachiMod
         public static uint Sfx(string key, GameObject at)
         {
             // add the prefix only when the key doesn't already have it
-            // (voice keys go through Voice(), which adds "V_")
+            // (voice keys go through Voice(), which adds "V_", or "VE_" for English)
             if (key != null && !key.StartsWith("S_"))
                 key = "S_" + key;
             // With no GameObject nothing is posted, and the id is 0.
-            var id = at ? (uint)AkSoundEngine.PostEvent("Play_Itachi_" + key, at) : 0u;
+            var id = at ? AkSoundEngine.PostEvent("Play_Itachi_" + key, at) : 0u;
             Combat.Trace?.Invoke("SFX Play_Itachi_" + key + " playingId=" + id +
                 " rt=" + Time.realtimeSinceStartup.ToString("0.000"));
-            return (uint)id;
+            return id;
         }
 
         // "Shinranzen" to "Play_Itachi_V_Shinranzen" — the voice lines are
@@ -62,7 +62,7 @@ namespace ItachiMod
             var lang = VoiceLoadout.Get(body);
             bool eng = lang == VoiceLoadout.Lang.English;
             var ev = "Play_Itachi_" + (eng ? "VE_" : "V_") + key;
-            var pid = AkSoundEngine.PostEvent(ev, body.gameObject, 1048576u, (AkCallbackManager.EventCallback)null, null);
+            var pid = AkSoundEngine.PostEvent(ev, body.gameObject, (uint)AkCallbackType.AK_EnableGetSourcePlayPosition, (AkCallbackManager.EventCallback)null, null);
             // The slot is claimed for length seconds whether or not the post returned an id.
             s.until = now + length;
             s.prio = prio;
@@ -103,8 +103,8 @@ namespace ItachiMod
     public sealed class VoiceProbe : MonoBehaviour
     {
         public float ShowerReadyAt;
-        private sealed class W { public string ev; public uint id; public float postT; }
-        private readonly System.Collections.Generic.List<W> watch = new System.Collections.Generic.List<W>();
+        private sealed class WatchedLine { public string ev; public uint id; public float postT; }
+        private readonly List<WatchedLine> watch = new List<WatchedLine>();
         private uint showerPending;
         private float showerPendingUntil, showerLen;
 
@@ -116,7 +116,7 @@ namespace ItachiMod
         public static void Watch(CharacterBody b, string ev, uint id)
         {
             var p = For(b);
-            if (p && id != 0) p.watch.Add(new W { ev = ev, id = id, postT = Time.time });
+            if (p && id != 0) p.watch.Add(new WatchedLine { ev = ev, id = id, postT = Time.time });
         }
         // the shower gate arms only once the line's audio is proven to have
         // started — so it runs from when the line really began, and a line
