@@ -55,7 +55,7 @@ namespace ItachiMod
         /// VColMode is read when a material is built, so changing it affects only materials made
         /// afterwards.
         /// </summary>
-        static void NoVertexColour(Material m)
+        static void ApplyVertexColourMode(Material m)
         {
             if (VColMode == 1)
             {
@@ -83,7 +83,7 @@ namespace ItachiMod
             m.renderQueue = queue;
             m.SetInt("_Cull", cull);
             m.SetColor("_TintColor", new Color(0f, 0f, 0f, 1f));
-            NoVertexColour(m);
+            ApplyVertexColourMode(m);
             return m;
         }
 
@@ -112,7 +112,7 @@ namespace ItachiMod
             m.renderQueue = queue;
             m.SetInt("_Cull", cull);
             m.SetColor("_TintColor", new Color(.5f, .5f, .5f, 1));
-            NoVertexColour(m);
+            ApplyVertexColourMode(m);
             return m;
         }
 
@@ -126,7 +126,7 @@ namespace ItachiMod
             m.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.DstColor);
             m.renderQueue = queue;
             m.SetInt("_Cull", cull);
-            NoVertexColour(m);
+            ApplyVertexColourMode(m);
             return m;
         }
 
@@ -198,7 +198,7 @@ namespace ItachiMod
                 grain = new Texture2D(64, 256, TextureFormat.RGBA32, true);
                 // Fixed seeds make every procedural texture identical on every run.
                 var px = new Color[64 * 256]; var rnd = new System.Random(23);
-                var p = new float[64]; for (int x = 0; x < 64; p[x] = (float)rnd.NextDouble(), x++) { }
+                var p = new float[64]; for (int x = 0; x < 64; x++) p[x] = (float)rnd.NextDouble();
                 // Indices can repeat, so up to five columns carry rust.
                 var rust = new float[64]; for (int r = 0; r < 5; r++) rust[rnd.Next(64)] = 1f;
                 for (int y = 0; y < 256; y++)
@@ -223,7 +223,7 @@ namespace ItachiMod
             get
             {
                 if (katana != null) return katana;
-                var b = new MB();
+                var b = new MeshBuilder();
                 // blade cross-section at station u (0 = grip end, 1 = tip)
                 Vector3[] Section(float u)
                 {
@@ -233,7 +233,7 @@ namespace ItachiMod
                     float th = .014f * (u < .88f ? 1f : Mathf.Lerp(1f, 0.15f, (u - .88f) / .12f));
                     // The u² term lifts the spine toward the tip and gives the blade its curve. At
                     // the tip it rises by .022.
-                    float cy = .022f * u * u + (u < .88f ? .028f : .028f);
+                    float cy = .022f * u * u + .028f;
                     // The pentagon runs spine left, spine right, shoulder right, edge, shoulder
                     // left.
                     return new[] { new Vector3(-th * .5f, cy, z), new Vector3(th * .5f, cy, z),
@@ -247,15 +247,15 @@ namespace ItachiMod
                     var a0 = Section(u0); var a1 = Section(u1);
                     // A point below the spine inside the blade, so Quad turns every side face
                     // outward.
-                    var inside = new Vector3(0f, .022f * u0 * u0 + .056f * 0 + .028f - .0224f,
+                    var inside = new Vector3(0f, .022f * u0 * u0 + .028f - .0224f,
                                              (u0 + u1) * .5f * KatanaLength);
                     for (int k = 0; k < 5; k++)
                     {
                         // The last side wraps from vertex 4 back to 0.
-                        int L = (k + 1) % 5;
+                        int next = (k + 1) % 5;
                         // U runs along the blade, and V steps around the section in fifths.
-                        b.Quad(a0[k], a0[L], a1[L], a1[k], inside, 0, new Vector2(u0, k / 5f), new Vector2(u0, L / 5f),
-                               new Vector2(u1, L / 5f), new Vector2(u1, k / 5f));
+                        b.Quad(a0[k], a0[next], a1[next], a1[k], inside, 0, new Vector2(u0, k / 5f), new Vector2(u0, next / 5f),
+                               new Vector2(u1, next / 5f), new Vector2(u1, k / 5f));
                     }
                 }
                 // closed elliptic prism along z, on the fitting submesh
@@ -263,18 +263,18 @@ namespace ItachiMod
                 {
                     var ca = new Vector3(0, cy, z0); var cb = new Vector3(0, cy, z1);
                     // The prism's mid-axis point turns the side walls outward.
-                    var k2 = (ca + cb) * .5f;
+                    var axisMid = (ca + cb) * .5f;
                     for (int k = 0; k < sides; k++)
                     {
                         float t0 = k * Mathf.PI * 2f / sides, t1 = (k + 1) * Mathf.PI * 2f / sides;
                         var p0 = new Vector3(Mathf.Cos(t0) * rx, cy + Mathf.Sin(t0) * ry, 0f);
                         var p1 = new Vector3(Mathf.Cos(t1) * rx, cy + Mathf.Sin(t1) * ry, 0f);
-                        b.Quad(p0 + Vector3.forward * z0, p1 + Vector3.forward * z0, p1 + Vector3.forward * z1, p0 + Vector3.forward * z1, k2, 1, Vector2.zero, Vector2.right, Vector2.one, Vector2.up);
+                        b.Quad(p0 + Vector3.forward * z0, p1 + Vector3.forward * z0, p1 + Vector3.forward * z1, p0 + Vector3.forward * z1, axisMid, 1, Vector2.zero, Vector2.right, Vector2.one, Vector2.up);
                         // Repeating ca makes the quad a triangle. The inside point 1 toward +z
                         // makes the z0 cap face −z.
-                        b.Quad(ca, p0 + Vector3.forward * z0, p1 + Vector3.forward * z0, ca, k2 + Vector3.forward * 1f, 1, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+                        b.Quad(ca, p0 + Vector3.forward * z0, p1 + Vector3.forward * z0, ca, axisMid + Vector3.forward, 1, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
                         // The inside point 1 toward −z makes the z1 cap face +z.
-                        b.Quad(cb, p0 + Vector3.forward * z1, p1 + Vector3.forward * z1, cb, k2 - Vector3.forward * 1f, 1, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
+                        b.Quad(cb, p0 + Vector3.forward * z1, p1 + Vector3.forward * z1, cb, axisMid - Vector3.forward, 1, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
                     }
                 }
                 // guard, then grip
@@ -304,7 +304,7 @@ namespace ItachiMod
 
         public static Mesh CrossMesh(float postH, float beamW, float beamY, float sec)
         {
-            var b = new MB();
+            var b = new MeshBuilder();
             b.Box(new Vector3(0, postH * .5f, 0), new Vector3(sec * .5f, postH * .5f, sec * .42f), 0, .5f);
             b.Box(new Vector3(0, beamY, 0), new Vector3(beamW * .5f, sec * .46f, sec * .4f), 0, .5f);
             return b.Build("ItachiCross", 1);
@@ -411,13 +411,13 @@ namespace ItachiMod
                 var px = new Color[512 * 256];
                 const int gx = 24, gy = 20, gx2 = 48, gy2 = 40;
                 // gy + 1 rows give every cell an upper edge, while columns wrap instead.
-                var lat = new float[gx * (gy + 1)];
-                var lon = new float[gx2 * (gy2 + 1)];
+                var coarse = new float[gx * (gy + 1)];
+                var fine = new float[gx2 * (gy2 + 1)];
                 var rnd = new System.Random(11);
                 for (int i = 0; i < gx; i++)
-                    for (int j = 0; j <= gy; j++) lat[i * (gy + 1) + j] = (float)rnd.NextDouble();
+                    for (int j = 0; j <= gy; j++) coarse[i * (gy + 1) + j] = (float)rnd.NextDouble();
                 for (int i = 0; i < gx2; i++)
-                    for (int j = 0; j <= gy2; j++) lon[i * (gy2 + 1) + j] = (float)rnd.NextDouble();
+                    for (int j = 0; j <= gy2; j++) fine[i * (gy2 + 1) + j] = (float)rnd.NextDouble();
                 Color core = new Color(.62f, .035f, .04f), deep = new Color(.3f, .008f, .022f),
                       abyss = new Color(.035f, 0f, .01f), scrim = new Color(.012f, 0f, .004f);
                 float Noise(float u, float v)
@@ -428,16 +428,16 @@ namespace ItachiMod
                     // Columns wrap, so u = 0 and u = 1 read the same lattice and the sky has no
                     // seam in U.
                     i %= gx; int i1 = (i + 1) % gx;
-                    return Mathf.Lerp(Mathf.Lerp(lat[i * (gy + 1) + j], lat[i1 * (gy + 1) + j], fx),
-                                      Mathf.Lerp(lat[i * (gy + 1) + j + 1], lat[i1 * (gy + 1) + j + 1], fx), fy);
+                    return Mathf.Lerp(Mathf.Lerp(coarse[i * (gy + 1) + j], coarse[i1 * (gy + 1) + j], fx),
+                                      Mathf.Lerp(coarse[i * (gy + 1) + j + 1], coarse[i1 * (gy + 1) + j + 1], fx), fy);
                 }
                 float Noise2(float u, float v)
                 {
                     float x = u * gx2, y = Mathf.Clamp(v, 0f, .9999f) * gy2;
                     int i = (int)x, j = (int)y; float fx = Tsk.Smooth(x - i), fy = Tsk.Smooth(y - j);
                     i %= gx2; int i1 = (i + 1) % gx2;
-                    return Mathf.Lerp(Mathf.Lerp(lon[i * (gy2 + 1) + j], lon[i1 * (gy2 + 1) + j], fx),
-                                      Mathf.Lerp(lon[i * (gy2 + 1) + j + 1], lon[i1 * (gy2 + 1) + j + 1], fx), fy);
+                    return Mathf.Lerp(Mathf.Lerp(fine[i * (gy2 + 1) + j], fine[i1 * (gy2 + 1) + j], fx),
+                                      Mathf.Lerp(fine[i * (gy2 + 1) + j + 1], fine[i1 * (gy2 + 1) + j + 1], fx), fy);
                 }
                 for (int j = 0; j < 256; j++)
                     for (int i = 0; i < 512; i++)
@@ -456,8 +456,8 @@ namespace ItachiMod
                         // Wisps only show where noise passes .5 and are full by .64. They are cut
                         // near the horizon, reaching full strength at lat01 ≈ .083, and thinned
                         // toward the zenith to .45 at the top.
-                        float tex = Mathf.SmoothStep(.5f, .64f, n) * Mathf.Clamp01(1.15f - lat01 * .7f) * Mathf.Clamp01(lat01 * 9f + .25f);
-                        c = Color.Lerp(c, scrim, tex * .93f);
+                        float wisps = Mathf.SmoothStep(.5f, .64f, n) * Mathf.Clamp01(1.15f - lat01 * .7f) * Mathf.Clamp01(lat01 * 9f + .25f);
+                        c = Color.Lerp(c, scrim, wisps * .93f);
                         c.a = 1f;
                         px[j * 512 + i] = c;
                     }
@@ -499,7 +499,7 @@ namespace ItachiMod
                     for (int k = 0; k < 32; k++)
                     {
                         // Rings are 33 vertices apart, so c is the same column one ring up.
-                        int a = j * 33 + k, b = a + 1, c = a + 32 + 1, d = c + 1;
+                        int a = j * 33 + k, b = a + 1, c = a + 33, d = c + 1;
                         tris.AddRange(new[] { a, c, b, b, c, d });
                     }
                 sphere = new Mesh { name = "ItachiNightSphere" };
@@ -515,7 +515,7 @@ namespace ItachiMod
         }
         public static Vector3[] SphereNormals;
 
-        // ============================================================================================ FLOOR, PUDDLE
+        // ============================================================================================ FLOOR, HALO
         static Texture2D floorTex, haloTex;
         public static Texture2D FloorTex
         {
@@ -560,7 +560,7 @@ namespace ItachiMod
                         float r = Mathf.Sqrt(u * u + v * v) / .8f;
                         // Alpha is 0 inside r = .86 and reaches 1 at r = 1, since (1 − .86)/.14 =
                         // 1.
-                        float a = r < 1f ? Mathf.Pow(Mathf.Clamp01((r - KatanaLength) / .14f), 2f)
+                        float a = r < 1f ? Mathf.Pow(Mathf.Clamp01((r - .86f) / .14f), 2f)
                                          : Mathf.Pow(Mathf.Clamp01((1.25f - r) / .25f), 1.6f);
                         px[j * 256 + i] = new Color(.03f, 0f, .008f, a);
                     }
@@ -628,7 +628,7 @@ namespace ItachiMod
                 {
                     var v = new List<Vector3>(); var uv = new List<Vector2>(); var tri = new List<int>();
                     var col = new List<Color32>(); // alpha fades only at the very rim
-                    void cf(Vector2 p)
+                    void AddVertex(Vector2 p)
                     {
                         v.Add(new Vector3(p.x, p.y, 0));
                         // Local unit-circle coordinates map onto the moon's disc in MoonTex. For
@@ -638,16 +638,16 @@ namespace ItachiMod
                         // Inside radius .96 the extra 1 saturates alpha to 255. The inner rim at
                         // .955 is opaque, and the outer rim at 1 has alpha 0, so only the thin
                         // outer band fades.
-                        byte co = (byte)(255f * Mathf.Clamp01((1f - rr) / .035f + (rr < .96f ? 1f : 0f)));
-                        col.Add(new Color32(255, 255, 255, co));
+                        byte alpha = (byte)(255f * Mathf.Clamp01((1f - rr) / .035f + (rr < .96f ? 1f : 0f)));
+                        col.Add(new Color32(255, 255, 255, alpha));
                     }
                     // centre, then an inner/outer rim pair per arc step
-                    cf(at);
+                    AddVertex(at);
                     for (int k = 0; k <= 7; k++)
                     {
                         float t = Mathf.Lerp(ang[s], ang[s + 1], k / 7f) * Mathf.Deg2Rad;
-                        cf(new Vector2(Mathf.Cos(t), Mathf.Sin(t)) * .955f);
-                        cf(new Vector2(Mathf.Cos(t), Mathf.Sin(t)));
+                        AddVertex(new Vector2(Mathf.Cos(t), Mathf.Sin(t)) * .955f);
+                        AddVertex(new Vector2(Mathf.Cos(t), Mathf.Sin(t)));
                     }
                     for (int k = 0; k < 7; k++)
                     {
@@ -655,7 +655,7 @@ namespace ItachiMod
                         // is the next step's inner vertex.
                         int o = 1 + k * 2;
                         tri.AddRange(new[] { 0, o + 2, o }); // fan centre
-                        tri.AddRange(new[] { o, o + 2, o + 1, o + 2, o + 2 + 1, o + 1 }); // band
+                        tri.AddRange(new[] { o, o + 2, o + 1, o + 2, o + 3, o + 1 }); // band
                     }
                     var m = new Mesh { name = "ItachiMoonShard" + s };
                     m.SetVertices(v); m.SetUVs(0, uv); m.SetColors(col); m.SetTriangles(tri, 0);
@@ -681,7 +681,8 @@ namespace ItachiMod
             // A segment this short is hidden by zero scale rather than given an undefined axis.
             if (len < 1e-4f) { t.localScale = Vector3.zero; return; }
             axis /= len;
-            // the face normal stays perpendicular to both the segment and the view
+            // the width direction f stays perpendicular to both the segment and the view, so the
+            // strip faces the camera
             Vector3 toCam = cam ? cam.transform.position - mid : Vector3.up;
             Vector3 f = Vector3.Cross(axis, toCam);
             // When the view lies along the segment, world up stands in for the view direction.
@@ -706,16 +707,16 @@ namespace ItachiMod
                     // No mipmaps are generated for this 32×8 strip.
                     ropeTex = new Texture2D(32, 8, TextureFormat.RGBA32, false);
                     var px = new Color[32 * 8];
-                    for (int u = 0; u < 8; u++)
-                        for (int v = 0; v < 32; v++)
+                    for (int y = 0; y < 8; y++)
+                        for (int x = 0; x < 32; x++)
                         {
-                            float edge = Mathf.Abs(u / 7f * 2f - 1f);
+                            float edge = Mathf.Abs(y / 7f * 2f - 1f);
                             // 4-texel stripes shift 2 texels per row, so they run diagonally like
                             // twisted strands.
-                            float c = (v + u * 2) % 8 < 4 ? .9f : .55f;
+                            float c = (x + y * 2) % 8 < 4 ? .9f : .55f;
                             // The first and last rows are clear, and the middle two thirds are
                             // opaque.
-                            px[u * 32 + v] = new Color(c, c, c, Mathf.Clamp01((1f - edge) * 3f));
+                            px[y * 32 + x] = new Color(c, c, c, Mathf.Clamp01((1f - edge) * 3f));
                         }
                     ropeTex.SetPixels(px);
                     ropeTex.Apply();
@@ -784,15 +785,15 @@ namespace ItachiMod
                 for (int i = 0; i < 256; i++) { acc += hist[i]; if (acc * 2 >= px.Length) { mid = i; break; } }
                 mid = Mathf.Clamp(mid, lo, hi);
                 // The floor of 8 stops division by a near-zero span. On a flat texture, where lo =
-                // mid = hi, every pixel maps to NegMid.
-                float sh = Mathf.Max(8f, mid - lo), hs = Mathf.Max(8f, hi - mid);
-                float pFloor = Tsk.NegBright, mid3 = Tsk.NegMid, blackness = Tsk.NegDark, pG = Tsk.NegGamma;
+                // mid = hi, every pixel maps to NegBright.
+                float lowSpan = Mathf.Max(8f, mid - lo), highSpan = Mathf.Max(8f, hi - mid);
+                float bright = Tsk.NegBright, middle = Tsk.NegMid, dark = Tsk.NegDark, gamma = Tsk.NegGamma;
                 for (int i = 0; i < px.Length; i++)
                 {
                     float t = lum[i];
-                    float oLit = t <= mid ? Mathf.Lerp(pFloor, mid3, Mathf.Clamp01((t - lo) / sh))
-                                                  : Mathf.Lerp(mid3, blackness, Mathf.Pow(Mathf.Clamp01((t - mid) / hs), pG));
-                    byte v = (byte)(255f * oLit);
+                    float level = t <= mid ? Mathf.Lerp(bright, middle, Mathf.Clamp01((t - lo) / lowSpan))
+                                                  : Mathf.Lerp(middle, dark, Mathf.Pow(Mathf.Clamp01((t - mid) / highSpan), gamma));
+                    byte v = (byte)(255f * level);
                     // Source alpha is kept so cutouts still line up.
                     px[i] = new Color32(v, v, v, px[i].a);
                 }
@@ -938,7 +939,7 @@ namespace ItachiMod
         public static readonly int EmColorId = UnityEngine.Shader.PropertyToID("_EmColor");
 
         // ============================================================================================ MESH BUILDER
-        sealed class MB
+        sealed class MeshBuilder
         {
             public readonly List<Vector3> v = new List<Vector3>();
             public readonly List<Vector3> n = new List<Vector3>();
