@@ -36,7 +36,7 @@ namespace ItachiMod
         private int nShur;
         private Vector3 spot;
         private Quaternion facing;
-        private bool phaseA;
+        private bool introPlayed;
         private bool gather;
         private bool broke;
         private bool quiet;
@@ -117,7 +117,7 @@ namespace ItachiMod
             }
             CharVisual lv = CharVisual.Find(l.Owner);
             Rigs.Wear(v.rig, lv ? lv.ShownSkin : 0);
-            v.phaseA = v.gather = v.broke = v.quiet = false;
+            v.introPlayed = v.gather = v.broke = v.quiet = false;
             v.busy = true;
             v.lastSeen = Time.time;
             v.gameObject.SetActive(true);
@@ -271,9 +271,9 @@ namespace ItachiMod
             // Runs once, on the first frame: a ripple and a mark over each live victim's head,
             // plus crow streams from only the first 10 victims, 3 crows each for the first 4 and 2
             // after that.
-            if (!phaseA)
+            if (!introPlayed)
             {
-                phaseA = true;
+                introPlayed = true;
                 int k = 0;
                 foreach (CharacterBody body in victims.Where(x => x))
                 {
@@ -417,7 +417,7 @@ namespace ItachiMod
             }
             // Seeded from the lure's seed, so every client computes the same launch offsets.
             System.Random r = new System.Random(seed);
-            int v = 0;
+            int victimIndex = 0;
             foreach (CharacterBody body in victims)
             {
                 if (!body)
@@ -429,11 +429,11 @@ namespace ItachiMod
                     // Offsets span ±0.4 on x and z and from −0.4 to 0.48 on y around the chest.
                     Vector3 from = Chest + new Vector3((float)r.NextDouble() - 0.5f, (float)r.NextDouble() * 1.1f - 0.5f,
                                                        (float)r.NextDouble() - 0.5f) * 0.8f;
-                    // v counts only the victims that still exist here, so the per-missile seeds
+                    // victimIndex counts only the victims that still exist here, so the per-missile seeds
                     // are taken from that count.
-                    EphMissiles.Launch(from, body, Eph.Flight(i), i == 0, seed + 31 * v + i, i);
+                    EphMissiles.Launch(from, body, Eph.Flight(i), i == 0, seed + 31 * victimIndex + i, i);
                 }
-                v++;
+                victimIndex++;
             }
         }
     }

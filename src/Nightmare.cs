@@ -34,7 +34,7 @@ namespace ItachiMod
         private bool collapsed;
         private bool cleaned;
         private float t0;
-        private float tc = -1f;
+        private float collapseAt = -1f;
         private int ticksSeen;
         private float rV;
         private float hV;
@@ -84,7 +84,6 @@ namespace ItachiMod
         private Transform[] ropes;
         private Vector3[] ropeA;
         private Vector3[] ropeB;
-        private bool[] ropeLift;
         private Vector3 jolt;
         private Vector3 joltVel;
         private Vector3 basePos;
@@ -134,7 +133,7 @@ namespace ItachiMod
             get { return Time.time - t0; }
         }
 
-        private GameObject Ear
+        private GameObject SoundSource
         {
             get
             {
@@ -176,7 +175,7 @@ namespace ItachiMod
             }
             catch (System.Exception e)
             {
-                Plugin.Log.LogError("ITACHI_TSK nightmare init " + (e == null ? null : e.ToString()));
+                Plugin.Log.LogError("ITACHI_TSK nightmare init " + e);
                 nightmare.Cleanup();
                 Destroy(host);
                 return null;
@@ -313,7 +312,7 @@ namespace ItachiMod
                 FitFloor(new Vector3(core0.x, ground.point.y, core0.z));
             }
 
-            bool canLift = (!Boss && vModel) & grounded;
+            bool canLift = !Boss && vModel && grounded;
             // Lift puts the feet about half a scaled height above the floor, or the core 1.3 above
             // it, whichever is higher. Example: floorY 0.05, bottom 0, core 0.9 and hV 1.8 give
             // max(0.55, 0.45) = 0.55.
@@ -375,7 +374,7 @@ namespace ItachiMod
                 {
                     // Each ring is rotated by ring × 45°, so the three rings of eight rays do not
                     // line up.
-                    float angle = (step + ring) * 3.1415927f / 4f;
+                    float angle = (step + ring) * Mathf.PI / 4f;
                     Vector3 offset = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (R * ring);
                     RaycastHit hit;
                     if (Physics.Raycast(c + offset + Vector3.up * 7f, Vector3.down, out hit, 15f, mask, QueryTriggerInteraction.Ignore))
@@ -474,9 +473,9 @@ namespace ItachiMod
             }
             domeMesh.colors32 = domeCols;
 
-            domeMat = NightFx.Unlit(NightFx.Sky, 2980, false, 1);
+            domeMat = NightFx.Unlit(NightFx.Sky, NightFx.QDome, false, 1);
             dome = Part("dome", domeMesh, domeMat);
-            bubbleMat = NightFx.Invert(2975, 2);
+            bubbleMat = NightFx.Invert(NightFx.QBubble, 2);
             bubble = Part("bubble", NightFx.Sphere, bubbleMat);
             drainMat = NightFx.Gain(2974, 2);
             drainPart = Part("drain", NightFx.Sphere, drainMat);
@@ -484,9 +483,9 @@ namespace ItachiMod
             backNeg = Part("backdrop negative", NightFx.Sphere, backNegMat);
             backTintMat = NightFx.Gain(2978, 1);
             backTint = Part("backdrop red", NightFx.Sphere, backTintMat);
-            haloMat = NightFx.Unlit(NightFx.HaloTex, 2982, false, 0);
+            haloMat = NightFx.Unlit(NightFx.HaloTex, NightFx.QHalo, false, 0);
             halo = Part("halo", Fx.QuadMesh, haloMat);
-            floorMat = NightFx.Unlit(NightFx.FloorTex, 2985, false, 0);
+            floorMat = NightFx.Unlit(NightFx.FloorTex, NightFx.QFloor, false, 0);
             floor = Part("floor", Fx.QuadMesh, floorMat);
             floor.localRotation = tilt * Quaternion.Euler(90f, 0f, 0f);
             floor.localPosition = Vector3.up * 0.02f;
@@ -501,7 +500,7 @@ namespace ItachiMod
             fillLight.intensity = 0f;
             fillLight.range = R * 0.9f;
 
-            mistMat = NightFx.Unlit(NightFx.MistTex, 2986, false, 0);
+            mistMat = NightFx.Unlit(NightFx.MistTex, NightFx.QMist, false, 0);
             mist = new Transform[5];
             for (int i = 0; i < mist.Length; i++)
             {
@@ -510,16 +509,16 @@ namespace ItachiMod
                 mist[i].localPosition = tilt * Vector3.up * (Tsk.MistTop * (i + 1) / mist.Length);
             }
 
-            streakMat = NightFx.Unlit(NightFx.StreakTex, 2991, false, 0);
+            streakMat = NightFx.Unlit(NightFx.StreakTex, NightFx.QStreak, false, 0);
             streak = new Transform[2];
             for (int i = 0; i < streak.Length; i++)
             {
                 streak[i] = Part("cloud streak", Fx.QuadMesh, streakMat);
             }
 
-            glowMat = NightFx.Unlit(Fx.Soft, 2988, true, 0);
+            glowMat = NightFx.Unlit(Fx.Soft, NightFx.QMoonGlow, true, 0);
             glow = Part("moon glow", Fx.QuadMesh, glowMat);
-            moonMat = NightFx.Unlit(NightFx.MoonTex, 2990, false, 0);
+            moonMat = NightFx.Unlit(NightFx.MoonTex, NightFx.QMoon, false, 0);
             GameObject moonObj = new GameObject("moon");
             moonObj.transform.SetParent(transform, false);
             moonRoot = moonObj.transform;
@@ -578,7 +577,7 @@ namespace ItachiMod
             {
                 return;
             }
-            ropeMat = NightFx.Unlit(NightFx.RopeTex, 2994, false, 0);
+            ropeMat = NightFx.Unlit(NightFx.RopeTex, NightFx.QRope, false, 0);
             ropeMat.SetColor("_TintColor", new Color(RopeTint, RopeTint * 0.9f, RopeTint * 0.92f, 0f));
 
             Vector3 raised = Vector3.up * lift;
@@ -674,7 +673,7 @@ namespace ItachiMod
         /// The phases are: draw back, ease out to -Draw, thrust accelerating to 1, hold with a
         /// small decaying wobble, then retract to 0. The first window containing t wins.
         /// </summary>
-        private float ThrustS(List<float> list, float t, bool collapsedNow)
+        private float ThrustExtent(List<float> list, float t, bool collapsedNow)
         {
             for (int i = 0; i < list.Count; i++)
             {
@@ -729,7 +728,7 @@ namespace ItachiMod
             }
             // After an early collapse, the effect lasts as long after the break as a normal
             // collapse would.
-            if (age > Tsk.TEnd || (collapsed && age - tc > Tsk.TEnd - Tsk.TCollapse))
+            if (age > Tsk.TEnd || (collapsed && age - collapseAt > Tsk.TEnd - Tsk.TCollapse))
             {
                 Cleanup();
                 Destroy(gameObject);
@@ -753,7 +752,7 @@ namespace ItachiMod
             }
 
             float form = Tsk.Smooth((age - Tsk.TForm) / (Tsk.TFormed - Tsk.TForm));
-            float breakT = collapsed ? Mathf.Clamp01((age - tc) / 0.3f) : 0f;
+            float breakT = collapsed ? Mathf.Clamp01((age - collapseAt) / 0.3f) : 0f;
             float shown = form * (1f - Tsk.Smooth(breakT));
             // The dome grows with an ease-out from 0.28 R. Example: form 0.5 gives 0.28 + 0.72 ×
             // 0.75 = 0.82 R. After the break it swells 18% over 0.3 s.
@@ -799,9 +798,9 @@ namespace ItachiMod
 
             float formLinear = Mathf.Clamp01((age - Tsk.TForm) / (Tsk.TFormed - Tsk.TForm + 0.04f));
             // While forming, the drain rises and falls as a sine hump. It is 0 at both ends.
-            float drain = collapsed ? 1f - Tsk.Smooth((age - tc) / 0.26f) : Mathf.Sin(formLinear * 3.1415927f);
-            bool flash = collapsed ? age - tc < Tsk.FlashTime * 0.55f : Tsk.FormFlash && age >= Tsk.TForm && age < Tsk.TForm + Tsk.FlashTime;
-            float bubbleRadius = collapsed ? R * (1f + 0.3f * Mathf.Clamp01((age - tc) / 0.22f)) : radius * 1.03f;
+            float drain = collapsed ? 1f - Tsk.Smooth((age - collapseAt) / 0.26f) : Mathf.Sin(formLinear * Mathf.PI);
+            bool flash = collapsed ? age - collapseAt < Tsk.FlashTime * 0.55f : Tsk.FormFlash && age >= Tsk.TForm && age < Tsk.TForm + Tsk.FlashTime;
+            float bubbleRadius = collapsed ? R * (1f + 0.3f * Mathf.Clamp01((age - collapseAt) / 0.22f)) : radius * 1.03f;
             bubble.localScale = Vector3.one * bubbleRadius;
             NightFx.SetInvert(bubbleMat, flash ? Tsk.FlashK : 0f);
             bubble.gameObject.SetActive(flash);
@@ -820,7 +819,7 @@ namespace ItachiMod
             // The camera height is measured against the tilted plane through Centre. The floor and
             // mist are hidden once the camera drops below them.
             float camHeight = camPos.y - (Centre.y + slopeX * (camPos.x - Centre.x) + slopeZ * (camPos.z - Centre.z));
-            float aboveFloor = Tsk.Smooth((camHeight - 0.3f) / 1f);
+            float aboveFloor = Tsk.Smooth(camHeight - 0.3f);
             float aboveMist = Tsk.Smooth((camHeight - Tsk.MistTop - 0.3f) / 1.2f);
             floor.localScale = Vector3.one * (radius * 2f);
             float floorGain = Tsk.FloorGain;
@@ -842,7 +841,7 @@ namespace ItachiMod
             {
                 moonBack = Vector3.Slerp(moonBack, away.normalized, 1f - Mathf.Exp(-Time.deltaTime * 6f));
             }
-            float moonFade = Tsk.Smooth((age - Tsk.TForm - 0.1f) / 0.28f) * (collapsed ? 1f - Tsk.Smooth((age - tc) / 0.34f) : 1f);
+            float moonFade = Tsk.Smooth((age - Tsk.TForm - 0.1f) / 0.28f) * (collapsed ? 1f - Tsk.Smooth((age - collapseAt) / 0.34f) : 1f);
             float moonUp = Mathf.Clamp(topH * 0.8f, R * Tsk.MoonUp, R * 0.62f);
             // This keeps the moon within √0.84 R, about 0.92 R, of the centre. Example: R 10 and
             // moonUp 6 give √(84 − 36) ≈ 6.93 before the MoonBack cap.
@@ -858,7 +857,7 @@ namespace ItachiMod
             moonMat.SetColor("_TintColor", new Color(moonGain, moonGain, moonGain, moonFade));
             if (collapsed)
             {
-                float since = age - tc;
+                float since = age - collapseAt;
                 for (int i = 0; i < shard.Length; i++)
                 {
                     Vector2 dir = NightFx.ShardDir[i];
@@ -916,13 +915,13 @@ namespace ItachiMod
             if (!droneOn && age >= Tsk.TForm)
             {
                 droneOn = true;
-                Snd.Sfx("S_TskDrone", Ear);
+                Snd.Sfx("S_TskDrone", SoundSource);
             }
 
             float rise = Tsk.Smooth((age - Tsk.TCross) / (Tsk.TCrossUp - Tsk.TCross));
             // The cross is fully opaque one third of the way through its rise.
-            float crossFade = collapsed ? 1f - Tsk.Smooth((age - tc) / 0.26f) : Mathf.Clamp01(rise * 3f);
-            cross.localPosition = crossHome - Vector3.up * ((1f - rise) * (postH + 0.4f) + (collapsed ? Tsk.Smooth((age - tc) / 0.3f) * 0.6f : 0f));
+            float crossFade = collapsed ? 1f - Tsk.Smooth((age - collapseAt) / 0.26f) : Mathf.Clamp01(rise * 3f);
+            cross.localPosition = crossHome - Vector3.up * ((1f - rise) * (postH + 0.4f) + (collapsed ? Tsk.Smooth((age - collapseAt) / 0.3f) * 0.6f : 0f));
             crossMat.SetFloat("_Fade", crossFade);
             crossR.enabled = crossFade > 0.02f;
 
@@ -930,7 +929,7 @@ namespace ItachiMod
 
             if (ropes != null)
             {
-                float ropeFade = Tsk.Smooth((age - Tsk.TCrossUp + 0.06f) / 0.12f) * (collapsed ? 1f - Tsk.Smooth((age - tc) / 0.12f) : 1f);
+                float ropeFade = Tsk.Smooth((age - Tsk.TCrossUp + 0.06f) / 0.12f) * (collapsed ? 1f - Tsk.Smooth((age - collapseAt) / 0.12f) : 1f);
                 ropeMat.SetColor("_TintColor", new Color(RopeTint, RopeTint * 0.9f, RopeTint * 0.92f, ropeFade));
                 float liftShare = lift > 0f ? liftNow / lift : 1f;
                 float width = Mathf.Clamp(0.05f * Mathf.Clamp(hV / 1.8f, 0.8f, 2.5f), 0.04f, 0.12f);
@@ -957,22 +956,22 @@ namespace ItachiMod
                     Crows.Converge(app.Feet, 1.7f * appScale, 5, Tsk.AppForm * 1.1f, 31 + i * 7);
                     if (i == 0)
                     {
-                        Snd.Sfx("S_Wing", Ear);
+                        Snd.Sfx("S_Wing", SoundSource);
                     }
                 }
                 float presence = Mathf.Clamp01((age - appear) / Tsk.AppForm);
                 if (collapsed)
                 {
                     // Apparitions fade out over 0.15 s, each starting 0.02 s after the one before.
-                    presence *= 1f - Mathf.Clamp01((age - tc - 0.02f * i) / 0.15f);
+                    presence *= 1f - Mathf.Clamp01((age - collapseAt - 0.02f * i) / 0.15f);
                 }
-                if (collapsed && !burst[i] && formed[i] && age - tc >= 0.02f * i)
+                if (collapsed && !burst[i] && formed[i] && age - collapseAt >= 0.02f * i)
                 {
                     burst[i] = true;
                     Crows.Burst(app.Feet, 6, -app.Dir * 0.4f, 77 + i * 5);
                     ItachiFx.Feathers(app.Chest, 5, 0.5f, Vector3.zero);
                 }
-                app.Pose(formed[i] ? ThrustS(hits[i], age, collapsed) : 0f, formed[i] ? presence : 0f);
+                app.Pose(formed[i] ? ThrustExtent(hits[i], age, collapsed) : 0f, formed[i] ? presence : 0f);
 
                 // A single property block sets each ripple's alpha without creating extra
                 // materials.
@@ -999,7 +998,7 @@ namespace ItachiMod
                 if (!swingDone && age >= Tsk.TFinalStab - Tsk.Thrust - 0.04f)
                 {
                     swingDone = true;
-                    Snd.Sfx("S_TskSwing", Ear);
+                    Snd.Sfx("S_TskSwing", SoundSource);
                 }
                 if (!finalDone && age >= Tsk.TFinalStab)
                 {
@@ -1029,14 +1028,14 @@ namespace ItachiMod
             }
             else
             {
-                float since = t - tc;
+                float since = t - collapseAt;
                 // At the break the look stays on for 0.05 s, goes off, comes back at 0.7 for 0.03
                 // s, then is gone.
                 flicker = since < 0.05f ? 1f : since < 0.09f ? 0f : since < 0.12f ? 0.7f : 0f;
             }
 
             // The look is applied from 0.11 s before TNeg until 0.14 s after the collapse.
-            bool show = !gone && victim && (collapsed ? t - tc < 0.14f : sinceNeg > -0.11f);
+            bool show = !gone && victim && (collapsed ? t - collapseAt < 0.14f : sinceNeg > -0.11f);
             if (show && !look.Applied)
             {
                 look.Apply(victim, vModel);
@@ -1074,7 +1073,7 @@ namespace ItachiMod
 
             // The victim starts rising 0.04 s after the cross.
             float rise = Tsk.Smooth((t - Tsk.TCross - 0.04f) / (Tsk.TCrossUp - Tsk.TCross));
-            float drop = collapsed ? 1f - Tsk.Smooth((t - tc - 0.04f) / 0.22f) : 1f;
+            float drop = collapsed ? 1f - Tsk.Smooth((t - collapseAt - 0.04f) / 0.22f) : 1f;
             liftNow = lift * rise * drop;
 
             float dt = Time.deltaTime;
@@ -1212,16 +1211,15 @@ namespace ItachiMod
 
             if (sound)
             {
-                Snd.Sfx(final ? "S_TskStabFinal" : nextStab % 2 == 0 ? "S_TskStab" : "S_TskStab2", Ear);
+                Snd.Sfx(final ? "S_TskStabFinal" : nextStab % 2 == 0 ? "S_TskStab" : "S_TskStab2", SoundSource);
             }
         }
 
         private void Collapse(float t, bool victimGone)
         {
             collapsed = true;
-            tc = t;
-            Fx.Cam();
-            Snd.Sfx("S_TskBreak", Ear);
+            collapseAt = t;
+            Snd.Sfx("S_TskBreak", SoundSource);
             if (caster && caster.healthComponent && caster.healthComponent.alive)
             {
                 Lines.Say(caster, "tskend", Lines.TsukuyomiEnd, 1);

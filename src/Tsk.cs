@@ -25,15 +25,15 @@ namespace ItachiMod
         // ---------- SCHEDULE (seconds). Every name on screen is tuned here. ----------
         public static float Smooth(float x) { x = Mathf.Clamp01(x); return x * x * (3f - 2f * x); }
         // Motion-tuning knobs
-        public static float Cast = 0.50f;     // cast the cross
-        public static float TForm = 0.22f;     // cross forms: twenty arcs
-        public static float TFormed = 0.95f;     // cross holds; wisps glide in
-        public static float TNeg = 0.34f;     // negative square opens
-        public static float TCross = 0.40f;     // unreal cross dissolves into the square
-        public static float TCrossUp = 1.00f;     // clock-hand turn, cross -> up
-        public static float TApp = 0.95f;     // wisps hang, super-scaled, body INVISIBLE
-        public static float AppStagger = 0.16f;     // per-wisp arrival stagger
-        public static float AppForm = 0.38f;     // arc loop forms around each wisp
+        public static float Cast = 0.50f;     // the cast state
+        public static float TForm = 0.22f;     // the dome starts forming; the drone starts
+        public static float TFormed = 0.95f;     // the dome is fully formed
+        public static float TNeg = 0.34f;     // the victim turns negative; the eye fades
+        public static float TCross = 0.40f;     // the cross starts rising from the floor
+        public static float TCrossUp = 1.00f;     // the cross is up; the ropes show
+        public static float TApp = 0.95f;     // the first apparition appears
+        public static float AppStagger = 0.16f;     // per-apparition arrival stagger
+        public static float AppForm = 0.38f;     // each apparition fades in as crows converge on it
         /// <summary>
         /// Stab times rise steadily, with gaps shrinking from 0.36 s to 0.25 s, so the stabs speed
         /// up.
@@ -44,11 +44,11 @@ namespace ItachiMod
         /// in Stabs.
         /// </summary>
         public static float TFinalStab = 3.95f;
-        public static float TCollapse = 4.25f;      // the square summons the drained disc
+        public static float TCollapse = 4.25f;      // the nightmare breaks
         public static float TEnd = 4.75f;
 
         /// <summary>
-        /// The five phases add up to exactly 1.00 s.
+        /// Antic, Thrust, Hold and Retract are seconds; Draw is how far the blade draws back.
         /// </summary>
         public static float Antic = 0.20f,
                             Thrust = 0.08f,     // a shallow almost-straight jab
@@ -58,13 +58,13 @@ namespace ItachiMod
         public static float Range = 64f, Cone = 13f, HoldExtra = 0.12f;
         public static float BackNeg = 1.0f;
         public static float BackTintR = 0.42f, BackTintG = 0.012f, BackTintB = 0.020f;
-        public static float DomeGain = 0.50f;   // what a wisp receives from the back square
+        public static float DomeGain = 0.50f;   // the dome's tint brightness
         public static float DomeAlpha = 0.62f;
-        public static float InsideCaster = 0.60f, InsideOther = 0.35f;  // dim the trail for the wisp inside the square
+        public static float InsideCaster = 0.60f, InsideOther = 0.35f;  // dome alpha with the camera inside: caster's view, others'
         public static float HaloAlpha = 0.80f;
         public static float InvertGain = 1.0f, NegK = 1.0f, NegGain = 0.85f,
                             NegBright = 1.00f, NegMid = 0.86f, NegDark = 0.42f, NegGamma = 1.4f;
-        public static float MistAlpha = 0.46f, MistTop = 1.15f,    // red swarm drains INTO the disc
+        public static float MistAlpha = 0.46f, MistTop = 1.15f,    // mist layer alpha and top height
                             StreakAlpha = 0.85f;
         public static float FlashK = 1.0f, FlashTime = 0.06f,
                             DrainR = 0.80f, DrainG = 0.05f, DrainB = 0.04f, DrainK = 1.0f, GrayBoost = 1.25f, FillLight = 1.30f;

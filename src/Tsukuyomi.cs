@@ -93,14 +93,14 @@ namespace ItachiMod
             // one late tick can deal several.
             while (next <= stabs + 1)
             {
-                float at = next < stabs ? Tsk.Stabs[next] : next == stabs ? Tsk.TFinalStab : Tsk.TCollapse;
-                if (age < at) break;
+                float due = next < stabs ? Tsk.Stabs[next] : next == stabs ? Tsk.TFinalStab : Tsk.TCollapse;
+                if (age < due) break;
                 float coef = next < stabs ? Tuning.TskStab.Value : next == stabs ? Tuning.TskFinalStab.Value : Tuning.TskBreak.Value;
                 float proc = next < stabs ? Tuning.TskStabProc.Value : 1f;
                 Combat.Source = "Tsukuyomi." + (next < stabs ? "stab" + (next + 1) : next == stabs ? "final" : "break");
                 var c = hurt.collider;
-                var at2 = c ? c.bounds.center : hurt.transform.position;
-                Combat.Deal(caster, hurt, at2, coef, proc, crit, Vector3.zero, DamageType.Generic, null, next < stabs ? StabColor : FinalColor, DamageSource.Special);
+                var hitPoint = c ? c.bounds.center : hurt.transform.position;
+                Combat.Deal(caster, hurt, hitPoint, coef, proc, crit, Vector3.zero, DamageType.Generic, null, next < stabs ? StabColor : FinalColor, DamageSource.Special);
                 next++;
                 // Once he dies the remaining steps are dropped; the next tick ends early and no
                 // Deception is applied.

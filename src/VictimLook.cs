@@ -47,13 +47,13 @@ namespace ItachiMod
 
                 bool viaCharacterModel = r is MeshRenderer || r is SkinnedMeshRenderer;
                 // Opaque body materials get the negative; transparent ones and effects get a gray copy.
-                bool rideLocal = viaCharacterModel && r.sharedMaterial.renderQueue <= 2500;
+                bool opaqueBody = viaCharacterModel && r.sharedMaterial.renderQueue <= 2500;
 
-                bool looks = rideLocal || viaCharacterModel
+                bool looks = opaqueBody || viaCharacterModel
                           || r is ParticleSystemRenderer || r is TrailRenderer || r is LineRenderer;
                 if (!looks) continue;
 
-                var e = new Entry { r = r, fx = !rideLocal };
+                var e = new Entry { r = r, fx = !opaqueBody };
                 Build(ref e);
                 if (!e.fx)
                 {
@@ -125,7 +125,7 @@ namespace ItachiMod
                 // Only write when it actually moved.
                 if (e.r.sharedMaterial != want[0]) e.r.sharedMaterials = want;
 
-                // Effects keep their materials as they are; renderers get the emissive gain through a property block.
+                // Effects get no property block; renderers get the emissive gain through one.
                 if (e.fx) continue;
                 if (negative)
                 {
