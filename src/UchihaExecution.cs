@@ -96,7 +96,7 @@ namespace ItachiMod {
         private HurtBox lockOn;
         private StrikeAim aim;
         private CloneActor clone;
-        private UnityEngine.Vector3 H3Strike;
+        private UnityEngine.Vector3 cloneStrike;
         private bool cloneReach;
         private int lastLabelLog;
         private float lastVisLog;
@@ -227,7 +227,7 @@ namespace ItachiMod {
         private UnityEngine.Vector3 ClonePoint() {
             if (!hasLock) {
                 UnityEngine.Vector3 f = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-                return characterBody.footPosition + f * 3.2f + UnityEngine.Vector3.up;
+                return characterBody.footPosition + f * NoTargetAhead + UnityEngine.Vector3.up;
             }
             return target;
         }
@@ -238,18 +238,18 @@ namespace ItachiMod {
             UnityEngine.Vector3 front = Quaternion.Euler(0f, yaw, 0f) * UnityEngine.Vector3.forward;
             UnityEngine.Vector3 right = UnityEngine.Vector3.Cross(UnityEngine.Vector3.up, front);
             UnityEngine.Vector3 centre = aim.has ? aim.Centre : ClonePoint();
-            float tR = aim.has ? aim.Radius : 0.45f;
+            float tR = aim.has ? aim.Radius : NoTargetR;
             float floorY = Combat.TryGround(centre, 8f, out UnityEngine.Vector3 grd) ? grd.y : centre.y - 1f;
             float tTop = aim.has ? Mathf.Clamp(centre.y, aim.Bottom + 0.15f, aim.Top - 0.15f) : centre.y;
             bool air = aim.has && aim.Bottom > floorY + StandReach;
             float rootY = air ? Mathf.Max(floorY, tTop - ShoulderH) : floorY;
             // More attack speed means fewer crows: 5, 8 or 12. The count is capped at 5 once two
             // clones are live.
-            int shadowow = attackSpeedStat > 2.5f ? 5 : attackSpeedStat > 1.6f ? 8 : 12;
-            if (CloneActor.Live >= 2) shadowow = Mathf.Min(shadowow, 5);
+            int crowCount = attackSpeedStat > 2.5f ? 5 : attackSpeedStat > 1.6f ? 8 : 12;
+            if (CloneActor.Live >= 2) crowCount = Mathf.Min(crowCount, 5);
             CharVisual self = CharVisual.Find(characterBody);
             CloneSpec s = new CloneSpec { skin = self ? self.ShownSkin : 0, hitIn = hitAge, scale = sc,
-                kunai = true, slash = true, aim = aim, crows = shadowow,
+                kunai = true, slash = true, aim = aim, crows = crowCount,
                 seed = (int)(Time.time * 1000f) + stage,
                 form = Mathf.Clamp(hitAge * FormFrac, 0.05f, FormMax), streamCrows = true,
                 crowFrom = self ? self.Chest() : characterBody.corePosition };
@@ -282,7 +282,7 @@ namespace ItachiMod {
                 else { s.clip = CloneClip4; s.startF = Clone4F[0]; s.hitF = Clone4F[1]; s.endF = Clone4F[2]; }
                 // Strike and Victims use this point for the clone's hit sphere. A zero value means
                 // no clone strike was set up.
-                H3Strike = contact + dirIn * StrikeAhead + UnityEngine.Vector3.up * (air ? ShoulderH : 1f);
+                cloneStrike = contact + dirIn * StrikeAhead + UnityEngine.Vector3.up * (air ? ShoulderH : 1f);
                 cloneReach = fReach;
                 if (tR < 0.9f) s.convergeR = 1f;
                 Combat.Trace?.Invoke("M1_CLONE stage=" + (stage + 1) + " label=" + "LR"[Mathf.Clamp(lastLabelLog, 0, 1)] + " vis=" + lastVisLog.ToString("0.00") + " blk=" + lastBlocker + " out=" + (cloneOut * 0.1f).ToString("0.0") + " deg=" + lastDeg.ToString("0") + " reach=" + fReach + " tall=" + fTall + " dist=" + (contact - characterBody.footPosition).magnitude.ToString("0.0"));
@@ -328,7 +328,7 @@ namespace ItachiMod {
             Spot o = new Spot();
             UnityEngine.Vector3 front = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
             UnityEngine.Vector3 centre = a.has ? a.Centre : ClonePoint();
-            float tR = a.has ? a.Radius : 0.45f;
+            float tR = a.has ? a.Radius : NoTargetR;
             float floorY = Combat.TryGround(centre, 8f, out UnityEngine.Vector3 grd) ? grd.y : centre.y - 1f;
             float tTop = a.has ? Mathf.Clamp(centre.y, a.Bottom + 0.15f, a.Top - 0.15f) : centre.y;
             bool air = a.has && a.Bottom > floorY + StandReach;
@@ -366,14 +366,14 @@ namespace ItachiMod {
             pool.Add(primary);
             if (lockOn && lockOn.healthComponent) seenH.Add(lockOn.healthComponent);
             float mx = Tuning.M1Reach.Value + CloneRangeExtra;
-            var flood = new System.Collections.Generic.List<HurtBox>();
+            var others = new System.Collections.Generic.List<HurtBox>();
             foreach (HurtBox h in Combat.Around(characterBody, core, mx + 1f))
-                if (h && h.healthComponent && h.healthComponent.alive && seenH.Add(h.healthComponent)) flood.Add(h);
+                if (h && h.healthComponent && h.healthComponent.alive && seenH.Add(h.healthComponent)) others.Add(h);
             // Targets are ranked by degrees off the facing direction plus 4 per metre of distance.
             // For example, 10 degrees at 2 m scores 18.
-            flood.Sort((x, y) => Hg(x).CompareTo(Hg(y)));
-            for (int k = 0; k < flood.Count && pool.Count < 4; k++) {
-                HurtBox h = flood[k];
+            others.Sort((x, y) => RankScore(x).CompareTo(RankScore(y)));
+            for (int k = 0; k < others.Count && pool.Count < 4; k++) {
+                HurtBox h = others[k];
                 pool.Add(StrikeAim.Find(h.collider ? h.collider.bounds.center : h.transform.position, true, h));
             }
             float bestV = -1f; int bestL = 0; float bestA = 100f, bestX = 0f; int bestAi = 0;
@@ -410,7 +410,7 @@ namespace ItachiMod {
             }
             // This applies when no slot was found on an allowed side. The clone goes to the
             // opposite side at ±100 degrees with no push, on the primary target.
-            if (bestV < 0f) { bestL = lastLabel == 0 ? 1 : 0; bestA = bestL == 0 ? -(100f) : 100f; bestX = 0f; bestAi = 0; }
+            if (bestV < 0f) { bestL = lastLabel == 0 ? 1 : 0; bestA = bestL == 0 ? -100f : 100f; bestX = 0f; bestAi = 0; }
             this.cloneHas = bestAi > 0;
             if (this.cloneHas) this.cloneTarget = pool[bestAi].Centre;
             // side stores the chosen angle halved so it fits an sbyte, and cloneOut stores the
@@ -421,7 +421,7 @@ namespace ItachiMod {
             cloneOut = (byte)Mathf.RoundToInt(bestX * 10f);
             lastLabel = bestL; lastLabelLog = bestL; lastVisLog = bestV;
 
-            float Hg(HurtBox h) {
+            float RankScore(HurtBox h) {
                 UnityEngine.Vector3 d = (h.collider ? h.collider.bounds.center : h.transform.position) - core; d.y = 0f;
                 return UnityEngine.Vector3.Angle(fwd, d) + d.magnitude * 4f;
             }
@@ -468,12 +468,12 @@ namespace ItachiMod {
                 sp.contact + UnityEngine.Vector3.up * 1.65f, sp.contact + UnityEngine.Vector3.up * 1.3f, sp.contact + UnityEngine.Vector3.up * 0.95f,
                 sp.contact + UnityEngine.Vector3.up * 1.35f + side * 0.22f, sp.contact + UnityEngine.Vector3.up * 1.35f - side * 0.22f
             };
-            int shuown = 0, total = 0;
+            int visibleCount = 0, total = 0;
             foreach (UnityEngine.Vector3 p in pts) {
                 total++;
                 UnityEngine.Vector3 v = p - cam; float dist = v.magnitude;
                 // A probe point at the camera itself counts as visible.
-                if (dist < 0.1f) { shuown++; continue; }
+                if (dist < 0.1f) { visibleCount++; continue; }
                 // The ray stops 0.15 m short so the probe's own surface is not counted. Hits past
                 // the 24-slot shared buffer are ignored.
                 int n = Physics.RaycastNonAlloc(cam, v / dist, slotHits, dist - 0.15f,
@@ -486,13 +486,13 @@ namespace ItachiMod {
                     // layer.
                     if (c.GetComponent<RoR2.HurtBox>()) blocked = true;
                     else if (!c.isTrigger && ((1 << c.gameObject.layer) & LayerIndex.world.mask) != 0) blocked = true;
-                    if (blocked) lastBlocker = ((UnityEngine.Object)c).name + "@" + slotHits[i].distance.ToString("0.0") + "/" + dist.ToString("0.0");
+                    if (blocked) lastBlocker = c.name + "@" + slotHits[i].distance.ToString("0.0") + "/" + dist.ToString("0.0");
                 }
-                if (!blocked) shuown++;
+                if (!blocked) visibleCount++;
             }
             if (total <= 0) return 0f;
             // For example, 3 clear points out of 5 gives 0.6, which equals the default VisNeed.
-            return (float)shuown / (float)total;
+            return (float)visibleCount / total;
         }
 
         /// <summary>
@@ -628,8 +628,8 @@ namespace ItachiMod {
             } else {
                 float cloneExtra = stage == 2 ? H3Reach : stage == 3 ? H4Reach : 0f;
                 Add(Combat.Front(b, b.footPosition, fwd, reach + cloneExtra, 62f, -1f, 2.8f), byItachi);
-                if (Clones && stage >= 2 && H3Strike != UnityEngine.Vector3.zero) {
-                    Add(Combat.Around(b, H3Strike, CloneHitR), byClone);
+                if (Clones && stage >= 2 && cloneStrike != UnityEngine.Vector3.zero) {
+                    Add(Combat.Around(b, cloneStrike, CloneHitR), byClone);
                     // With the clone in reach and no secondary target chosen, the lock-on counts
                     // as a clone hit even if it lies outside the clone's sphere.
                     if (cloneReach && !cloneHas && lockOn && lockOn.healthComponent && lockOn.healthComponent.alive) {
@@ -668,11 +668,11 @@ namespace ItachiMod {
             var byMeSet = new System.Collections.Generic.HashSet<HealthComponent>();
             var byClSet = new System.Collections.Generic.HashSet<HealthComponent>();
             var hurt = Victims(byMeSet, byClSet);
-            int n = 0, cc = 0;
-            bool air = stage == 3;
+            int n = 0, cloneHits = 0;
+            bool launch = stage == 3;
             float share = Mathf.Clamp01(CloneShare);
             float proc = Tuning.M1Proc.Value;
-            UnityEngine.Vector3 clPos = clone && clone.Busy ? clone.StrikePoint : (H3Strike != UnityEngine.Vector3.zero ? H3Strike : ClonePoint());
+            UnityEngine.Vector3 clPos = clone && clone.Busy ? clone.StrikePoint : (cloneStrike != UnityEngine.Vector3.zero ? cloneStrike : ClonePoint());
             foreach (HurtBox h in hurt) {
                 UnityEngine.Vector3 hp = Combat.Point(h, b.corePosition);
                 UnityEngine.Vector3 push = hp - b.corePosition; push.y = 0f;
@@ -681,7 +681,7 @@ namespace ItachiMod {
                 // Flying or ungrounded targets get no knockback. The fourth hit launches with 1100
                 // force instead of 260.
                 UnityEngine.Vector3 force = tb && (tb.isFlying || !tb.characterMotor || !tb.characterMotor.isGrounded)
-                    ? Vector3.zero : (push + Vector3.up * (air ? 0.35f : 0.12f)).normalized * (air ? 1100f : 260f);
+                    ? Vector3.zero : (push + Vector3.up * (launch ? 0.35f : 0.12f)).normalized * (launch ? 1100f : 260f);
                 bool byMe = byMeSet.Contains(h.healthComponent);
                 bool byCl = byClSet.Contains(h.healthComponent);
                 // Victims collected without a tag are treated as the character's own hit.
@@ -693,7 +693,7 @@ namespace ItachiMod {
                 if (byCl) {
                     Combat.Source = "M1." + (stage + 1) + ".clone";
                     UnityEngine.Vector3 at = Combat.Point(h, clPos);
-                    if (Combat.Deal(b, h, at, byMe ? dmg * share : dmg, byMe ? proc * share : proc, crit, byMe ? UnityEngine.Vector3.zero : force, DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Primary)) cc++;
+                    if (Combat.Deal(b, h, at, byMe ? dmg * share : dmg, byMe ? proc * share : proc, crit, byMe ? UnityEngine.Vector3.zero : force, DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Primary)) cloneHits++;
                     // If the clone's hit kills the victim, the character's share is skipped.
                     if (!h || !h.healthComponent || !h.healthComponent.alive) continue;
                 }
@@ -702,7 +702,7 @@ namespace ItachiMod {
                     if (Combat.Deal(b, h, hp, byCl ? dmg * (1f - share) : dmg, byCl ? proc * (1f - share) : proc, crit, force, DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Primary)) n++;
                 }
             }
-            Combat.Trace?.Invoke("M1_HIT stage=" + (stage + 1) + " victims=" + n + " clone=" + cc + " candidates=" + hurt.Count
+            Combat.Trace?.Invoke("M1_HIT stage=" + (stage + 1) + " victims=" + n + " clone=" + cloneHits + " candidates=" + hurt.Count
                 + " lock=" + (lockOn && lockOn.healthComponent && lockOn.healthComponent.body ? lockOn.healthComponent.body.name : "none")
                 + " core=" + b.corePosition.ToString("F1") + " t=" + fixedAge.ToString("0.000"));
         }
