@@ -58,7 +58,7 @@ namespace ItachiMod
         CrowDecoy decoy;
         float fuse, R, k;
         float prem;
-        bool quiet, detonated, premStarted, flashDone;
+        bool quiet, detonated, premStarted;
         int seed;
         System.Random rng;
         Vector3 centre, ground;
@@ -66,25 +66,23 @@ namespace ItachiMod
         float nearView = 1f;
 
         // ---- premonition ----
-        Q core, ringIn, crossA, crossB, crossCore;
-        Q[] shafts;
+        Card core, ringIn, crossA, crossB, crossCore;
+        Card[] shafts;
         float[] shaftRoll;
         ParticleSystem motes, clods;
         float moteAcc;
-        Q[] colSegs;             // the standing column, drawn as stepped cards
+        Card[] colSegs;             // the standing column, drawn as stepped cards
         Light light;
         MaterialPropertyBlock mpb;
 
         // ---- burst ----
-        Q column, columnCore, topRing;
-        Q[] rays;
-        float[] rayRoll, rayLen;
-        Q flashWhite, flashWarm, ring1, ring2, shell, scorch;
+        Card column, topRing;
+        Card flashWhite, flashWarm, ring1, ring2, shell, scorch;
         ParticleSystem fire, ball, hot, smoke, wisp, dust, ember;
         int wave;
         float detAt;
 
-        sealed class Q
+        sealed class Card
         {
             public Transform t;
             public Renderer r;
@@ -322,12 +320,12 @@ namespace ItachiMod
         }
 
         /// <summary>flat lays the card on the ground plane (see flatRot).</summary>
-        Q MakeQ(Material m, Color tint, bool flat = false)
+        Card MakeCard(Material m, Color tint, bool flat = false)
         {
             var go = Fx.Quad(transform, m, "CrowBlastQuad");
             // flatRot is captured here from the current groundN. FindGround must therefore run
             // before any flat card is made, or the card lies on the wrong plane.
-            var q = new Q
+            var q = new Card
             {
                 t = go.transform, r = go.GetComponent<Renderer>(),
                 tint = tint, flat = flat
@@ -340,7 +338,7 @@ namespace ItachiMod
             return q;
         }
 
-        void SetQ(Q q, Vector3 pos, float size, float alpha, float roll = 0f, float stretchY = 1f)
+        void SetCard(Card q, Vector3 pos, float size, float alpha, float roll = 0f, float stretchY = 1f)
         {
             if (q == null || !q.t) return;
             // Near-zero alpha or a zero size hides the card instead of drawing an invisible quad.
@@ -377,7 +375,7 @@ namespace ItachiMod
             q.r.SetPropertyBlock(mpb);
         }
 
-        void Kill(Q q)
+        void Kill(Card q)
         {
             if (q != null && q.t) Object.Destroy(q.t.gameObject);
         }
@@ -413,19 +411,19 @@ namespace ItachiMod
             {
                 premStarted = true;
                 FindGround();
-                core = MakeQ(SoftAdd, new Color(1f, 0.78f, 0.42f, 1f));
-                ringIn = MakeQ(RingOverMat, new Color(1f, 0.7f, 0.4f, 1f), flat: true);
+                core = MakeCard(SoftAdd, new Color(1f, 0.78f, 0.42f, 1f));
+                ringIn = MakeCard(RingOverMat, new Color(1f, 0.7f, 0.4f, 1f), flat: true);
                 const int N = 3;
-                shafts = new Q[N];
+                shafts = new Card[N];
                 shaftRoll = new float[N];
                 for (int i = 0; i < N; i++)
                 {
-                    shafts[i] = MakeQ(SoftAdd, new Color(1f, 0.8f, 0.5f, 1f));
+                    shafts[i] = MakeCard(SoftAdd, new Color(1f, 0.8f, 0.5f, 1f));
                     // The three shafts start 120° apart and orbit at 90°/s. Their radius shrinks
                     // to zero as u reaches 1.
                     shaftRoll[i] = i * 120f;
                 }
-                crossCore = MakeQ(SoftAdd, Color.white);
+                crossCore = MakeCard(SoftAdd, Color.white);
                 // Motes that converge on the core.
                 motes = PS("motes", EmberMat, 160, 0f, 0f,
                     new AnimationCurve(new Keyframe(0f, 0.4f), new Keyframe(0.5f, 1f), new Keyframe(1f, 0.6f)),
@@ -450,13 +448,13 @@ namespace ItachiMod
             // This is the product of two sines at different rates. Its absolute value keeps it in
             // 0..1.
             float flick = Mathf.Abs(Mathf.Sin(Time.time * 53f) * Mathf.Sin(Time.time * 19f + 0.7f));
-            SetQ(core, centre, (0.5f + 2.6f * u * u) * (0.85f + 0.3f * flick), 0.45f + 0.55f * u);
+            SetCard(core, centre, (0.5f + 2.6f * u * u) * (0.85f + 0.3f * flick), 0.45f + 0.55f * u);
             for (int i = 0; i < shafts.Length; i++)
             {
                 // Each shaft flickers at its own rate (21, 27, 33) and phase, so they fall out of
                 // step.
                 float f2 = Mathf.Abs(Mathf.Sin(Time.time * (21f + i * 6f) + i * 1.9f));
-                SetQ(shafts[i],
+                SetCard(shafts[i],
                     centre + Quaternion.AngleAxis(shaftRoll[i] + Time.time * 90f, Vector3.up) * Vector3.right
                         * (0.25f * (1f - u)),
                     (1.4f + 3.2f * u) * (0.8f + 0.3f * f2), u * (0.25f + 0.3f * f2));
@@ -483,9 +481,9 @@ namespace ItachiMod
                 }
             }
 
-            // The alpha peaks near u = 0.43 and reaches zero at u = 1/1.15 ≈ 0.87. The ring is
-            // gone before the swell starts.
-            SetQ(ringIn, ground + groundN * 0.12f,
+            // The alpha peaks near u = 0.43 and reaches zero at u = 1/1.15 ≈ 0.87, just after
+            // the swell starts at u = 0.82.
+            SetCard(ringIn, ground + groundN * 0.12f,
                 Mathf.Lerp(10f * k, 1.4f, Mathf.Pow(u, 0.7f)),
                 0.75f * Mathf.Sin(Mathf.PI * Mathf.Min(1f, u * 1.15f)), 0f, 1f);
 
@@ -498,8 +496,8 @@ namespace ItachiMod
             }
 
             // Last 18%: the core swells just before the burst.
-            float g = Mathf.Clamp01((u - 0.82f) / 0.18f);
-            if (g > 0f) SetQ(crossCore, centre, 1.2f + 3.4f * g, g);
+            float swell = Mathf.Clamp01((u - 0.82f) / 0.18f);
+            if (swell > 0f) SetCard(crossCore, centre, 1.2f + 3.4f * swell, swell);
         }
 
         void FindGround()
@@ -672,27 +670,27 @@ namespace ItachiMod
             // Negative gravity makes the puffs rise, while heavy drag brakes the fast launch.
             ball = PS("ball", BallMat, 160, -0.1f, 2.9f,
                 new AnimationCurve(new Keyframe(0f, 0.42f), new Keyframe(0.16f, 1f), new Keyframe(1f, 1.75f)), ballGrad);
-            for (int i = 0; i < N(FireCount); i++)
+            for (int i = 0; i < ViewCount(FireCount); i++)
             {
                 // Adding 1.1 of up before normalising tips the spray upward.
                 Vector3 d2 = (Hemi(-0.05f) + Vector3.up * UpBias * 0.5f).normalized;
                 One(ball, centre + d2 * Rnd(0.4f, 2.6f) * k,
                     d2 * Rnd(22f, 46f) * k, Rnd(5.8f, 10f) * k * FireSize, Rnd(1.1f, 1.85f), Color.white, 35f);
             }
-            for (int i = 0; i < N(InnerCount); i++)
+            for (int i = 0; i < ViewCount(InnerCount); i++)
             {
                 Vector3 d2 = Hemi(0f);
                 One(ball, centre + d2 * Rnd(0.3f, 2f) * k,
                     d2 * Rnd(4f, 18f) * k, Rnd(6.2f, 10.5f) * k * FireSize, Rnd(1.2f, 1.9f), Color.white, 30f);
             }
-            for (int i = 0; i < N(CrownCount); i++)
+            for (int i = 0; i < ViewCount(CrownCount); i++)
             {
                 Vector3 d2 = (Vector3.up + Random.insideUnitSphere * 0.4f).normalized;
                 One(ball, centre + d2 * Rnd(0.5f, 2f) * k,
                     d2 * Rnd(28f, 52f) * k, Rnd(6f, 10f) * k * FireSize, Rnd(1.3f, 2f), Color.white, 35f);
             }
             // Long pillar through the centre.
-            for (int i = 0; i < N(PillarCount); i++)
+            for (int i = 0; i < ViewCount(PillarCount); i++)
             {
                 Vector3 d2 = (Vector3.up + Random.insideUnitSphere * 0.12f).normalized;
                 One(ball, centre + d2 * Rnd(1f, 3f) * k,
@@ -713,7 +711,7 @@ namespace ItachiMod
                 0.45f, new Color(1f, 0.7f, 0.3f, 0.55f), 1f, new Color(1f, 0.4f, 0.1f, 0f));
             hot = PS("hot", HotMat, 32, 0f, 2.5f,
                 new AnimationCurve(new Keyframe(0f, 0.25f), new Keyframe(0.3f, 1f), new Keyframe(1f, 1.25f)), hotGrad);
-            for (int i = 0; i < N(18); i++)
+            for (int i = 0; i < ViewCount(18); i++)
             {
                 Vector3 d2 = Hemi(-0.05f);
                 One(hot, centre + d2 * Rnd(0f, 2.2f) * k, d2 * Rnd(6f, 20f) * k, Rnd(7f, 12f) * k, Rnd(0.3f, 0.55f), Color.white, 0f);
@@ -725,7 +723,7 @@ namespace ItachiMod
                 Grad(0f, new Color(1f, 1f, 0.95f, 1f),
                 0.35f, new Color(1f, 0.9f, 0.6f, 0.85f),
                 1f, new Color(1f, 0.55f, 0.2f, 0f)));
-            for (int i = 0; i < N(JetCount); i++)
+            for (int i = 0; i < ViewCount(JetCount); i++)
             {
                 Vector3 d2 = (Vector3.up + Random.insideUnitSphere * 0.1f).normalized;
                 One(jet, centre + d2 * Rnd(0f, 2f) * k, d2 * Rnd(55f, 95f) * k,
@@ -733,11 +731,11 @@ namespace ItachiMod
             }
 
             // ---- the standing column: stepped soft cards ----
-            colSegs = new Q[ColumnSegs];
+            colSegs = new Card[ColumnSegs];
             for (int i = 0; i < colSegs.Length; i++)
-                colSegs[i] = MakeQ(SoftAdd,
+                colSegs[i] = MakeCard(SoftAdd,
                     i == 0 ? new Color(1f, 0.97f, 0.9f, 1f) : new Color(1f, 0.9f, 0.72f, 1f));
-            topRing = MakeQ(RingMat, new Color(1f, 0.88f, 0.66f, 1f), flat: true);
+            topRing = MakeCard(RingMat, new Color(1f, 0.88f, 0.66f, 1f), flat: true);
 
             // ---- smoke ----
             // Warm near the start, then a charcoal ramp.
@@ -823,12 +821,12 @@ namespace ItachiMod
             }
 
             // ---- flashes + shockwaves ----
-            flashWhite = MakeQ(SoftAdd, new Color(1f, 0.98f, 0.94f, 1f));
-            flashWarm = MakeQ(SoftAdd, new Color(1f, 0.68f, 0.3f, 1f));
-            ring1 = MakeQ(RingOverMat, new Color(1f, 0.9f, 0.74f, 1f), flat: true);
-            ring2 = MakeQ(RingOverMat, new Color(1f, 0.55f, 0.2f, 1f), flat: true);
-            shell = MakeQ(RingMat, new Color(1f, 0.97f, 0.92f, 1f));
-            scorch = MakeQ(ScorchMat, new Color(0.02f, 0.015f, 0.01f, 1f), flat: true);
+            flashWhite = MakeCard(SoftAdd, new Color(1f, 0.98f, 0.94f, 1f));
+            flashWarm = MakeCard(SoftAdd, new Color(1f, 0.68f, 0.3f, 1f));
+            ring1 = MakeCard(RingOverMat, new Color(1f, 0.9f, 0.74f, 1f), flat: true);
+            ring2 = MakeCard(RingOverMat, new Color(1f, 0.55f, 0.2f, 1f), flat: true);
+            shell = MakeCard(RingMat, new Color(1f, 0.97f, 0.92f, 1f));
+            scorch = MakeCard(ScorchMat, new Color(0.02f, 0.015f, 0.01f, 1f), flat: true);
 
             // The warning light is reused when the premonition ran. Otherwise it is made here.
             if (!light)
@@ -872,7 +870,7 @@ namespace ItachiMod
         /// This scales a count by camera distance and keeps at least one unless n is 0 or less.
         /// FireCount 32 at nearView 0 gives round(4.8) = 5.
         /// </summary>
-        int N(int n) => n > 0 ? Mathf.Max(1, Mathf.RoundToInt(n * Mathf.Lerp(NearCount, 1f, nearView))) : 0;
+        int ViewCount(int n) => n > 0 ? Mathf.Max(1, Mathf.RoundToInt(n * Mathf.Lerp(NearCount, 1f, nearView))) : 0;
 
         /// <summary>
         /// This is a cubic ease-out, clamped. x = 0.5 gives 0.875.
@@ -940,7 +938,7 @@ namespace ItachiMod
 
             // Cards start at the foot; each sits higher and narrower than the
             // one below, so the stack reads as one tapering rise.
-            SetQ(column, baseP + up * height * 0.5f, w, 0f);
+            SetCard(column, baseP + up * height * 0.5f, w, 0f);
             if (colSegs != null)
             {
                 for (int i = 0; i < colSegs.Length; i++)
@@ -952,7 +950,7 @@ namespace ItachiMod
                     float width = w * Mathf.Lerp(1.25f, 0.7f, (float)i / Mathf.Max(1, colSegs.Length - 1));
                     // The fade is squared so the cards thin out faster than they shrink. The
                     // vertical stretch is held between 1 and 2.2.
-                    SetQ(colSegs[i], baseP + up * ti, width * 1.6f,
+                    SetCard(colSegs[i], baseP + up * ti, width * 1.6f,
                         ColumnSegAlpha * fade * fade * far * (i == 0 ? 1.2f : 1f), 0f,
                         Mathf.Clamp(height / colSegs.Length / Mathf.Max(0.1f, width) * 1.4f, 1f, 2.2f));
                 }
@@ -961,25 +959,25 @@ namespace ItachiMod
             // The topper starts at 0.104 s and stays hidden until then. It sits at 92% of full
             // height, not at the current height.
             float topT = b - ColumnRise * 0.8f;
-            SetQ(topRing, baseP + up * ColumnH * k * 0.92f,
+            SetCard(topRing, baseP + up * ColumnH * k * 0.92f,
                 Mathf.Lerp(2f, R * 1.4f, EaseOut(topT / 0.45f)), topT < 0f ? 0f : 0.7f * Mathf.Clamp01(1f - topT / 0.5f));
 
             // ---- flashes + shockwaves ----
             // White-hot blink, warm bloom, a thin bright ring dead on the
             // ground, then a second, warmer ring rolling out behind it.
-            SetQ(flashWhite, centre + Vector3.up * 3f * k,
+            SetCard(flashWhite, centre + Vector3.up * 3f * k,
                 Mathf.Lerp(3f, 17f * k, EaseOut(b / 0.09f)),
                 FlashAlpha * Mathf.Lerp(0.04f, 1f, nearView) * Mathf.Clamp01(1f - b / 0.22f), 0f, 1.8f);
             // The warm bloom grows over 0.3 s and is gone by 0.34 s.
-            SetQ(flashWarm, centre, Mathf.Lerp(6f, 25f * k, EaseOut(b / 0.3f)),
+            SetCard(flashWarm, centre, Mathf.Lerp(6f, 25f * k, EaseOut(b / 0.3f)),
                 0.6f * far * Mathf.Clamp01(1f - b / 0.34f));
             // The first ring reaches 2.9R by 0.42 s and is gone at 0.44 s.
-            SetQ(ring1, ground + groundN * 0.18f, Mathf.Lerp(3f, R * 2.9f, EaseOut(b / 0.42f)),
+            SetCard(ring1, ground + groundN * 0.18f, Mathf.Lerp(3f, R * 2.9f, EaseOut(b / 0.42f)),
                 0.9f * Mathf.Lerp(0.4f, 1f, nearView) * Mathf.Pow(Mathf.Clamp01(1f - b / 0.44f), 1.2f));
             // The second ring starts 0.07 s later and is gone by 0.69 s.
-            float shellT = b - 0.07f;
-            SetQ(ring2, ground + groundN * 0.14f, Mathf.Lerp(2f, R * 2.1f, EaseOut(shellT / 0.6f)),
-                shellT < 0f ? 0f : 0.6f * Mathf.Clamp01(1f - shellT / 0.62f));
+            float ring2T = b - 0.07f;
+            SetCard(ring2, ground + groundN * 0.14f, Mathf.Lerp(2f, R * 2.1f, EaseOut(ring2T / 0.6f)),
+                ring2T < 0f ? 0f : 0.6f * Mathf.Clamp01(1f - ring2T / 0.62f));
 
             if (light)
             {

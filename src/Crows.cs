@@ -58,7 +58,7 @@ namespace ItachiMod
             float sign = (seed & 1) == 0 ? 1f : -1f;
             for (int i = 0; i < n; i++)
             {
-                var c = I.Get(); if (c == null) return;
+                var c = Instance.Get(); if (c == null) return;
                 c.from = foot;
                 c.goal = foot + Vector3.up * (0.3f + (float)rng.NextDouble() * 1.4f);
                 // Golden angle in radians (about 137.5°), so consecutive crows never line up on
@@ -89,7 +89,7 @@ namespace ItachiMod
             var rng = new System.Random(seed);
             for (int i = 0; i < n; i++)
             {
-                var c = I.Get(); if (c == null) return;
+                var c = Instance.Get(); if (c == null) return;
                 // outward and upward, spread around `at`
                 float ang = (float)(i * 2.39996 + rng.NextDouble());
                 float el = 0.15f + (float)rng.NextDouble() * 0.75f;
@@ -117,7 +117,7 @@ namespace ItachiMod
             var rng = new System.Random(seed);
             for (int i = 0; i < n; i++)
             {
-                var c = I.Get(); if (c == null) return;
+                var c = Instance.Get(); if (c == null) return;
                 c.anchor = anchor;
                 // Crows are spaced evenly at 2π/n around the anchor, plus up to one radian of
                 // jitter.
@@ -154,7 +154,7 @@ namespace ItachiMod
         /// <summary>
         /// Created lazily on first use and kept across scene loads.
         /// </summary>
-        static Crows I
+        static Crows Instance
         {
             get
             {
@@ -195,7 +195,7 @@ namespace ItachiMod
             var rng = new System.Random(seed);
             for (int i = 0; i < n; i++)
             {
-                var c = I.Get(); if (c == null) return;
+                var c = Instance.Get(); if (c == null) return;
                 float a = (float)(i * 2.39996 + rng.NextDouble() * 0.6);
                 float h = (float)rng.NextDouble() * 1.6f - 0.2f;           // up to chest
                 Vector3 off = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * radius * (0.75f + (float)rng.NextDouble() * 0.5f) + Vector3.up * h;
@@ -222,7 +222,7 @@ namespace ItachiMod
             var rng = new System.Random(seed);
             for (int i = 0; i < n; i++)
             {
-                var c = I.Get(); if (c == null) return;
+                var c = Instance.Get(); if (c == null) return;
                 c.from = from + UnityEngine.Random.insideUnitSphere * 0.3f + Vector3.up * ((float)rng.NextDouble() * 0.5f - 0.1f);
                 c.goal = to + Vector3.up * (0.45f + (float)rng.NextDouble() * 1.0f) + UnityEngine.Random.insideUnitSphere * 0.15f;
                 c.p = c.from;
@@ -241,7 +241,7 @@ namespace ItachiMod
             var rng = new System.Random(seed);
             for (int i = 0; i < n; i++)
             {
-                var c = I.Get(); if (c == null) return;
+                var c = Instance.Get(); if (c == null) return;
                 Vector3 dir = (UnityEngine.Random.onUnitSphere + Vector3.up * 0.9f + bias * 0.6f).normalized;
                 c.p = at + Vector3.up * (0.4f + (float)rng.NextDouble() * 1.1f) + UnityEngine.Random.insideUnitSphere * 0.25f;
                 c.v = dir * (6f + (float)rng.NextDouble() * 4f);

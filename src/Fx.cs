@@ -9,7 +9,7 @@ namespace ItachiMod
     // scattering feathers, crow meshes, and the kunai / shuriken props with their facing.
     public static class ItachiFx
     {
-        static Material slash, flash, line, ring, featherMat, crowMat, flameMat, flameCore, trailMat, ptcMat, ember, smoke;
+        static Material slash, flash, line, ring, featherMat, crowMat, flameMat, flameCore, trailMat, ember, smoke;
         static Mesh[] crowMeshes;
         static Mesh kunaiMesh, shurikenMesh;
         static Material kunaiMat, shurikenMat;
@@ -41,9 +41,9 @@ namespace ItachiMod
                 const int n = 128;
                 crescent = new Texture2D(n, n, TextureFormat.RGBA32, true);
                 var px = new Color[n * n];
-                float spread = 10.0f * Mathf.Deg2Rad;     // where the blade starts
-                float mid = 170.0f * Mathf.Deg2Rad;       // where the blade ends
-                float bulge = 0.40f;                      // radius the stroke runs along
+                float startAng = 10.0f * Mathf.Deg2Rad;     // where the blade starts
+                float endAng = 170.0f * Mathf.Deg2Rad;       // where the blade ends
+                float arcRadius = 0.40f;                      // radius the stroke runs along
 
                 for (int y = 0; y < n; y++)
                     for (int x = 0; x < n; x++)
@@ -58,12 +58,12 @@ namespace ItachiMod
                         float ang = Mathf.Atan2(v, u);
 
                         // Angle travelled along the blade: 0 at one tip, 1 at the other.
-                        float t = (ang - spread) / (mid - spread);
+                        float t = (ang - startAng) / (endAng - startAng);
 
-                        // Half-thickness at that point — a sine bulge peaking at the middle.
+                        // Half-thickness at that point — a sine arcRadius peaking at the middle.
                         float half = 0.055f * Mathf.Pow(Mathf.Sin(Mathf.PI * Mathf.Pow(t, 0.7f)), 0.8f)
                                      + 0.004f;
-                        float d = Mathf.Abs(r - bulge);
+                        float d = Mathf.Abs(r - arcRadius);
                         float m = Mathf.Clamp01(1f - d / half);
 
                         // Smooth the edge, then add a soft bloom around the stroke.
@@ -91,14 +91,14 @@ namespace ItachiMod
             }
         }
 
-        static Texture2D T(string f) { var t = Media.Texture(f); if (t) t.wrapMode = TextureWrapMode.Clamp; return t; }
+        static Texture2D LoadClamped(string f) { var t = Media.Texture(f); if (t) t.wrapMode = TextureWrapMode.Clamp; return t; }
 
         /// Additive line streak used for the hit shards.
         public static Material Line
         {
             get
             {
-                if (!line) { line = Fx.Additive(T("Storm_2itceff1_line01_0.png")); line.SetColor("_TintColor", new Color(1f, 1f, 1f, 1f)); }
+                if (!line) { line = Fx.Additive(LoadClamped("Storm_2itceff1_line01_0.png")); line.SetColor("_TintColor", new Color(1f, 1f, 1f, 1f)); }
                 return line;
             }
         }
@@ -118,7 +118,7 @@ namespace ItachiMod
         {
             get
             {
-                if (!featherMat) { featherMat = Fx.AlphaTex(T("Storm_2itceff1_01_0.png")); featherMat.SetColor("_TintColor", new Color(0.03f, 0.03f, 0.045f, 1f)); }
+                if (!featherMat) { featherMat = Fx.AlphaTex(LoadClamped("Storm_2itceff1_01_0.png")); featherMat.SetColor("_TintColor", new Color(0.03f, 0.03f, 0.045f, 1f)); }
                 return featherMat;
             }
         }
@@ -127,7 +127,7 @@ namespace ItachiMod
         {
             get
             {
-                if (!flameMat) { flameMat = Fx.Additive(T("Storm_1efb_ktn09_0.png")); flameMat.mainTexture.wrapMode = TextureWrapMode.Clamp; flameMat.SetColor("_TintColor", new Color(1f, 0.42f, 0.1f, 1f)); }
+                if (!flameMat) { flameMat = Fx.Additive(LoadClamped("Storm_1efb_ktn09_0.png")); flameMat.mainTexture.wrapMode = TextureWrapMode.Clamp; flameMat.SetColor("_TintColor", new Color(1f, 0.42f, 0.1f, 1f)); }
                 return flameMat;
             }
         }
@@ -255,7 +255,6 @@ namespace ItachiMod
         /// Scale factor that makes a shuriken's larger XZ bounds extent match `diameter`.
         public static float ShurikenFit(float diameter)
         {
-            Material _;
             var m = ShurikenMesh(out _);
             var b = m ? m.bounds.size : Vector3.one;
             float mx = Mathf.Max(b.x, b.z);
@@ -293,12 +292,12 @@ namespace ItachiMod
         public static Quaternion ShurikenFlat(Vector3 travel, float spinDeg)
         {
             Vector3 fwd = travel.sqrMagnitude > 1e-6f ? travel.normalized : Vector3.forward;
-            Vector3 spinAxis = Vector3.Cross(Vector3.up, fwd);
-            if (spinAxis.sqrMagnitude < 0.0001f) spinAxis = Vector3.right;
-            spinAxis.Normalize();
-            Vector3 up = Vector3.Cross(fwd, spinAxis).normalized;
+            Vector3 side = Vector3.Cross(Vector3.up, fwd);
+            if (side.sqrMagnitude < 0.0001f) side = Vector3.right;
+            side.Normalize();
+            Vector3 up = Vector3.Cross(fwd, side).normalized;
             // For level travel, up comes out as world up, so spinDeg turns the disc flat in the
-            // horizontal plane. Vertical travel falls back to world right as the spin axis.
+            // horizontal plane. Vertical travel falls back to world right as the side axis.
             return Quaternion.LookRotation(fwd, up) * Quaternion.AngleAxis(spinDeg, Vector3.up);
         }
 

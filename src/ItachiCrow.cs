@@ -38,7 +38,7 @@ namespace ItachiMod
         public static bool Find(CharacterBody b, Ray aim, out Vector3 foot, out string why)
         {
             foot = default; why = "";
-            if (!(bool)b) { why = "no body"; return false; }
+            if (!b) { why = "no body"; return false; }
             float R = Tuning.CloneRange.Value;
             Vector3 me = b.corePosition;
             Vector3 spot; Vector3 surf = Vector3.zero;
@@ -48,7 +48,7 @@ namespace ItachiMod
                 spot = h.point;
                 // Enemy hurtboxes give no floor or wall normal. Only world surfaces with normal.y
                 // above 0.55 count as floor; lower counts as wall.
-                if ((bool)h.collider && !h.collider.GetComponent<HurtBox>()) { surf = h.normal; wall = surf.y <= 0.55f; }
+                if (h.collider && !h.collider.GetComponent<HurtBox>()) { surf = h.normal; wall = surf.y <= 0.55f; }
             }
             else { spot = aim.origin + aim.direction * (R + 8f); }
 
@@ -66,7 +66,7 @@ namespace ItachiMod
                     if ((g - me).magnitude <= R + 6f && Fits(g)) { foot = g; return true; }
 
             RoR2.Navigation.NodeGraph ng = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
-            if ((bool)ng)
+            if (ng)
             {
                 RoR2.Navigation.NodeGraph.NodeIndex n = ng.FindClosestNode(spot, HullClassification.Human, 10f);
                 if (n != RoR2.Navigation.NodeGraph.NodeIndex.invalid && ng.GetNodePosition(n, out Vector3 p))
@@ -99,31 +99,31 @@ namespace ItachiMod
     public class CrowCloneSkillDef : SkillDef
     {
         public Sprite swapIcon;
-        private static bool Swap(GenericSkill s)
+        private static bool HasSwapTarget(GenericSkill s)
         {
-            return (bool)s && (bool)s.characterBody && (bool)CrowDecoy.SwapTarget(s.characterBody);
+            return s && s.characterBody && CrowDecoy.SwapTarget(s.characterBody);
         }
         public override bool IsReady(GenericSkill s)
         {
-            return Swap(s) ? true : base.IsReady(s);
+            return HasSwapTarget(s) || base.IsReady(s);
         }
         public override Sprite GetCurrentIcon(GenericSkill s)
         {
-            if (!(bool)swapIcon || !Swap(s)) return base.GetCurrentIcon(s);
+            if (!swapIcon || !HasSwapTarget(s)) return base.GetCurrentIcon(s);
             return swapIcon;
         }
         public override bool CanExecute(GenericSkill s)
         {
             // With a live decoy, stock and cooldown are ignored. Only the state machine's
             // readiness for an interrupt decides.
-            if (!Swap(s)) return base.CanExecute(s);
-            return (bool)s.stateMachine && !s.stateMachine.HasPendingState() && s.stateMachine.CanInterruptState(interruptPriority);
+            if (!HasSwapTarget(s)) return base.CanExecute(s);
+            return s.stateMachine && !s.stateMachine.HasPendingState() && s.stateMachine.CanInterruptState(interruptPriority);
         }
         public override void OnExecute(GenericSkill s)
         {
             // The swap path returns before base.OnExecute, so swapping never goes through the
             // placement path.
-            if (Swap(s))
+            if (HasSwapTarget(s))
             {
                 CrowSwap st = new CrowSwap();
                 st.activatorSkillSlot = s;
@@ -150,7 +150,7 @@ namespace ItachiMod
                 if (!valid)
                 {
                     // Rejected placements give back the stock that executing the skill took.
-                    if ((bool)activatorSkillSlot) activatorSkillSlot.AddOneStock();
+                    if (activatorSkillSlot) activatorSkillSlot.AddOneStock();
                     Combat.Trace?.Invoke("CROW_PLACE rejected: " + why);
                 }
             }
@@ -159,7 +159,7 @@ namespace ItachiMod
             {
                 // A new gesture starts only when none is playing or the last one has run its
                 // duration.
-                if ((bool)v && (bool)v.Anim && (bool)v.Anim["skl1_s"] && (v.Gest == null || v.Gest.Age >= v.Gest.duration))
+                if (v && v.Anim && v.Anim["skl1_s"] && (v.Gest == null || v.Gest.Age >= v.Gest.duration))
                 {
                     gest = new Gesture { clip = "skl1_s", startF = 0f, endF = 1.1f,
                         playSeconds = Crow.CastTime, duration = Crow.CastTime + 0.18f,
@@ -169,7 +169,7 @@ namespace ItachiMod
                 Snd.Sfx("Crow", gameObject);
                 if (NetworkServer.active) CrowDecoy.ServerSpawn(characterBody, point, yaw);
             }
-            else if ((bool)v)
+            else if (v)
             {
                 ItachiFx.Feathers(characterBody.corePosition + Vector3.up * 0.3f);   // nothing to cast at
             }
@@ -186,7 +186,7 @@ namespace ItachiMod
         public override void OnExit()
         {
             CharVisual v = CharVisual.Find(characterBody);
-            if ((bool)v && gest != null) v.EndGesture(gest, 0.18f);
+            if (v && gest != null) v.EndGesture(gest, 0.18f);
             base.OnExit();
         }
         public override InterruptPriority GetMinimumInterruptPriority() { return InterruptPriority.PrioritySkill; }
@@ -210,19 +210,19 @@ namespace ItachiMod
             if (isAuthority)
             {
                 CrowDecoy d = CrowDecoy.SwapTarget(characterBody);
-                if ((bool)d)
+                if (d)
                 {
                     decoyObj = d.gameObject;
                     from = transform.position;
                     to = d.transform.position;
-                    facing = (bool)characterDirection ? characterDirection.forward : transform.forward;
+                    facing = characterDirection ? characterDirection.forward : transform.forward;
                     // The seed goes to every peer so effects and the chatter roll come out the
                     // same everywhere.
                     seed = (ushort)Random.Range(1, 65000);
                 }
             }
             // On non-authority peers decoyObj arrives only through OnDeserialize.
-            CrowDecoy dec = (bool)decoyObj ? decoyObj.GetComponent<CrowDecoy>() : null;
+            CrowDecoy dec = decoyObj ? decoyObj.GetComponent<CrowDecoy>() : null;
             Combat.Trace?.Invoke("CROW_SWAP decoy=" + (dec ? "yes" : "none") + " from=" + from.ToString("0.00")
                 + " to=" + to.ToString("0.00") + " authority=" + isAuthority + " server=" + NetworkServer.active);
             if (!dec) return;
@@ -240,9 +240,9 @@ namespace ItachiMod
                 WallRun wr = GetComponent<WallRun>();
                 // Wall running is detached first so it does not act on the character across the
                 // teleport.
-                if ((bool)wr) wr.DetachForTeleport();
+                if (wr) wr.DetachForTeleport();
                 RoR2.TeleportHelper.TeleportGameObject(gameObject, to);   // KCM-aware local move
-                if ((bool)characterMotor)
+                if (characterMotor)
                 {
                     // Clearing velocity and root motion stops pre-swap momentum from carrying past
                     // the destination.
@@ -272,7 +272,7 @@ namespace ItachiMod
         private bool on;
         public static void For(CharacterBody b, float seconds)
         {
-            CharacterModel c = (bool)b && (bool)b.modelLocator && (bool)b.modelLocator.modelTransform
+            CharacterModel c = b && b.modelLocator && b.modelLocator.modelTransform
                 ? b.modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
             if (!c) return;
             ModelHide h = c.GetComponent<ModelHide>() ?? c.gameObject.AddComponent<ModelHide>();
@@ -287,11 +287,11 @@ namespace ItachiMod
         }
         private void Update()
         {
-            if (on && Time.time >= until) { on = false; if ((bool)cm) cm.invisibilityCount--; }
+            if (on && Time.time >= until) { on = false; if (cm) cm.invisibilityCount--; }
         }
         private void OnDisable()
         {
-            if (on) { on = false; if ((bool)cm) cm.invisibilityCount--; }
+            if (on) { on = false; if (cm) cm.invisibilityCount--; }
         }
     }
 
@@ -304,7 +304,7 @@ namespace ItachiMod
             if (!NetworkServer.active) return;
             CrowDecoy d = GetComponent<CrowDecoy>();
             // Only the server arms the fuse; clients just enter the state.
-            if ((bool)d) d.ServerArm(Crow.KillFuse, "died");
+            if (d) d.ServerArm(Crow.KillFuse, "died");
         }
         /// <summary>
         /// Death priority keeps this state from being interrupted by anything lower.
