@@ -324,8 +324,8 @@ namespace ItachiMod
                 // A destroyed collider costs that particle; it is not retried.
                 var col = u.cols[k]; if (!col) continue;
                 var p = SurfacePoint(col, out var normal, out var part);
-                // Shell flames are never taller than body flames (bodySize) or than ShellSize times the
-                // collider's part size.
+                // Shell flames are never taller than body flames (bodySize) or than ShellSize times
+                // the collider's part size.
                 float sz = Mathf.Min(bodySize, part * ShellSize) * Random.Range(0.75f, 1.15f);
                 var emit = new ParticleSystem.EmitParams();
                 emit.position = p + normal * ShellOut;

@@ -33,7 +33,7 @@ namespace ItachiMod
                         var tex = new Texture2D(eye.width, eye.height, TextureFormat.RGBA32, true);
                         var eyePx = eye.GetPixels(); var irisPx = iris.GetPixels();
                         float cx = eye.width * 0.5f, cy = eye.height * 0.5f;
-                        // Disk radius scales with width; eyePx 512-pixel width gives R = 58.
+                        // Disk radius scales with width; a 512-pixel width gives R = 58.
                         float R = eye.width * 0.11328125f;
                         float rm = Mathf.Min(iris.width, iris.height) * 0.48f;
                         for (int y = 0; y < eye.height; y++)
@@ -42,7 +42,7 @@ namespace ItachiMod
                                 float px = x - cx, py = y - cy;
                                 float di = Mathf.Sqrt(px * px + py * py);
                                 if (di > R) continue;
-                                // Maps the disk of radius R onto eyePx circle of radius rm around the
+                                // Maps the disk of radius R onto a circle of radius rm around the
                                 // iris texture's center.
                                 int mx = Mathf.Clamp((int)(iris.width * 0.5f + px / R * rm), 0, iris.width - 1);
                                 int my = Mathf.Clamp((int)(iris.height * 0.5f + py / R * rm), 0, iris.height - 1);

@@ -41,9 +41,9 @@ namespace ItachiMod
                 const int n = 128;
                 crescent = new Texture2D(n, n, TextureFormat.RGBA32, true);
                 var px = new Color[n * n];
-                float startAng = 10.0f * Mathf.Deg2Rad;     // where the blade starts
-                float endAng = 170.0f * Mathf.Deg2Rad;       // where the blade ends
-                float arcRadius = 0.40f;                      // radius the stroke runs along
+                float startAng = 10.0f * Mathf.Deg2Rad;   // where the blade starts
+                float endAng = 170.0f * Mathf.Deg2Rad;    // where the blade ends
+                float arcRadius = 0.40f;                  // radius the stroke runs along
 
                 for (int y = 0; y < n; y++)
                     for (int x = 0; x < n; x++)
@@ -60,7 +60,7 @@ namespace ItachiMod
                         // Angle travelled along the blade: 0 at one tip, 1 at the other.
                         float t = (ang - startAng) / (endAng - startAng);
 
-                        // Half-thickness at that point — a sine arcRadius peaking at the middle.
+                        // Half-thickness at that point — a sine bulge peaking at the middle.
                         float half = 0.055f * Mathf.Pow(Mathf.Sin(Mathf.PI * Mathf.Pow(t, 0.7f)), 0.8f)
                                      + 0.004f;
                         float d = Mathf.Abs(r - arcRadius);

@@ -429,8 +429,8 @@ namespace ItachiMod
                     // Offsets span ±0.4 on x and z and from −0.4 to 0.48 on y around the chest.
                     Vector3 from = Chest + new Vector3((float)r.NextDouble() - 0.5f, (float)r.NextDouble() * 1.1f - 0.5f,
                                                        (float)r.NextDouble() - 0.5f) * 0.8f;
-                    // victimIndex counts only the victims that still exist here, so the per-missile seeds
-                    // are taken from that count.
+                    // victimIndex counts only the victims that still exist here, so the per-missile
+                    // seeds are taken from that count.
                     EphMissiles.Launch(from, body, Eph.Flight(i), i == 0, seed + 31 * victimIndex + i, i);
                 }
                 victimIndex++;
